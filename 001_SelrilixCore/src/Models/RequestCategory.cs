@@ -1,0 +1,16 @@
+namespace Selrilix.Core.Models;
+
+/// <summary>
+/// Category chosen by IRequestClassifier for a user request.
+/// </summary>
+public enum RequestCategory
+{
+    General,
+    Code,
+    Office,
+    Web,
+    System,
+    Creative,
+    Analysis,
+    Translation
+}

@@ -1,0 +1,9 @@
+namespace Selrilix.Core.Models;
+
+/// <summary>
+/// Represents an OpenAI function call request.
+/// </summary>
+public record ToolCall(
+    string Id,
+    string Name,
+    string ArgumentsJson);

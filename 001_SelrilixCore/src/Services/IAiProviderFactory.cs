@@ -1,0 +1,12 @@
+using Selrilix.Core.Models;
+using Selrilix.Core.Providers;
+
+namespace Selrilix.Core.Services;
+
+/// <summary>
+/// Returns the AI provider to use for the current settings.
+/// </summary>
+public interface IAiProviderFactory
+{
+    IAiProvider GetProvider();
+}

@@ -1,0 +1,7 @@
+using Selrilix.Core.Services;
+
+namespace Selrilix.Services.Office;
+
+public partial class PowerPointService : IPowerPointService, IOfficeToolService
+{
+}

@@ -1,0 +1,97 @@
+using Selrilix.Core.Models;
+using Selrilix.Core.Services;
+using NAudio.Wave;
+using Whisper.net;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+
+namespace Selrilix.Services.Office
+{
+    public partial class PowerPointService : IPowerPointService, IOfficeToolService
+    {
+        /// <summary>
+        /// Edits one slide of the active presentation. Title and content are optional and
+        /// independent; a missing key leaves that part untouched. Failures inside either edit are
+        /// swallowed, so the result text lists only what was actually applied.
+        /// </summary>
+        private static ToolResult EditSlide(JsonElement args, string id)
+        {
+            int slideNumber = args.GetProperty("slide_number").GetInt32();
+            string? newTitle = args.TryGetProperty("title", out var t) ? t.GetString() : null;
+            string? newContent = args.TryGetProperty("content", out var c) ? c.GetString() : null;
+
+            dynamic app = ComHelper.GetActiveObjectOrThrow("PowerPoint.Application", "PowerPoint");
+            dynamic? presentation = null;
+            dynamic? slide = null;
+            try
+            {
+                if ((app.Presentations as dynamic).Count == 0) return new ToolResult(id, "No presentation is open in PowerPoint.", IsError: true);
+
+                presentation = app.ActivePresentation;
+                // Slide numbers are 1-based, so 0 and anything above Count are rejected before
+                // indexing.
+                if (slideNumber < 1 || slideNumber > (presentation!.Slides as dynamic).Count)
+                    return new ToolResult(id, $"Slide {slideNumber} does not exist.", IsError: true);
+
+                slide = (presentation!.Slides as dynamic)[slideNumber];
+                var changes = new List<string>();
+
+                if (newTitle != null)
+                {
+                    try
+                    {
+                        // Slides without a title placeholder get no title change and no entry in
+                        // the change list.
+                        if (slide.Shapes.HasTitle)
+                        {
+                            (slide.Shapes as dynamic).Title.TextFrame.TextRange.Text = newTitle;
+                            changes.Add($"title=\"{newTitle}\"");
+                        }
+                    }
+                    catch { }
+                }
+                if (newContent != null)
+                {
+                    try
+                    {
+                        // Shapes without a placeholder format throw on access; the inner catch
+                        // skips them and continues.
+                        foreach (dynamic shape in (System.Collections.IEnumerable)slide.Shapes)
+                        {
+                            try
+                            {
+                                // Placeholder types 2 and 15 are the ones accepted as the body;
+                                // only the first match is written, then the loop stops.
+                                if ((int)shape.PlaceholderFormat.Type == 2 || (int)shape.PlaceholderFormat.Type == 15)
+                                {
+                                    shape.TextFrame.TextRange.Text = newContent;
+                                    changes.Add($"content updated");
+                                    break;
+                                }
+                            }
+                            catch { }
+                            finally { ComHelper.ReleaseCom(shape); }
+                        }
+                    }
+                    catch { }
+                }
+                return new ToolResult(id, changes.Count > 0
+                    ? $"Slide {slideNumber} updated: {string.Join(", ", changes)}"
+                    : $"No changes applied to slide {slideNumber}.");
+            }
+            finally
+            {
+                // Released in reverse order of acquisition; each may still be null if an early
+                // return happened.
+                ComHelper.ReleaseCom(slide);
+                ComHelper.ReleaseCom(presentation);
+                ComHelper.ReleaseCom(app);
+            }
+        }
+    }
+}
