@@ -6,7 +6,7 @@ namespace Selrilix.Core.Models;
 public record ToolResult(
     string ToolCallId,
     string Content,
-    bool IsError)
+    bool IsError = false)
 {
     /// <summary>
     /// Optional BASE64-encoded image data (without the data URL prefix).
