@@ -8,4 +8,4 @@ public record IncomingMessage(
     string ChatId,
     string SenderId,
     string Text,
-    string? AttachmentPath);
+    string? AttachmentPath = null);

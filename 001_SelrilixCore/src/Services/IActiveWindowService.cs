@@ -11,5 +11,5 @@ public interface IActiveWindowService
     ActiveWindowContext CaptureContext(IntPtr? windowHandle = null);
 
     /// <summary>Tenta la cattura dei metadati di contesto di Word/Excel/PowerPoint/Outlook via COM.</summary>
-    ActiveWindowContext TryCaptureOfficeContext();
+    ActiveWindowContext? TryCaptureOfficeContext();
 }

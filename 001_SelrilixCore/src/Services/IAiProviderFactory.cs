@@ -4,9 +4,9 @@ using Selrilix.Core.Providers;
 namespace Selrilix.Core.Services;
 
 /// <summary>
-/// Returns the AI provider to use for the current settings.
+/// Returns the AI provider to use for the current settings, or null when none is configured.
 /// </summary>
 public interface IAiProviderFactory
 {
-    IAiProvider GetProvider();
+    IAiProvider? GetProvider();
 }

@@ -25,7 +25,7 @@ public interface IRequestClassifier
     Task<ClassificationResult> ClassifyAsync(
         string userMessage,
         AppSettings settings,
-        IReadOnlyList<PluginInfo> plugins,
+        IReadOnlyList<PluginInfo>? plugins,
         CancellationToken ct,
         IReadOnlyList<ChatMessage>? recentHistory = null,
         string? activeWindowProcess = null);

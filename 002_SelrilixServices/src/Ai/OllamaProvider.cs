@@ -19,13 +19,27 @@ public class OllamaProvider : IAiProvider
     /// </summary>
     private const int FirstRequestTimeoutSeconds = 120;
 
-    public string Name => "Local AI";
+    public virtual string Name => "Local AI";
+
+    /// <summary>
+    /// Request field that caps the reply length; Ollama's OpenAI-compatible endpoint reads
+    /// max_tokens.
+    /// </summary>
+    protected virtual string MaxTokensParameter => "max_tokens";
 
     public OllamaProvider(HttpClient httpClient, string ollamaEndpoint, AiModelInfo modelInfo)
+        : this(httpClient, modelInfo, ollamaEndpoint.TrimEnd('/') + "/v1/chat/completions")
+    {
+    }
+
+    /// <summary>
+    /// For other servers that speak the same chat completions wire format (see OpenAiProvider).
+    /// </summary>
+    protected OllamaProvider(HttpClient httpClient, AiModelInfo modelInfo, string chatCompletionsUrl)
     {
         _httpClient = httpClient;
         _modelInfo = modelInfo;
-        _baseUrl = ollamaEndpoint.TrimEnd('/') + "/v1/chat/completions";
+        _baseUrl = chatCompletionsUrl;
     }
 
     public async Task<string> SendMessageAsync(
@@ -34,11 +48,11 @@ public class OllamaProvider : IAiProvider
     {
         var requestMessages = messages.Select(m => new { role = m.Role, content = m.Content }).ToArray();
 
-        var request = new
+        var request = new Dictionary<string, object?>
         {
-            model = _modelInfo.Id,
-            messages = requestMessages,
-            max_tokens = _modelInfo.DefaultMaxTokens
+            ["model"] = _modelInfo.Id,
+            ["messages"] = requestMessages,
+            [MaxTokensParameter] = _modelInfo.DefaultMaxTokens
         };
 
         using var waitCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -72,12 +86,12 @@ public class OllamaProvider : IAiProvider
     {
         var requestMessages = messages.Select(m => new { role = m.Role, content = m.Content }).ToArray();
 
-        var request = new
+        var request = new Dictionary<string, object?>
         {
-            model = _modelInfo.Id,
-            messages = requestMessages,
-            max_tokens = _modelInfo.DefaultMaxTokens,
-            stream = true
+            ["model"] = _modelInfo.Id,
+            ["messages"] = requestMessages,
+            [MaxTokensParameter] = _modelInfo.DefaultMaxTokens,
+            ["stream"] = true
         };
 
         using var waitCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -165,12 +179,12 @@ public class OllamaProvider : IAiProvider
             // The tools array is rebuilt every round, and the same array is sent each time.
             var toolsArray = BuildToolsArray(tools);
 
-            var request = new
+            var request = new Dictionary<string, object?>
             {
-                model = _modelInfo.Id,
-                messages = conversation,
-                tools = toolsArray,
-                max_tokens = _modelInfo.DefaultMaxTokens
+                ["model"] = _modelInfo.Id,
+                ["messages"] = conversation,
+                ["tools"] = toolsArray,
+                [MaxTokensParameter] = _modelInfo.DefaultMaxTokens
             };
 
             using var response = await _httpClient.PostAsJsonAsync(_baseUrl, request, loopCts.Token);
@@ -234,13 +248,13 @@ public class OllamaProvider : IAiProvider
         {
             var toolsArray = BuildToolsArray(tools);
 
-            var request = new
+            var request = new Dictionary<string, object?>
             {
-                model = _modelInfo.Id,
-                messages = conversation,
-                tools = toolsArray,
-                max_tokens = _modelInfo.DefaultMaxTokens,
-                stream = true
+                ["model"] = _modelInfo.Id,
+                ["messages"] = conversation,
+                ["tools"] = toolsArray,
+                [MaxTokensParameter] = _modelInfo.DefaultMaxTokens,
+                ["stream"] = true
             };
 
             var httpRequest = new HttpRequestMessage(HttpMethod.Post, _baseUrl)
@@ -405,11 +419,11 @@ public class OllamaProvider : IAiProvider
 
         while (iteration++ < maxIterations)
         {
-            var request = new
+            var request = new Dictionary<string, object?>
             {
-                model = _modelInfo.Id,
-                messages = conversation,
-                max_tokens = _modelInfo.DefaultMaxTokens
+                ["model"] = _modelInfo.Id,
+                ["messages"] = conversation,
+                [MaxTokensParameter] = _modelInfo.DefaultMaxTokens
             };
 
             using var response = await _httpClient.PostAsJsonAsync(_baseUrl, request, loopCts.Token);
@@ -471,12 +485,12 @@ public class OllamaProvider : IAiProvider
 
         while (iteration++ < maxIterations)
         {
-            var request = new
+            var request = new Dictionary<string, object?>
             {
-                model = _modelInfo.Id,
-                messages = conversation,
-                max_tokens = _modelInfo.DefaultMaxTokens,
-                stream = true
+                ["model"] = _modelInfo.Id,
+                ["messages"] = conversation,
+                [MaxTokensParameter] = _modelInfo.DefaultMaxTokens,
+                ["stream"] = true
             };
 
             var httpRequest = new HttpRequestMessage(HttpMethod.Post, _baseUrl)
@@ -795,7 +809,7 @@ public class OllamaProvider : IAiProvider
         }
     }
 
-    private static void ThrowOllamaError(System.Net.HttpStatusCode statusCode, string errorBody)
+    protected virtual void ThrowOllamaError(System.Net.HttpStatusCode statusCode, string errorBody)
     {
         // 404 is read as the server being unreachable on this route, and 503 as the model still
         // loading. Any other status includes the body text.

@@ -15,7 +15,7 @@ namespace Selrilix.Services.Ai;
 public class RequestClassifier : IRequestClassifier
 {
     // Groups that are always available, whatever the classification says
-    private const ToolGroup CoreGroups = ToolGroup.Clipboard | ToolGroup.Window | ToolGroup.Screenshot | ToolGroup.Reminders;
+    private const ToolGroup CoreGroups = ToolGroup.AlwaysOn;
 
     private readonly IAiProviderFactory _providerFactory;
     /// <summary>
@@ -273,12 +273,12 @@ public class RequestClassifier : IRequestClassifier
     // Fallback: category → default tool groups when JSON parsing fails
     internal static ToolGroup DefaultGroupsForCategory(RequestCategory category) => category switch
     {
-        RequestCategory.Code        => CoreGroups | ToolGroup.Bash | ToolGroup.Web,
-        RequestCategory.Office      => CoreGroups | ToolGroup.Office | ToolGroup.Web,
-        RequestCategory.Web         => CoreGroups | ToolGroup.Web,
-        RequestCategory.System      => CoreGroups | ToolGroup.Bash | ToolGroup.System,
-        RequestCategory.Creative    => CoreGroups | ToolGroup.Image | ToolGroup.Video,
-        RequestCategory.Analysis    => CoreGroups | ToolGroup.Office | ToolGroup.Web,
+        RequestCategory.Code        => CoreGroups | ToolGroup.System | ToolGroup.Browser,
+        RequestCategory.Office      => CoreGroups | ToolGroup.Office | ToolGroup.Browser,
+        RequestCategory.Web         => CoreGroups | ToolGroup.Browser,
+        RequestCategory.System      => CoreGroups | ToolGroup.System,
+        RequestCategory.Creative    => CoreGroups | ToolGroup.Creative | ToolGroup.Media,
+        RequestCategory.Analysis    => CoreGroups | ToolGroup.Office | ToolGroup.Browser,
         RequestCategory.Translation => CoreGroups,
         _                           => ToolGroup.All
     };

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Selrilix.Core.Models;
 using Selrilix.Core.Services;
-using Selrilix.Core.Utilities;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.Windows.Threading;

@@ -4,7 +4,6 @@ using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
 using Selrilix.Core.Services;
-using Selrilix.Services.Providers.AI;
 using Selrilix.Services.Plugins;
 using Selrilix.Services.Tools;
 using Microsoft.Extensions.Logging;
@@ -239,7 +238,7 @@ public class MessagingService
             try
             {
                 classification = await _requestClassifier.ClassifyAsync(
-                    userContent ?? "", settings, null, _cts?.Token ?? default, history: history);
+                    userContent ?? "", settings, null, _cts?.Token ?? default, recentHistory: history);
             }
             catch
             {
@@ -285,30 +284,30 @@ public class MessagingService
 
                 // Scope confirmation callbacks on ToolExecutor for the messaging flow
                 using (_toolExecutor.ScopeConfirmCallbacks(
-                    confirmWriteFile: async (path, content) =>
+                    confirmWrite: async (path, content) =>
                     {
                         var preview = content.Length > 300 ? content[..300] + "..." : content;
                         var prompt = $"Write file?\n{path}\n\n{preview}\n\nReply yes/no";
                         await provider.SendTextAsync(msg.ChatId, prompt, _cts?.Token ?? default);
                         return await RequestConfirmationAsync(provider, msg.ChatId);
                     },
-                    confirmDangerous: async (actionType, detail) =>
+                    confirmSystem: async (actionType, detail) =>
                     {
                         var prompt = $"{actionType}\n{detail}\n\nReply yes/no";
                         await provider.SendTextAsync(msg.ChatId, prompt, _cts?.Token ?? default);
                         return await RequestConfirmationAsync(provider, msg.ChatId);
                     },
-                    confirmAskUser: messagingAskUser,
-                    confirmPluginExecution: messagingPluginApprove))
+                    askUser: messagingAskUser,
+                    confirmPluginExecute: messagingPluginApprove))
                 using (_pluginService?.ScopePluginCallbacks(
                     askUser: messagingAskUser,
-                    askCredential: async (pluginName, credName) =>
+                    confirmSecretAccess: async (pluginName, credName) =>
                     {
                         var prompt = $"Plugin '{pluginName}' wants to access credential '{credName}'.\n\nReply yes/no";
                         await provider.SendTextAsync(msg.ChatId, prompt, _cts?.Token ?? default);
                         return await RequestConfirmationAsync(provider, msg.ChatId);
                     },
-                    askCredentialSelect: async credName =>
+                    createCredential: async credName =>
                     {
                         var credSvc = _credentialService;
                         var existing = credSvc?.GetAll();
@@ -329,7 +328,7 @@ public class MessagingService
                             _cts?.Token ?? default);
                         return null;
                     },
-                    approveAiUsage: async pluginName =>
+                    confirmAiUsage: async pluginName =>
                     {
                         var prompt = "Plugin '" + pluginName + "' wants to use AI. Allow?\n\nReply yes/no";
                         await provider.SendTextAsync(msg.ChatId, prompt, _cts?.Token ?? default);
@@ -613,7 +612,7 @@ public class MessagingService
 
         if (!classification.IsPluginManagementOnly)
         {
-            var hasFiles = groups.HasFlag(ToolGroup.Files);
+            var hasFiles = groups.HasFlag(ToolGroup.Core);
             var hasOffice = groups.HasFlag(ToolGroup.Office) && settings.EnableOfficeIntegration;
             var hasSystem = groups.HasFlag(ToolGroup.System) && settings.EnableSystemManagement;
             var hasBrowser = groups.HasFlag(ToolGroup.Browser) && settings.EnableBrowserIntegration;
@@ -652,9 +651,9 @@ public class MessagingService
             if (hasApps)
             {
                 var needsMedia = groups.HasFlag(ToolGroup.Media);
-                var needsDesign = groups.HasFlag(ToolGroup.Design);
+                var needsDesign = groups.HasFlag(ToolGroup.Creative);
                 var needsProductivity = groups.HasFlag(ToolGroup.Productivity);
-                var needsDev = groups.HasFlag(ToolGroup.Development);
+                var needsDev = groups.HasFlag(ToolGroup.Developer);
 
                 bool anyApps = false;
 
@@ -673,7 +672,7 @@ public class MessagingService
                 }
 
                 // 7zip is available under files category too
-                if (groups.HasFlag(ToolGroup.Files) && settings.SevenZipEnabled)
+                if (groups.HasFlag(ToolGroup.Core) && settings.SevenZipEnabled)
                 {
                     sb.AppendLine(_loc.Get("S.Prompt.SevenZipTools"));
                     anyApps = true;
@@ -737,7 +736,7 @@ public class MessagingService
         }
 
         // Plugin-aware system prompt: when plugins are enabled, include plugin management instructions.
-        if (groups.HasFlag(ToolGroup.PluginManagement) && settings.EnablePlugins)
+        if (groups.HasFlag(ToolGroup.Plugins) && settings.EnablePlugins)
         {
             if (settings.EnableCliAgents)
             {

@@ -251,7 +251,7 @@ public class TwilioVoiceProvider : IMessagingProvider
             MessageReceived?.Invoke(this, new Selrilix.Core.Models.IncomingMessage(
                 Provider: Name,
                 ChatId: from,
-                FromUser: from,
+                SenderId: from,
                 Text: $"[Incoming phone call from {from}]"));
         }
 
@@ -329,15 +329,15 @@ public class TwilioVoiceProvider : IMessagingProvider
             callSid: callSid,
             callerNumber: callerNumber,
             openAiApiKey: openAiApiKey,
-            model: "gpt-4o-realtime-preview",
+            openAiModel: "gpt-4o-realtime-preview",
             systemPrompt: systemPrompt,
             voice: voice,
             logger: _logger,
             isOutgoing: isOutgoing,
-            purpose: purpose,
-            maxCallDuration: maxCallDuration,
-            twilioStreamSid: streamSid,
-            recordCalls: settings.TwilioRecordCalls,
+            outgoingPurpose: purpose,
+            maxDurationSeconds: maxCallDuration,
+            presetStreamSid: streamSid,
+            recordCall: settings.TwilioRecordCalls,
             recordingsFolder: settings.TwilioRecordingsFolder);
 
         _activeSessions[callSid] = session;

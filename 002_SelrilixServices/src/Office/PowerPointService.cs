@@ -37,17 +37,17 @@ public partial class PowerPointService : IPowerPointService, IOfficeToolService
                 "ppt_read_slides"  => ReadSlides(root, toolCall.Id),
                 "ppt_add_slide"    => AddSlide(root, toolCall.Id),
                 "ppt_edit_slide"   => EditSlide(root, toolCall.Id),
-                _ => new ToolResult(toolCall.Id, $"Unknown PowerPoint tool: {toolCall.Name}", isError: true)
+                _ => new ToolResult(toolCall.Id, $"Unknown PowerPoint tool: {toolCall.Name}", IsError: true)
             };
             }));
         }
         catch (COMException c)
         {
-            return new ToolResult(toolCall.Id, $"PowerPoint COM error: {c.Message}", isError: true);
+            return new ToolResult(toolCall.Id, $"PowerPoint COM error: {c.Message}", IsError: true);
         }
         catch (Exception ex)
         {
-            return new ToolResult(toolCall.Id, $"Error: {ex.Message}", isError: true);
+            return new ToolResult(toolCall.Id, $"Error: {ex.Message}", IsError: true);
         }
     }
 

@@ -125,7 +125,7 @@ public class SchedulerService : ISchedulerService
             task.LastRun = now;
 
             // One-time tasks are disabled after firing so they don't fire again.
-            if (task.TriggerType == TriggerType.OneTime)
+            if (task.TriggerType == TriggerType.OneShot)
             {
                 task.IsEnabled = false;
                 task.NextRun = null;
@@ -181,7 +181,7 @@ public class SchedulerService : ISchedulerService
     {
         if (!task.IsEnabled) { task.NextRun = null; return; }
 
-        if (task.TriggerType == TriggerType.OneTime)
+        if (task.TriggerType == TriggerType.OneShot)
         {
             // FireAt takes precedence over DelayMs; with neither, NextRun is left as it was.
             if (task.FireAt != null)
@@ -222,7 +222,7 @@ public class SchedulerService : ISchedulerService
                 foreach (var t in list)
                 {
                     // Recompute next run for recurring tasks
-                    if (t.TriggerType == TriggerType.Cron && t.IsEnabled)
+                    if (t.TriggerType == TriggerType.Recurring && t.IsEnabled)
                     {
                         ComputeNextRun(t);
                     }

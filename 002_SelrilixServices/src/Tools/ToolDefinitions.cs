@@ -199,7 +199,7 @@ public static class ToolDefinitions
         // If classifier says this is pure plugin management, only send management tools
         if (classification?.IsPluginManagementOnly == true && settings.EnablePlugins && pluginService is not null)
         {
-            // This early return skips the Files group and the 128 cap. The result holds only
+            // This early return skips the Core (file) group and the 128 cap. The result holds only
             // management tools and every installed plugin's tools, whatever groups were requested.
             var managementOnly = new List<ToolDefinition>();
             var managementTools = settings.EnableCliAgents
@@ -212,14 +212,14 @@ public static class ToolDefinitions
 
         var tools = new List<ToolDefinition>();
 
-        // Files is the only group that brings in pickers. A request without Files gets no way to
+        // Core is the only group that brings in pickers. A request without Core gets no way to
         // ask the user for a path.
-        if (groups.HasFlag(ToolGroup.Files))
+        if (groups.HasFlag(ToolGroup.Core))
         {
             tools.AddRange(FileTools);
             tools.AddRange(PickerTools);
             // 7-Zip tools need the apps master toggle and the per-app toggle, but not any Media or
-            // Graphics group.
+            // Creative group.
             if (settings.EnableAppsIntegration && settings.SevenZipEnabled)
             {
                 tools.AddRange(SevenZipToolDefinitions.All);
@@ -236,7 +236,7 @@ public static class ToolDefinitions
             tools.AddRange(SchedulerToolDefinitions.All);
         }
 
-        if (groups.HasFlag(ToolGroup.LongTermMemory) && settings.EnableLongTermMemory)
+        if (groups.HasFlag(ToolGroup.Memory) && settings.EnableLongTermMemory)
         {
             tools.AddRange(MemoryToolDefinitions.All);
         }
@@ -268,7 +268,7 @@ public static class ToolDefinitions
                 tools.AddRange(FfmpegToolDefinitions.All);
             }
         }
-        if (groups.HasFlag(ToolGroup.Graphics) && settings.EnableAppsIntegration)
+        if (groups.HasFlag(ToolGroup.Creative) && settings.EnableAppsIntegration)
         {
             if (settings.PhotoshopEnabled)
             {
@@ -292,7 +292,7 @@ public static class ToolDefinitions
         }
         // CLI agent tools depend only on EnableCliAgents, not on the apps master toggle, unlike
         // the VS Code tools in the same group.
-        if (groups.HasFlag(ToolGroup.Development))
+        if (groups.HasFlag(ToolGroup.Developer))
         {
             if (settings.EnableAppsIntegration && settings.VsCodeEnabled)
             {

@@ -4,7 +4,6 @@ using Selrilix.Core.Models;
 using Selrilix.Core.Services;
 using Selrilix.Services.Browser;
 using Selrilix.Services.Office;
-using User32 = Selrilix.Core.Services.User32;
 
 namespace Selrilix.Services.Window;
 

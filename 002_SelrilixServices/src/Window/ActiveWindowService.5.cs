@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using Selrilix.Core.Models;
-using Selrilix.Core.Platform;
 using Selrilix.Core.Services;
 using Microsoft.Extensions.Logging;
 

@@ -1,9 +1,99 @@
+using System.Diagnostics;
+using Selrilix.Core.Models;
 using Selrilix.Core.Services;
 
 namespace Selrilix.Services.Window;
 
 public partial class ActiveWindowService : IActiveWindowService
 {
+    /// <summary>
+    /// Budget for the document, clipboard and window text handed to the assistant.
+    /// </summary>
+    private const int MaxContentChars = 4000;
+
+    /// <summary>
+    /// Office process names, as OverlayViewModel checks them, with their category and reader.
+    /// </summary>
+    private static readonly (string ProcessName, string Category, Func<int, string?> Read)[] OfficeApps =
+    [
+        ("WINWORD", "Word document", ReadWordContent),
+        ("EXCEL", "Excel spreadsheet", ReadExcelContent),
+        ("POWERPNT", "PowerPoint presentation", ReadPowerPointContent),
+        ("OUTLOOK", "Outlook email", ReadOutlookContent),
+    ];
+
+    /// <summary>
+    /// Captures the given window, or the foreground window when none is given. This app's own
+    /// windows are skipped in favour of the next window below them, so showing the overlay does
+    /// not capture the overlay itself.
+    /// </summary>
+    public ActiveWindowContext CaptureContext(IntPtr? windowHandle = null)
+    {
+        var hwnd = windowHandle ?? GetForegroundWindow();
+        var ownProcessId = (uint)Environment.ProcessId;
+        while (hwnd != IntPtr.Zero && GetWindowThreadProcessId(hwnd, out uint pid) != 0 && pid == ownProcessId)
+            hwnd = GetWindow(hwnd, GW_HWNDNEXT);
+
+        string processName = string.Empty;
+        string? executablePath = null;
+        try
+        {
+            GetWindowThreadProcessId(hwnd, out uint processId);
+            using var process = Process.GetProcessById((int)processId);
+            processName = process.ProcessName;
+            executablePath = process.MainModule?.FileName;
+        }
+        catch { }
+
+        var office = OfficeApps.FirstOrDefault(a => a.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase));
+
+        string? clipboardText = null;
+        try
+        {
+            if (System.Windows.Clipboard.ContainsText())
+            {
+                clipboardText = System.Windows.Clipboard.GetText();
+                if (clipboardText.Length > MaxContentChars)
+                    clipboardText = clipboardText[..MaxContentChars] + "\n...";
+            }
+        }
+        catch { }
+
+        return new ActiveWindowContext
+        {
+            ProcessName = processName,
+            WindowTitle = GetWindowTitle(hwnd) ?? GetElementName(hwnd) ?? string.Empty,
+            ExecutablePath = executablePath,
+            AppCategory = office.Category ?? "Application",
+            ClipboardText = clipboardText,
+            UiAutomationText = office.Read?.Invoke(MaxContentChars),
+        };
+    }
+
+    /// <summary>
+    /// The first running Office application, in Word, Excel, PowerPoint, Outlook order, that has
+    /// content to read; null when none has.
+    /// </summary>
+    public ActiveWindowContext? TryCaptureOfficeContext()
+    {
+        foreach (var (processName, category, read) in OfficeApps)
+        {
+            var content = read(MaxContentChars);
+            if (content == null)
+                continue;
+
+            return new ActiveWindowContext
+            {
+                ProcessName = processName,
+                WindowTitle = category,
+                AppCategory = category,
+                UiAutomationText = content,
+            };
+        }
+
+        return null;
+    }
+
     /// <summary>
     /// Returns null when Word is not reachable, has no document, the document is blank or
     /// whitespace, or any COM call throws. Otherwise text longer than maxChars keeps only its first

@@ -1,14 +1,10 @@
 using Selrilix.Core.Models;
 using Selrilix.Core.Services;
-using NAudio.Wave;
-using Whisper.net;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using System.Net.Sockets;
-using System.Net.WebSockets;
 
 namespace Selrilix.Services.Office
 {

@@ -1,7 +1,0 @@
-using Selrilix.Core.Services;
-
-namespace Selrilix.Services.Office;
-
-public partial class PowerPointService : IPowerPointService, IOfficeToolService
-{
-}
