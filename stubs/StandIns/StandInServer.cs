@@ -17,6 +17,7 @@ public static class StandInServer
         builder.WebHost.UseUrls(url);
         var app = builder.Build();
         AiStandIn.Map(app);
+        GraphStandIn.Map(app);
         return app;
     }
 }

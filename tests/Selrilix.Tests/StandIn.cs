@@ -33,9 +33,11 @@ public static class StandIn
         services.AddHttpClient("Anthropic").AddHttpMessageHandler<ApiLoggingHandler>();
         services.AddHttpClient("Google").AddHttpMessageHandler<ApiLoggingHandler>();
         services.AddHttpClient("Ollama");
-        services.ConfigureHttpClientDefaults(client => client.AddHttpMessageHandler(() => new ToStandInHandler(counter)));
+        services.ConfigureHttpClientDefaults(client => client.AddHttpMessageHandler(() => CreateRedirectHandler(counter)));
         return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
     }
+
+    public static DelegatingHandler CreateRedirectHandler(RequestCounter counter) => new ToStandInHandler(counter);
 
     private sealed class ToStandInHandler(RequestCounter counter) : DelegatingHandler
     {
