@@ -30,9 +30,12 @@ public partial class ActiveWindowService : IActiveWindowService
     public ActiveWindowContext CaptureContext(IntPtr? windowHandle = null)
     {
         var hwnd = windowHandle ?? GetForegroundWindow();
-        var ownProcessId = (uint)Environment.ProcessId;
-        while (hwnd != IntPtr.Zero && GetWindowThreadProcessId(hwnd, out uint pid) != 0 && pid == ownProcessId)
-            hwnd = GetWindow(hwnd, GW_HWNDNEXT);
+        if (IsOwnWindow(hwnd))
+        {
+            // The next visible window below in the z-order is the one the user was working in.
+            do hwnd = GetWindow(hwnd, GW_HWNDNEXT);
+            while (hwnd != IntPtr.Zero && (IsOwnWindow(hwnd) || !IsWindowVisible(hwnd)));
+        }
 
         string processName = string.Empty;
         string? executablePath = null;
@@ -69,6 +72,9 @@ public partial class ActiveWindowService : IActiveWindowService
             UiAutomationText = office.Read?.Invoke(MaxContentChars),
         };
     }
+
+    private static bool IsOwnWindow(IntPtr hwnd) =>
+        hwnd != IntPtr.Zero && GetWindowThreadProcessId(hwnd, out uint pid) != 0 && pid == (uint)Environment.ProcessId;
 
     /// <summary>
     /// The first running Office application, in Word, Excel, PowerPoint, Outlook order, that has
