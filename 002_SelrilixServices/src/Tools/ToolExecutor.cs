@@ -619,12 +619,12 @@ public partial class ToolExecutor : IToolExecutor
             .AppendLine(RuntimeDetector.GetAvailableRuntimesSummary())
             .ToString();
 
-        ToolProgressCallback?.Invoke($"Creating the plugin with {agent}...");
+        ToolProgressCallback?.Invoke($"Creating the plugin with {agent.Name}...");
         var output = await RunAgentAsync(agent, prompt, Constants.PluginsFolder, ct);
 
         var created = (await _pluginService.DiscoverPluginsAsync(ct)).Where(p => !before.Contains(p.Name)).ToList();
         if (created.Count == 0)
-            return Error(toolCall, $"The {agent} agent finished but no new plugin was found.\n{output}");
+            return Error(toolCall, $"The {agent.Name} agent finished but no new plugin was found.\n{output}");
         return Ok(toolCall, string.Join('\n', created.Select(p => $"Plugin {p.Name} created ({p.StatusText}).")));
     }
 
@@ -654,26 +654,26 @@ public partial class ToolExecutor : IToolExecutor
     /// The named agent if its key is set, or for "auto" the first of claude, codex, gemini that
     /// has its key, preferring one already installed; null when none can run.
     /// </summary>
-    private async Task<string?> ChooseAgentAsync(string requested, CancellationToken ct)
+    private async Task<CliAgentInfo?> ChooseAgentAsync(string requested, CancellationToken ct)
     {
         await _cliAgentService!.EnsureNodeJsAsync(ct);
         var agents = await _cliAgentService.DetectAgentsAsync(ct);
         if (!requested.Equals("auto", StringComparison.OrdinalIgnoreCase))
-            return agents.FirstOrDefault(a => a.Name.Equals(requested, StringComparison.OrdinalIgnoreCase) && a.HasRequiredKey)?.Name;
+            return agents.FirstOrDefault(a => a.Name.Equals(requested, StringComparison.OrdinalIgnoreCase) && a.HasRequiredKey);
 
         var usable = new[] { "claude", "codex", "gemini" }
             .Select(n => agents.FirstOrDefault(a => a.Name == n && a.HasRequiredKey))
             .OfType<CliAgentInfo>()
             .ToList();
-        return (usable.FirstOrDefault(a => a.IsInstalled) ?? usable.FirstOrDefault())?.Name;
+        return usable.FirstOrDefault(a => a.IsInstalled) ?? usable.FirstOrDefault();
     }
 
-    private async Task<string> RunAgentAsync(string agent, string prompt, string workingDirectory, CancellationToken ct)
+    /// <summary>Installs the agent ChooseAgentAsync detected as missing, then runs it.</summary>
+    private async Task<string> RunAgentAsync(CliAgentInfo agent, string prompt, string workingDirectory, CancellationToken ct)
     {
-        var agents = await _cliAgentService!.DetectAgentsAsync(ct);
-        if (agents.FirstOrDefault(a => a.Name == agent) is { IsInstalled: false })
-            await _cliAgentService.InstallAgentAsync(agent, ct);
-        return await _cliAgentService.RunAgentAsync(agent, prompt, workingDirectory, ct, OnCliAgentOutput,
+        if (!agent.IsInstalled)
+            await _cliAgentService!.InstallAgentAsync(agent.Name, ct);
+        return await _cliAgentService!.RunAgentAsync(agent.Name, prompt, workingDirectory, ct, OnCliAgentOutput,
             visible: _settingsService.Current.WatchPluginCreation);
     }
 
