@@ -18,7 +18,7 @@ public class PathValidator : IPathValidator
     public string ValidateAndNormalize(string path)
     {
         var normalized = NormalizePath(path);
-        if (!IsInAllowedFolders(normalized))
+        if (!IsUnderAllowedFolder(normalized))
             throw new UnauthorizedAccessException(
                 $"Access denied: '{normalized}' is outside the allowed folders. The user can add the folder in Settings.");
         return normalized;
@@ -40,9 +40,10 @@ public class PathValidator : IPathValidator
         return Path.TrimEndingDirectorySeparator(Path.GetFullPath(expanded));
     }
 
-    public bool IsInAllowedFolders(string path)
+    public bool IsInAllowedFolders(string path) => IsUnderAllowedFolder(NormalizePath(path));
+
+    private bool IsUnderAllowedFolder(string normalized)
     {
-        var normalized = NormalizePath(path);
         foreach (var folder in _settingsService.Current.AllowedFolders)
         {
             if (string.IsNullOrWhiteSpace(folder))
