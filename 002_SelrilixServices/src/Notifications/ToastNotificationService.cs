@@ -184,7 +184,7 @@ public class ToastNotificationService : INotificationService
 
         // For example, ten sends within one minute fill the window, and the eleventh is refused
         // until the oldest entry is more than 60 s old.
-        if (_recentTimestamps.Count >= 10)
+        if (_recentTimestamps.Count >= Constants.NotificationRateLimitPerMinute)
             return false;
 
         _recentTimestamps.Enqueue(now);

@@ -2,7 +2,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Selrilix.Core.Models;
 using Selrilix.Core.Services;
 using Selrilix.Services.Apps;
+using Selrilix.Services.Credentials;
 using Selrilix.Services.Files;
+using Selrilix.Services.Memory;
 using Selrilix.Services.Notifications;
 using Selrilix.Services.Office;
 using Selrilix.Services.Scheduling;
@@ -63,6 +65,9 @@ internal sealed class ToolSetup
         AddToolService<TeamsService>(services);
         services.AddSingleton<ISystemService, SystemService>();
         services.AddSingleton<IToolExecutor, ToolExecutor>();
+        services.AddSingleton<SecureMemoryStore>();
+        services.AddSingleton<IMemoryService, MemoryService>();
+        services.AddSingleton<ICredentialService, CredentialService>();
         services.AddSingleton<INotificationService, ToastNotificationService>();
         services.AddSingleton<ISchedulerService, SchedulerService>();
 
