@@ -1,12 +1,14 @@
 using Microsoft.Extensions.DependencyInjection;
 using Selrilix.Core.Models;
 using Selrilix.Core.Services;
+using Selrilix.Services.Ai;
 using Selrilix.Services.Apps;
 using Selrilix.Services.Credentials;
 using Selrilix.Services.Files;
 using Selrilix.Services.Memory;
 using Selrilix.Services.Notifications;
 using Selrilix.Services.Office;
+using Selrilix.Services.Plugins;
 using Selrilix.Services.Scheduling;
 using Selrilix.Services.Security;
 using Selrilix.Services.Settings;
@@ -40,6 +42,8 @@ internal sealed class ToolSetup
         settings.SevenZipPath = "/usr/bin/7z";
         settings.FfmpegPath = "/usr/bin/ffmpeg";
         settings.MicrosoftGraphToken = protector.Protect("graph-" + Guid.NewGuid().ToString("N"));
+        settings.SelectedProvider = "openai";
+        settings.OpenAiApiKey = protector.Protect("sk-openai-test");
         await settingsService.SaveAsync();
 
         var services = new ServiceCollection();
@@ -68,6 +72,9 @@ internal sealed class ToolSetup
         services.AddSingleton<SecureMemoryStore>();
         services.AddSingleton<IMemoryService, MemoryService>();
         services.AddSingleton<ICredentialService, CredentialService>();
+        services.AddSingleton<IAiProviderFactory, AiProviderFactory>();
+        services.AddSingleton<IPluginService, PluginService>();
+        services.AddSingleton<IPluginEventService, PluginEventService>();
         services.AddSingleton<INotificationService, ToastNotificationService>();
         services.AddSingleton<ISchedulerService, SchedulerService>();
 
