@@ -18,6 +18,7 @@ public static class StandInServer
         var app = builder.Build();
         AiStandIn.Map(app);
         GraphStandIn.Map(app);
+        LicenseStandIn.Map(app);
         return app;
     }
 }

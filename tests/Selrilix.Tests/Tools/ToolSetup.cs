@@ -5,6 +5,7 @@ using Selrilix.Services.Ai;
 using Selrilix.Services.Apps;
 using Selrilix.Services.Credentials;
 using Selrilix.Services.Files;
+using Selrilix.Services.License;
 using Selrilix.Services.Memory;
 using Selrilix.Services.Notifications;
 using Selrilix.Services.Office;
@@ -75,6 +76,13 @@ internal sealed class ToolSetup
         services.AddSingleton<IAiProviderFactory, AiProviderFactory>();
         services.AddSingleton<IPluginService, PluginService>();
         services.AddSingleton<IPluginEventService, PluginEventService>();
+        services.AddTransient<SignatureVerificationHandler>();
+        services.AddHttpClient("SelrilixApi")
+            .ConfigurePrimaryHttpMessageHandler(_ => CertificatePinningHandler.Create())
+            .AddHttpMessageHandler<SignatureVerificationHandler>();
+        services.AddSingleton<ILicenseService, LicenseService>();
+        services.AddSingleton<IUpdateService, UpdateService>();
+        services.AddSingleton<IPluginRepositoryService, PluginRepositoryService>();
         services.AddSingleton<INotificationService, ToastNotificationService>();
         services.AddSingleton<ISchedulerService, SchedulerService>();
 
