@@ -19,6 +19,9 @@ public static class StandInServer
         AiStandIn.Map(app);
         GraphStandIn.Map(app);
         LicenseStandIn.Map(app);
+        TelegramStandIn.Map(app);
+        WhatsAppStandIn.Map(app);
+        TwilioStandIn.Map(app);
         return app;
     }
 }

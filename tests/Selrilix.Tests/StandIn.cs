@@ -1,3 +1,5 @@
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Selrilix.Core.Services;
@@ -19,6 +21,32 @@ public static class StandIn
     });
 
     public static Uri BaseUri => Server.Value;
+
+    private static readonly Lazy<HttpsProxy> Proxy = new(() =>
+    {
+        var proxy = new HttpsProxy(BaseUri, "api.telegram.org");
+        using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(proxy.Authority);
+        }
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(proxy.Authority);
+        };
+        HttpClient.DefaultProxy = new WebProxy(proxy.Address) { BypassProxyOnLocal = true };
+        return proxy;
+    });
+
+    /// <summary>
+    /// For clients that make their own HttpClient for a fixed HTTPS host (Telegram.Bot): from now
+    /// on this process sends HTTPS to those hosts through the stand-ins' proxy and trusts its
+    /// authority, which is taken out of the user's store again when the process ends. Requests to
+    /// this machine bypass the proxy.
+    /// </summary>
+    public static void RouteHttpsThroughProxy() => _ = Proxy.Value;
 
     /// <summary>
     /// The client factory registered as App.xaml.cs registers it, with one more handler in every

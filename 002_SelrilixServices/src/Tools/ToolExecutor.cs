@@ -223,7 +223,7 @@ public partial class ToolExecutor : IToolExecutor
             return Denied(toolCall);
 
         await _fileService.WriteFileAsync(path, content, ct);
-        return Ok(toolCall, $"Written {Encoding.UTF8.GetByteCount(content)} bytes to {path}.");
+        return Ok(toolCall, $"File written successfully: {path}");
     }
 
     private async Task<ToolResult> ListFilesAsync(ToolCall toolCall, JsonElement args, CancellationToken ct)

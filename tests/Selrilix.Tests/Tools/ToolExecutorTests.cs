@@ -255,7 +255,7 @@ public class ToolExecutorTests
             tools.Executor.ExecuteAsync);
 
         Assert.Equal("written by the model", await File.ReadAllTextAsync(file));
-        Assert.Equal($"Tool write_file returned: Written 20 bytes to {file}.", answer);
+        Assert.Equal($"Tool write_file returned: File written successfully: {file}", answer);
     }
 
     /// <summary>A mono 16-bit PCM WAV file of silence.</summary>

@@ -31,7 +31,8 @@ internal sealed class ToolSetup
     public required IToolExecutor Executor { get; init; }
     public required string Folder { get; init; }
 
-    public static async Task<ToolSetup> CreateAsync()
+    /// <summary><paramref name="more"/> adds the registrations a test needs beyond these.</summary>
+    public static async Task<ToolSetup> CreateAsync(Action<IServiceCollection>? more = null)
     {
         var folder = Directory.CreateTempSubdirectory("selrilix-tools-").FullName;
         var settingsService = new JsonSettingsService();
@@ -86,6 +87,7 @@ internal sealed class ToolSetup
         services.AddSingleton<INotificationService, ToastNotificationService>();
         services.AddSingleton<ISchedulerService, SchedulerService>();
 
+        more?.Invoke(services);
         var provider = services.BuildServiceProvider();
         return new ToolSetup { Services = provider, Executor = provider.GetRequiredService<IToolExecutor>(), Folder = folder };
     }
