@@ -22,6 +22,7 @@ public static class StandInServer
         TelegramStandIn.Map(app);
         WhatsAppStandIn.Map(app);
         TwilioStandIn.Map(app);
+        VoiceStandIn.Map(app);
         return app;
     }
 }

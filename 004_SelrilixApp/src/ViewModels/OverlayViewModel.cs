@@ -1556,7 +1556,7 @@ public partial class OverlayViewModel : ObservableObject
     private void StartRecording()
     {
         // Stop TTS if speaking
-        var tts = _voiceProviderFactory.GetTextToSpeechService();
+        var tts = _speakingTts;
         if (tts != null && tts.IsSpeaking)
         {
             tts.StopSpeaking();
@@ -1682,11 +1682,13 @@ public partial class OverlayViewModel : ObservableObject
             : Loc.Get("S.Overlay.VoiceTooltip", hotkey);
     }
 
+    /// <summary>The factory makes a new TTS service each time; this is the one speaking now.</summary>
+    private ITextToSpeechService? _speakingTts;
+
     [RelayCommand]
     private void StopSpeakingNow()
     {
-        var tts = _voiceProviderFactory.GetTextToSpeechService();
-        tts?.StopSpeaking();
+        _speakingTts?.StopSpeaking();
         IsSpeaking = false;
     }
 
@@ -1696,7 +1698,7 @@ public partial class OverlayViewModel : ObservableObject
     /// </summary>
     private async Task SpeakResponseAsync(string text)
     {
-        var tts = _voiceProviderFactory.GetTextToSpeechService();
+        var tts = _speakingTts = _voiceProviderFactory.GetTextToSpeechService();
         if (tts == null) return;
 
         try

@@ -259,7 +259,7 @@ public class ToolExecutorTests
     }
 
     /// <summary>A mono 16-bit PCM WAV file of silence.</summary>
-    private static byte[] MakeWav(int sampleRate, int seconds)
+    internal static byte[] MakeWav(int sampleRate, int seconds)
     {
         var dataBytes = sampleRate * 2 * seconds;
         using var ms = new MemoryStream();
