@@ -865,7 +865,7 @@ public partial class App : Application
         }
 
         // Start Ollama for the local provider — fire-and-forget to avoid blocking startup
-        if (settings.SelectedProvider.Equals("local", StringComparison.OrdinalIgnoreCase))
+        if (settings.OllamaAutoStart && settings.SelectedProvider.Equals("local", StringComparison.OrdinalIgnoreCase))
         {
             var ollamaService = _host.Services.GetRequiredService<IOllamaService>();
             _ = Task.Run(async () =>

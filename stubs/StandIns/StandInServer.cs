@@ -23,6 +23,7 @@ public static class StandInServer
         WhatsAppStandIn.Map(app);
         TwilioStandIn.Map(app);
         VoiceStandIn.Map(app);
+        OllamaStandIn.Map(app);
         return app;
     }
 }

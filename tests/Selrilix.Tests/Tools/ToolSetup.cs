@@ -3,6 +3,7 @@ using Selrilix.Core.Models;
 using Selrilix.Core.Services;
 using Selrilix.Services.Ai;
 using Selrilix.Services.Apps;
+using Selrilix.Services.CliAgents;
 using Selrilix.Services.Credentials;
 using Selrilix.Services.Files;
 using Selrilix.Services.License;
@@ -84,6 +85,7 @@ internal sealed class ToolSetup
         services.AddSingleton<ILicenseService, LicenseService>();
         services.AddSingleton<IUpdateService, UpdateService>();
         services.AddSingleton<IPluginRepositoryService, PluginRepositoryService>();
+        services.AddSingleton<ICliAgentService, CliAgentService>();
         services.AddSingleton<INotificationService, ToastNotificationService>();
         services.AddSingleton<ISchedulerService, SchedulerService>();
 
