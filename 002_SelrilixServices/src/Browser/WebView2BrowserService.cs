@@ -248,41 +248,7 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
                 return Truncate(JsonSerializer.Deserialize<string>(htmlResult) ?? htmlResult, 50000);
             }
 
-            // Turns the main content into rough Markdown: headings become #-prefixed lines, links
-            // become [text](href), list items become "- " lines, and script, style and navigation
-            // chrome are skipped. Runs of three or more newlines collapse to one blank line.
-            var script = @"(function() {
-    function extractText(el) {
-        if (!el) return '';
-        var tag = el.tagName ? el.tagName.toLowerCase() : '';
-        if (['script','style','nav','footer','header','noscript','svg','iframe'].includes(tag)) return '';
-        var result = '';
-        if (tag === 'h1' || tag === 'h2' || tag === 'h3' || tag === 'h4' || tag === 'h5' || tag === 'h6') {
-            var level = '#'.repeat(parseInt(tag[1]));
-            result += '\n' + level + ' ' + el.textContent.trim() + '\n';
-        } else if (tag === 'a' && el.href && el.textContent.trim()) {
-            result += '[' + el.textContent.trim() + '](' + el.href + ')';
-        } else if (tag === 'li') {
-            result += '- ' + el.textContent.trim() + '\n';
-        } else if (tag === 'p' || tag === 'div' || tag === 'section' || tag === 'article') {
-            for (var child of el.childNodes) {
-                if (child.nodeType === 3) result += child.textContent;
-                else if (child.nodeType === 1) result += extractText(child);
-            }
-            result += '\n';
-        } else {
-            for (var child of el.childNodes) {
-                if (child.nodeType === 3) result += child.textContent;
-                else if (child.nodeType === 1) result += extractText(child);
-            }
-        }
-        return result;
-    }
-    var main = document.querySelector('main') || document.querySelector('article') || document.body;
-    return extractText(main).replace(/\n{3,}/g, '\n\n').trim();
-})()";
-
-            var result = await _window!.WebViewControl.ExecuteScriptAsync(script);
+            var result = await _window!.WebViewControl.ExecuteScriptAsync(ReadPageScript);
             return Truncate(JsonSerializer.Deserialize<string>(result) ?? result, 50000);
         }, ct, timeoutSeconds: null);
     }
@@ -309,20 +275,7 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
             int filled = 0;
             foreach (var (name, value) in fields)
             {
-                // Serializing to JSON yields a quoted, escaped JS string literal, so the selector
-                // and value are embedded as data rather than as script text.
-                var safeName = JsonSerializer.Serialize(name);
-                var safeValue = JsonSerializer.Serialize(value);
-                var script = $@"
-                    (function() {{
-                        var el = document.querySelector({safeName});
-                        if (!el) return 'not_found';
-                        el.value = {safeValue};
-                        el.dispatchEvent(new Event('input', {{bubbles: true}}));
-                        el.dispatchEvent(new Event('change', {{bubbles: true}}));
-                        return 'ok';
-                    }})()";
-                var result = await _window!.WebViewControl.ExecuteScriptAsync(script);
+                var result = await _window!.WebViewControl.ExecuteScriptAsync(FillFieldScript(name, value));
                 // The raw result is the JSON string "ok" or "not_found"; a substring check is
                 // enough because "not_found" does not contain "ok".
                 if (result.Contains("ok")) filled++;
@@ -337,15 +290,7 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
 
         return await RunOnDispatcherAsync(async () =>
         {
-            var safeSelector = JsonSerializer.Serialize(selector);
-            var script = $@"
-                (function() {{
-                    var el = document.querySelector({safeSelector});
-                    if (!el) return 'Element not found: ' + {safeSelector};
-                    el.click();
-                    return 'Clicked element: ' + {safeSelector};
-                }})()";
-            var result = await _window!.WebViewControl.ExecuteScriptAsync(script);
+            var result = await _window!.WebViewControl.ExecuteScriptAsync(ClickScript(selector));
             return JsonSerializer.Deserialize<string>(result) ?? result;
         }, ct, timeoutSeconds: null);
     }
@@ -388,18 +333,7 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
 
     public async Task<string> SearchWebAsync(string query, CancellationToken ct = default)
     {
-        // Any engine name other than bing or duckduckgo, in any letter case, falls back to Google.
-        var engine = _settingsService.Current.DefaultSearchEngine.ToLowerInvariant();
-        var encodedQuery = Uri.EscapeDataString(query);
-
-        string url = engine switch
-        {
-            "bing" => $"https://www.bing.com/search?q={encodedQuery}",
-            "duckduckgo" => $"https://duckduckgo.com/?q={encodedQuery}",
-            _ => $"https://www.google.com/search?q={encodedQuery}"
-        };
-
-        return await NavigateAsync(url, ct);
+        return await NavigateAsync(SearchUrl(_settingsService.Current.DefaultSearchEngine, query), ct);
     }
 
     /// <summary>
@@ -523,10 +457,92 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
     }
 
     /// <summary>
+    /// Turns the main content into rough Markdown: headings become #-prefixed lines, links
+    /// become [text](href), list items become "- " lines, and script, style and navigation
+    /// chrome are skipped. Runs of three or more newlines collapse to one blank line.
+    /// </summary>
+    internal const string ReadPageScript = @"(function() {
+    function extractText(el) {
+        if (!el) return '';
+        var tag = el.tagName ? el.tagName.toLowerCase() : '';
+        if (['script','style','nav','footer','header','noscript','svg','iframe'].includes(tag)) return '';
+        var result = '';
+        if (tag === 'h1' || tag === 'h2' || tag === 'h3' || tag === 'h4' || tag === 'h5' || tag === 'h6') {
+            var level = '#'.repeat(parseInt(tag[1]));
+            result += '\n' + level + ' ' + el.textContent.trim() + '\n';
+        } else if (tag === 'a' && el.href && el.textContent.trim()) {
+            result += '[' + el.textContent.trim() + '](' + el.href + ')';
+        } else if (tag === 'li') {
+            result += '- ' + el.textContent.trim() + '\n';
+        } else if (tag === 'p' || tag === 'div' || tag === 'section' || tag === 'article') {
+            for (var child of el.childNodes) {
+                if (child.nodeType === 3) result += child.textContent;
+                else if (child.nodeType === 1) result += extractText(child);
+            }
+            result += '\n';
+        } else {
+            for (var child of el.childNodes) {
+                if (child.nodeType === 3) result += child.textContent;
+                else if (child.nodeType === 1) result += extractText(child);
+            }
+        }
+        return result;
+    }
+    var main = document.querySelector('main') || document.querySelector('article') || document.body;
+    return extractText(main).replace(/\n{3,}/g, '\n\n').trim();
+})()";
+
+    /// <summary>Sets one field's value and raises its input and change events; gives 'ok' or 'not_found'.</summary>
+    internal static string FillFieldScript(string name, string value)
+    {
+        // Serializing to JSON yields a quoted, escaped JS string literal, so the selector
+        // and value are embedded as data rather than as script text.
+        var safeName = JsonSerializer.Serialize(name);
+        var safeValue = JsonSerializer.Serialize(value);
+        return $@"
+                    (function() {{
+                        var el = document.querySelector({safeName});
+                        if (!el) return 'not_found';
+                        el.value = {safeValue};
+                        el.dispatchEvent(new Event('input', {{bubbles: true}}));
+                        el.dispatchEvent(new Event('change', {{bubbles: true}}));
+                        return 'ok';
+                    }})()";
+    }
+
+    /// <summary>Clicks the first element the selector finds; gives a text saying what happened.</summary>
+    internal static string ClickScript(string selector)
+    {
+        var safeSelector = JsonSerializer.Serialize(selector);
+        return $@"
+                (function() {{
+                    var el = document.querySelector({safeSelector});
+                    if (!el) return 'Element not found: ' + {safeSelector};
+                    el.click();
+                    return 'Clicked element: ' + {safeSelector};
+                }})()";
+    }
+
+    /// <summary>
+    /// The search page of the engine; any engine name other than bing or duckduckgo, in any letter
+    /// case, falls back to Google.
+    /// </summary>
+    internal static string SearchUrl(string engine, string query)
+    {
+        var encodedQuery = Uri.EscapeDataString(query);
+        return engine.ToLowerInvariant() switch
+        {
+            "bing" => $"https://www.bing.com/search?q={encodedQuery}",
+            "duckduckgo" => $"https://duckduckgo.com/?q={encodedQuery}",
+            _ => $"https://www.google.com/search?q={encodedQuery}"
+        };
+    }
+
+    /// <summary>
     /// Appends a marker when text is cut, so the result can be up to 16 characters longer than
     /// maxLength.
     /// </summary>
-    private static string Truncate(string text, int maxLength)
+    internal static string Truncate(string text, int maxLength)
     {
         if (text.Length <= maxLength) return text;
         return text[..maxLength] + "\n... [truncated]";
