@@ -196,7 +196,7 @@ public partial class App : Application
                 // first resolution, not at registration. The first resolve must happen on the UI
                 // thread, as it does later in OnStartup; a first resolve from a pool thread would
                 // bind the service to a different dispatcher.
-                services.AddSingleton<IHotkeyService>(sp => new DoubleCtrlHotkeyService(Dispatcher.CurrentDispatcher));
+                services.AddSingleton<IHotkeyService>(sp => new DoubleCtrlHotkeyService(Dispatcher.CurrentDispatcher, sp.GetRequiredService<ISettingsService>()));
 
                 // Startup service
                 services.AddSingleton<WindowsStartupService>();
