@@ -3,7 +3,7 @@ using System.IO.Pipes;
 using System.Text;
 using System.Windows;
 using System.Windows.Threading;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
@@ -603,7 +603,7 @@ public partial class App : Application
                     loc.Get("S.Confirm.PluginExecute"),
                     loc.Get("S.Confirm.PluginExecuteDetail", pluginName, toolName),
                     settings.AgentName,
-                    showDontAsk: true)
+                    showDontAskAgain: true)
                 {
                     Owner = GetActiveOwnerWindow()
                 };
@@ -668,7 +668,7 @@ public partial class App : Application
                         loc.Get("S.Confirm.PluginAiUsage"),
                         loc.Get("S.Confirm.PluginAiUsageDetail", pluginName),
                         settings.AgentName,
-                        showDontAsk: false)
+                        showDontAskAgain: false)
                     {
                         Owner = GetActiveOwnerWindow()
                     };
@@ -686,7 +686,7 @@ public partial class App : Application
                         loc.Get("S.Confirm.PluginSecretAccess"),
                         loc.Get("S.Confirm.PluginSecretAccessDetail", pluginName, credentialName),
                         settings.AgentName,
-                        showDontAsk: false)
+                        showDontAskAgain: false)
                     {
                         Owner = GetActiveOwnerWindow()
                     };
@@ -1040,8 +1040,8 @@ public partial class App : Application
     private void SetupTrayIcon()
     {
         var trayVm = new TrayIconViewModel(
-            showOverlay: () => _overlayWindow!,
-            openSettings: () =>
+            overlayFactory: () => _overlayWindow!,
+            settingsFactory: () =>
             {
                 if (_settingsWindow == null || !_settingsWindow.IsLoaded)
                 {
@@ -1085,6 +1085,8 @@ public partial class App : Application
             _trayIcon.Icon = new System.Drawing.Icon(iconStream);
         }
         _trayIcon.TrayMouseDoubleClick += (_, _) => trayVm.ShowPanelCommand.Execute(null!);
+        // A TaskbarIcon made in code (not in XAML) is only shown once it is created explicitly.
+        _trayIcon.ForceCreate();
     }
 
     private System.Windows.Controls.ContextMenu CreateTrayContextMenu(TrayIconViewModel vm)
@@ -1544,7 +1546,7 @@ public partial class App : Application
             // Any action type not listed below falls through to return false.
             switch (task.ActionType)
             {
-                case ScheduledActionType.Notification:
+                case ScheduledActionType.Notify:
                     var notificationService = _host.Services.GetRequiredService<INotificationService>();
                     // Parse JSON payload for title/message, or use the plain payload as message
                     var schedTitle = task.Name;
@@ -1573,7 +1575,7 @@ public partial class App : Application
                         schedTitle, schedMessage, NotificationType.Reminder));
                     return true;
 
-                case ScheduledActionType.PromptExecution:
+                case ScheduledActionType.AiPrompt:
                     // InputText is assigned before SubmitCommand runs after the 100 ms pause. This
                     // order must stay, because the command submits whatever is in InputText.
                     overlayVm.InputText = task.ActionPayload;
@@ -1581,7 +1583,7 @@ public partial class App : Application
                     overlayVm.SubmitCommand.Execute(null);
                     return true;
 
-                case ScheduledActionType.ToolExecution:
+                case ScheduledActionType.ToolCall:
                     try
                     {
                         var payloadDoc = System.Text.Json.JsonDocument.Parse(task.ActionPayload);
@@ -1616,7 +1618,7 @@ public partial class App : Application
                         return false;
                     }
 
-                case ScheduledActionType.ProactiveCheck:
+                case ScheduledActionType.Suggestion:
                     // Proactive assistant: show an actionable toast and, if accepted,
                     // submit the task description as a prompt.
                     var settings = _host.Services.GetRequiredService<ISettingsService>().Current;

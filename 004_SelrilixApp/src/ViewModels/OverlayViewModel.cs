@@ -1086,15 +1086,15 @@ public partial class OverlayViewModel : ObservableObject
 
         if (!classification.IsPluginManagementOnly)
         {
-            var andHasTools = groups.HasFlag(ToolGroup.FileSearch) || (groups.HasFlag(ToolGroup.Office) && settings.EnableOfficeIntegration) ||
-                (groups.HasFlag(ToolGroup.SystemManagement) && settings.EnableSystemManagement) ||
+            var andHasTools = groups.HasFlag(ToolGroup.Core) || (groups.HasFlag(ToolGroup.Office) && settings.EnableOfficeIntegration) ||
+                (groups.HasFlag(ToolGroup.System) && settings.EnableSystemManagement) ||
                 (groups.HasFlag(ToolGroup.Browser) && settings.EnableBrowserIntegration) ||
                 settings.EnableAppsIntegration;
 
             if (andHasTools)
                 sb.AppendLine(Loc.Get("S.Prompt.HasTools"));
 
-            if (groups.HasFlag(ToolGroup.FileSearch))
+            if (groups.HasFlag(ToolGroup.Core))
             {
                 sb.AppendLine(Loc.Get("S.Prompt.FileTools"));
                 sb.AppendLine(Loc.Get("S.Prompt.FileUseTools"));
@@ -1109,7 +1109,7 @@ public partial class OverlayViewModel : ObservableObject
                 sb.AppendLine(Loc.Get("S.Prompt.OfficeUseTools"));
             }
 
-            if (groups.HasFlag(ToolGroup.SystemManagement) && settings.EnableSystemManagement)
+            if (groups.HasFlag(ToolGroup.System) && settings.EnableSystemManagement)
             {
                 sb.AppendLine(Loc.Get("S.Prompt.SystemTools"));
                 sb.AppendLine(Loc.Get("S.Prompt.SystemUseTools"));
@@ -1138,7 +1138,7 @@ public partial class OverlayViewModel : ObservableObject
                         anyAppTool = true;
                     }
                 }
-                if (groups.HasFlag(ToolGroup.FileSearch) && settings.SevenZipEnabled)
+                if (groups.HasFlag(ToolGroup.Core) && settings.SevenZipEnabled)
                 {
                     sb.AppendLine(Loc.Get("S.Prompt.SevenZipTools"));
                     anyAppTool = true;
@@ -1169,7 +1169,7 @@ public partial class OverlayViewModel : ObservableObject
                         anyAppTool = true;
                     }
                 }
-                if (groups.HasFlag(ToolGroup.Development) && settings.VsCodeEnabled)
+                if (groups.HasFlag(ToolGroup.Developer) && settings.VsCodeEnabled)
                 {
                     sb.AppendLine(Loc.Get("S.Prompt.VsCodeTools"));
                     anyAppTool = true;
@@ -1198,7 +1198,7 @@ public partial class OverlayViewModel : ObservableObject
             sb.AppendLine(Loc.Get("S.Prompt.PickFileTools"));
         }
 
-        if (groups.HasFlag(ToolGroup.PluginManagement) && settings.EnablePlugins)
+        if (groups.HasFlag(ToolGroup.Plugins) && settings.EnablePlugins)
         {
             if (settings.EnableCliAgents)
             {

@@ -627,7 +627,7 @@ public partial class SettingsViewModel : ObservableObject
                 DisplayName = entry.DisplayName,
                 Family = entry.Family,
                 SizeText = FormatSize(entry.DiskSizeMb),
-                Compatibility = ModelCompatibility.GpuSufficient,
+                Compatibility = ModelCompatibility.Recommended,
                 CompatibilityText = ""
             });
         }
@@ -718,9 +718,9 @@ public partial class SettingsViewModel : ObservableObject
             vm.Compatibility = _ollamaService.CheckCompatibility(entry, hw);
             vm.CompatibilityText = vm.Compatibility switch
             {
-                ModelCompatibility.GpuSufficient => Loc.Get("S.LocalAi.Compatibility.Gpu"),
+                ModelCompatibility.Recommended => Loc.Get("S.LocalAi.Compatibility.Gpu"),
                 ModelCompatibility.CpuOnly => Loc.Get("S.LocalAi.Compatibility.CpuOnly"),
-                ModelCompatibility.InsufficientRam => Loc.Get("S.LocalAi.Compatibility.NotEnough"),
+                ModelCompatibility.NotEnough => Loc.Get("S.LocalAi.Compatibility.NotEnough"),
                 _ => ""
             };
         }

@@ -1,61 +1,10 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
 using System.Threading;
-using System.Threading.Channels;
-using System.Windows;
-using Selrilix.App.Dialogs;
-using Selrilix.App.Features.Startup;
-using Selrilix.App.Services;
-using Selrilix.Core.Models;
-using Selrilix.Core.Models.Agents;
-using Selrilix.Core.Plugins;
-using Selrilix.Plugins.Rpc;
-using Selrilix.Services;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Selrilix.App.ViewModels;
 
 public partial class SettingsViewModel : ObservableObject
 {
-    // ── WhatsApp ────────────────────────────────────────────────────────────
-
-    [ObservableProperty] private string _whatsAppStatusText = string.Empty;
-    [ObservableProperty] private bool _whatsAppIsConfigured;
-
-    // ── Twilio ─────────────────────────────────────────────────────────────
-
-    [ObservableProperty] private bool _twilioEnabled;
-    [ObservableProperty] private string _twilioAccountSid = string.Empty;
-    [ObservableProperty] private string _twilioAuthToken = string.Empty;
-    [ObservableProperty] private string _twilioPhoneNumber = string.Empty;
-    [ObservableProperty] private int _twilioWebhookPort = 5050;
-    [ObservableProperty] private bool _twilioAllowOutgoing;
-    [ObservableProperty] private string _twilioAllowedCallers = string.Empty;
-    [ObservableProperty] private bool _twilioAutoTunnel = true;
-    /// <summary>
-    /// The default voice mode is "realtime"; other values are interpreted elsewhere.
-    /// </summary>
-    [ObservableProperty] private string _twilioVoiceMode = "realtime";
-    [ObservableProperty] private string _twilioCustomPrompt = string.Empty;
-    [ObservableProperty] private string _twilioVoice = "cedar";
-    [ObservableProperty] private bool _twilioSendCallSummary;
-    [ObservableProperty] private int _twilioMaxCallDuration;
-    [ObservableProperty] private bool _twilioRecordCalls;
-    [ObservableProperty] private string _twilioRecordingsFolder = string.Empty;
-    [ObservableProperty] private string _twilioStatusText = string.Empty;
-    [ObservableProperty] private bool _twilioIsConfigured;
-
-    // ── Features ───────────────────────────────────────────────────────────
-
-    [ObservableProperty] private bool _enableCliAgents;
-    [ObservableProperty] private bool _enableNotifications;
-    [ObservableProperty] private bool _enableScheduler;
-    [ObservableProperty] private bool _requireConfirmationForScheduledActions;
-    [ObservableProperty] private bool _enableProactiveAssistant;
-    [ObservableProperty] private bool _enablePlugins;
-
     partial void OnOpenAiApiKeyChanged(string value)
     {
         // The key is stored only in protected form; the plain value stays on the view-model
@@ -119,15 +68,4 @@ public partial class SettingsViewModel : ObservableObject
         _elevenLabsValidationCts = new CancellationTokenSource();
         _ = ValidateApiKeyAsync("elevenlabs", value, v => ElevenLabsKeyValid = v, _elevenLabsValidationCts);
     }
-
-    // ── Plugins ─────────────────────────────────────────────────────────────
-
-    [ObservableProperty] private string _pluginCreationAgent = "openai";
-    [ObservableProperty] private bool _watchPluginCreation;
-
-    // ── Repo Plugin Search ──────────────────────────────────────────────────
-
-    [ObservableProperty] private string _repoSearchQuery = string.Empty;
-    [ObservableProperty] private bool _isRepoSearching;
-    [ObservableProperty] private string _repoInstallStatus = string.Empty;
 }

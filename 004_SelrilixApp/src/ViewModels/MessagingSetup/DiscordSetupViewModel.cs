@@ -44,7 +44,7 @@ public class DiscordSetupViewModel : IWizardViewModel
     public event EventHandler<bool>? WizardCompleted;
 
     // Event to request password dialog (shown outside popup context menu)
-    public event EventHandler<(string title, string label, Action<string> onResult)>? RequestPasswordBox;
+    public event EventHandler<(string Title, string Detail, Action<string> Callback)>? RequestPasswordBox;
 
     public DiscordSetupViewModel(
         DiscordSetupService setupService,

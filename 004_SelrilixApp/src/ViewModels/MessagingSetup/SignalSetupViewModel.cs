@@ -35,7 +35,7 @@ public class SignalSetupViewModel : IWizardViewModel
 
     public event EventHandler? StepChanged;
     public event EventHandler<bool>? WizardCompleted;
-    public event EventHandler<(string Title, string Prompt, Action<string> OnComplete)>? RequestPasswordBox;
+    public event EventHandler<(string Title, string Detail, Action<string> Callback)>? RequestPasswordBox;
 
     public SignalSetupViewModel(
         SignalSetupService setupService,

@@ -25,7 +25,7 @@ public class TelegramSetupViewModel : IWizardViewModel
 
     public event EventHandler StepChanged;
     public event EventHandler<bool> WizardCompleted;
-    public event EventHandler<(string Prompt, string Title, Action<string> Callback)> RequestPasswordBox;
+    public event EventHandler<(string Title, string Detail, Action<string> Callback)> RequestPasswordBox;
 
     // State shared across steps
     private string _token = string.Empty;

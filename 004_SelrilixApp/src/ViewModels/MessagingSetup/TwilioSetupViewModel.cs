@@ -31,7 +31,7 @@ public class TwilioSetupViewModel : IWizardViewModel
 
     public event EventHandler? StepChanged;
     public event EventHandler<bool>? WizardCompleted;
-    public event EventHandler<(string Title, string Prompt, Action<string> OnResult)>? RequestPasswordBox;
+    public event EventHandler<(string Title, string Detail, Action<string> Callback)>? RequestPasswordBox;
 
     public string WizardTitle => "Twilio Voice Setup";
     public int CurrentStep => _currentStep;

@@ -40,7 +40,7 @@ public class WhatsAppSetupViewModel : IWizardViewModel
 
     public event EventHandler? StepChanged;
     public event EventHandler<bool>? WizardCompleted;
-    public event EventHandler<(string title, string placeholder, Action<string> onResult)>? RequestPasswordBox;
+    public event EventHandler<(string Title, string Detail, Action<string> Callback)>? RequestPasswordBox;
 
     private string _accessToken = string.Empty;
     private string _phoneNumberId = string.Empty;
