@@ -60,6 +60,15 @@ public partial class SettingsViewModel : ObservableObject
         Credentials.CollectionChanged += OnCredentialsChanged;
         RefreshCredentials();
 
+        LoadSettings();
+    }
+
+    /// <summary>
+    /// Reads the saved settings into the view model, as the constructor does; ReloadFromSettings
+    /// does it again after the settings were changed elsewhere.
+    /// </summary>
+    private void LoadSettings()
+    {
         // Values are copied into backing fields rather than through the generated properties, so
         // loading raises no change notifications and triggers no property-changed hooks.
         var settings = _settingsService.Current;
@@ -84,6 +93,7 @@ public partial class SettingsViewModel : ObservableObject
         _enableActiveWindowContext = settings.EnableActiveWindowContext;
         _enableOfficeIntegration = settings.EnableOfficeIntegration;
         _requireConfirmationBeforeEmail = settings.RequireConfirmationBeforeEmail;
+        AllowedFolders.Clear();
         foreach (var f in settings.AllowedFolders)
             AllowedFolders.Add(f);
 
@@ -211,6 +221,19 @@ public partial class SettingsViewModel : ObservableObject
         _overlayHideDelayMs = settings.OverlayHideDelayMs;
         _overlayWidth = settings.OverlayWidth;
         _overlayOpacity = settings.OverlayOpacity;
+    }
+
+    /// <summary>
+    /// Reads the saved settings again (the onboarding chat changes them) and tells the bindings;
+    /// a changed language is applied as its hook applies it.
+    /// </summary>
+    public void ReloadFromSettings()
+    {
+        var language = Language;
+        LoadSettings();
+        OnPropertyChanged(string.Empty);
+        if (Language != language)
+            ApplyLanguage(Language);
     }
 
     /// <summary>

@@ -150,6 +150,7 @@ public partial class SettingsViewModel : ObservableObject
 
     private void RefreshLicenseInfo()
     {
+        LicenseHwid = _licenseService?.GetHardwareId() ?? string.Empty;
         var version = Assembly.GetEntryAssembly()?.GetName().Version;
         AppVersion = version is not null
             ? $"{version.Major}.{version.Minor}.{version.Build}"

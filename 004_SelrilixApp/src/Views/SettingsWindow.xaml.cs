@@ -28,8 +28,9 @@ public partial class SettingsWindow : Window
     public void StartOnboarding()
     {
         var services = ((App)Application.Current).Services;
-        var chat = new OnboardingChatWindow(services.GetRequiredService<OnboardingChatViewModel>()) { Owner = this };
-        chat.Show();
+        var onboarding = services.GetRequiredService<OnboardingChatViewModel>();
+        onboarding.OnSettingsChanged = () => Dispatcher.Invoke(_viewModel.ReloadFromSettings);
+        new OnboardingChatWindow(onboarding) { Owner = this }.Show();
     }
 
     private void SectionList_SelectionChanged(object sender, SelectionChangedEventArgs e)
