@@ -224,16 +224,16 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reads the saved settings again (the onboarding chat changes them) and tells the bindings;
-    /// a changed language is applied as its hook applies it.
+    /// Reads the saved settings again (the onboarding chat changes them) and tells the bindings.
+    /// A changed language is applied first, so that LoadSettings rebuilds the option lists in it.
     /// </summary>
     public void ReloadFromSettings()
     {
-        var language = Language;
+        var language = _settingsService.Current.Language;
+        if (language != Language)
+            (System.Windows.Application.Current as global::Selrilix.App.App)?.ApplyLanguage(language);
         LoadSettings();
         OnPropertyChanged(string.Empty);
-        if (Language != language)
-            ApplyLanguage(Language);
     }
 
     /// <summary>

@@ -183,13 +183,7 @@ public partial class SettingsViewModel : ObservableObject
     partial void OnLanguageChanged(string value)
     {
         Save(s => s.Language = value);
-        ApplyLanguage(value);
-    }
-
-    /// <summary>The app's strings in the language, and the option lists labelled in it.</summary>
-    private void ApplyLanguage(string language)
-    {
-        (Application.Current as global::Selrilix.App.App)?.ApplyLanguage(language);
+        (Application.Current as global::Selrilix.App.App)?.ApplyLanguage(value);
         RebuildLocalizedCollections();
     }
 
