@@ -13,7 +13,7 @@ namespace Selrilix.Services.Plugins;
 /// FileSystemWatcher, scheduler_fired from the scheduler, and on Windows app_activated and
 /// clipboard_changed, polled once a second. Events for the same plugin and subject are debounced
 /// by Constants.PluginEventDebounceMs; at most Constants.PluginMaxConcurrentEvents run at once.
-/// The subscriptions are read again whenever a plugin.json changes.
+/// The subscriptions are read again whenever a plugin.json changes or a build makes a plugin ready.
 /// </summary>
 public class PluginEventService : IPluginEventService, IDisposable
 {
@@ -27,7 +27,7 @@ public class PluginEventService : IPluginEventService, IDisposable
 
     private List<(string Plugin, PluginEventSubscription Subscription)> _subscriptions = [];
     private readonly List<FileSystemWatcher> _watchers = [];
-    private FileSystemWatcher? _manifestWatcher;
+    private FileSystemWatcher? _manifestWatcher, _buildWatcher;
     private System.Threading.Timer? _pollTimer;
     private (string? Process, string? Title, string? Clipboard) _lastPolled;
     private bool _started;
@@ -59,6 +59,10 @@ public class PluginEventService : IPluginEventService, IDisposable
         _manifestWatcher.Deleted += OnManifestChanged;
         _manifestWatcher.Renamed += OnManifestChanged;
         _manifestWatcher.EnableRaisingEvents = true;
+        Directory.CreateDirectory(PluginService.StateFolder);
+        _buildWatcher = new FileSystemWatcher(PluginService.StateFolder, "*.built");
+        _buildWatcher.Created += OnManifestChanged;
+        _buildWatcher.EnableRaisingEvents = true;
         await ReloadSubscriptionsAsync();
     }
 
@@ -71,6 +75,8 @@ public class PluginEventService : IPluginEventService, IDisposable
             _schedulerService.TaskFired -= OnTaskFired;
             _manifestWatcher?.Dispose();
             _manifestWatcher = null;
+            _buildWatcher?.Dispose();
+            _buildWatcher = null;
             ClearSubscriptions();
         }
         return Task.CompletedTask;

@@ -19,7 +19,7 @@ namespace Selrilix.Services.Plugins;
 public partial class PluginService : IPluginService
 {
     private const string ManifestFileName = "plugin.json";
-    private static readonly string StateFolder = Path.Combine(Constants.AppDataFolder, "plugin_state");
+    internal static readonly string StateFolder = Path.Combine(Constants.AppDataFolder, "plugin_state");
     private static readonly JsonSerializerOptions IndentedJson = new() { WriteIndented = true };
     private static readonly UTF8Encoding Utf8 = new(false);
 
@@ -45,6 +45,8 @@ public partial class PluginService : IPluginService
     public Func<string, string, Task<bool>>? ConfirmSecretAccessCallback { get; set; }
     /// <summary>(credential) → the credential the user picks for a key that has none.</summary>
     public Func<string, Task<Credential?>>? CreateCredentialCallback { get; set; }
+    /// <summary>(plugin, tool) → may a call_tool run it; the trust check of a direct call.</summary>
+    public Func<string, string, Task<bool>>? ConfirmCallToolCallback { get; set; }
 
     public PluginService(
         ISettingsService settingsService,
@@ -134,6 +136,7 @@ public partial class PluginService : IPluginService
             await File.WriteAllTextAsync(path, content, ct);
         }
         manifest.Name = name;
+        Directory.CreateDirectory(directory);
         await File.WriteAllTextAsync(Path.Combine(directory, ManifestFileName), JsonSerializer.Serialize(manifest, IndentedJson), ct);
 
         return manifest.Build is { Length: > 0 } ? await BuildPluginAsync(name, ct) : await FindAsync(name, ct);
@@ -150,6 +153,7 @@ public partial class PluginService : IPluginService
             return plugin;
 
         var marker = BuiltMarkerPath(plugin.Name);
+        Directory.CreateDirectory(StateFolder);
         File.Delete(marker);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
@@ -172,7 +176,6 @@ public partial class PluginService : IPluginService
         if (process.ExitCode == 0)
         {
             _buildErrors.TryRemove(plugin.Name, out _);
-            Directory.CreateDirectory(StateFolder);
             await File.WriteAllTextAsync(marker, DateTime.UtcNow.ToString("O"), ct);
         }
         else
@@ -186,6 +189,7 @@ public partial class PluginService : IPluginService
     {
         var plugin = await FindAsync(name, ct);
         Directory.Delete(plugin.DirectoryPath, recursive: true);
+        Directory.CreateDirectory(StateFolder);
         File.Delete(StatePath(plugin.Name));
         File.Delete(BuiltMarkerPath(plugin.Name));
         await DiscoverPluginsAsync(ct);
@@ -492,6 +496,8 @@ public partial class PluginService : IPluginService
                     var separator = target.IndexOf('_');
                     if (separator <= 0)
                         return PluginResponse.Fail(id, $"'{request.Tool}' is not a plugin tool (plugin_{{name}}_{{tool}}).");
+                    if (ConfirmCallToolCallback is { } confirmCall && !await confirmCall(target[..separator], target[(separator + 1)..]))
+                        return PluginResponse.Fail(id, $"The user denied {request.Tool}. The action was not performed.");
                     var nested = await RunAsync(target[..separator], target[(separator + 1)..], request.Parameters?.GetRawText() ?? "{}",
                         execution.Depth + 1, Constants.PluginToolTimeoutMs, ct);
                     return nested.Success ? PluginResponse.Ok(id, nested.Text) : PluginResponse.Fail(id, nested.Text);

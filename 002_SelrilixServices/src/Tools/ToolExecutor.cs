@@ -80,6 +80,8 @@ public partial class ToolExecutor : IToolExecutor
         _pluginRepositoryService = pluginRepositoryService;
         _cliAgentService = cliAgentService;
         _messagingProviders = messagingProviders ?? [];
+        if (pluginService is PluginService plugins)
+            plugins.ConfirmCallToolCallback = MayRunPluginAsync;
     }
 
     public async Task<ToolResult> ExecuteAsync(ToolCall toolCall, CancellationToken cancellationToken = default)
@@ -566,32 +568,39 @@ public partial class ToolExecutor : IToolExecutor
         var pluginName = rest[..separator];
         var localTool = rest[(separator + 1)..];
 
+        if (!await MayRunPluginAsync(pluginName, localTool))
+            return Denied(toolCall);
+        return await _pluginService!.ExecuteToolAsync(pluginName, localTool, toolCall.ArgumentsJson, toolCall.Id, ct);
+    }
+
+    /// <summary>
+    /// The trust check of a plugin tool, called directly or by another plugin's call_tool: a
+    /// trusted plugin runs without asking, one refused with "don't ask again" does not run.
+    /// </summary>
+    private async Task<bool> MayRunPluginAsync(string pluginName, string localTool)
+    {
         var settings = _settingsService.Current;
-        if (!settings.TrustedPlugins.Contains(pluginName))
+        if (settings.TrustedPlugins.Contains(pluginName))
+            return true;
+        if (_deniedPlugins.Contains(pluginName))
+            return false;
+        if (ConfirmPluginExecuteCallback is not { } confirm)
+            return true;
+
+        var (ok, remember) = await confirm(pluginName, localTool);
+        if (remember)
         {
-            if (_deniedPlugins.Contains(pluginName))
-                return Denied(toolCall);
-            if (ConfirmPluginExecuteCallback is { } confirm)
+            if (ok)
             {
-                var (ok, remember) = await confirm(pluginName, localTool);
-                if (remember)
-                {
-                    if (ok)
-                    {
-                        settings.TrustedPlugins.Add(pluginName);
-                        await _settingsService.SaveAsync();
-                    }
-                    else
-                    {
-                        _deniedPlugins.Add(pluginName);
-                    }
-                }
-                if (!ok)
-                    return Denied(toolCall);
+                settings.TrustedPlugins.Add(pluginName);
+                await _settingsService.SaveAsync();
+            }
+            else
+            {
+                _deniedPlugins.Add(pluginName);
             }
         }
-
-        return await _pluginService!.ExecuteToolAsync(pluginName, localTool, toolCall.ArgumentsJson, toolCall.Id, ct);
+        return ok;
     }
 
     /// <summary>

@@ -37,6 +37,9 @@ public class PluginTests
         elif tool == "secret":
             r = send([{"id": "s", "type": "secret_get", "key": "weather-key"}])["s"]
             print(json.dumps({"success": r["success"], "result": r.get("result"), "error": r.get("error")}))
+        elif tool == "relay":
+            r = send([{"id": "c", "type": "call_tool", "tool": params["tool"], "parameters": {}}])["c"]
+            print(json.dumps({"success": r["success"], "result": r.get("result"), "error": r.get("error")}))
         elif tool == "__event__":
             with open("event.json", "w") as f:
                 json.dump(params, f)
@@ -45,8 +48,17 @@ public class PluginTests
             print(json.dumps({"success": False, "error": "unknown tool " + tool}))
         """;
 
-    private static async Task<(ToolSetup Tools, PluginService Plugins, string Name)> CreatePluginAsync(object? events = null)
+    /// <summary>The plugin state of a new profile: none, not even its folder.</summary>
+    private static void NewProfile()
     {
+        var stateFolder = Path.Combine(Constants.AppDataFolder, "plugin_state");
+        if (Directory.Exists(stateFolder))
+            Directory.Delete(stateFolder, recursive: true);
+    }
+
+    private static async Task<(ToolSetup Tools, PluginService Plugins, string Name)> CreatePluginAsync()
+    {
+        NewProfile();
         var tools = await ToolSetup.CreateAsync();
         var plugins = (PluginService)tools.Services.GetRequiredService<IPluginService>();
         var name = "helper-" + Guid.NewGuid().ToString("N")[..8];
@@ -55,13 +67,13 @@ public class PluginTests
             name,
             description = "Test helper",
             run = "python3 plugin.py",
-            capabilities = new[] { "state", "ai" },
-            events,
+            capabilities = new[] { "state", "ai", "call_tool" },
             tools = new object[]
             {
                 new { name = "count", description = "Counts its runs", parameters = new[] { new { name = "text", type = "string", description = "Text" } }, required = new[] { "text" } },
                 new { name = "limits", description = "Goes past limits" },
                 new { name = "secret", description = "Reads a secret" },
+                new { name = "relay", description = "Calls another plugin's tool" },
             },
         };
         var created = await tools.RunAsync("plugin_create", new
@@ -133,30 +145,6 @@ public class PluginTests
     }
 
     [Fact]
-    public async Task FailedBuild_LeavesThePluginNotReadyUntilRebuilt()
-    {
-        var tools = await ToolSetup.CreateAsync();
-        var name = "built-" + Guid.NewGuid().ToString("N")[..8];
-        var manifest = new { name, description = "Built", run = "python3 plugin.py", build = "python3 -m py_compile plugin.py", tools = new[] { new { name = "go", description = "Go" } } };
-
-        var created = await tools.RunAsync("plugin_create", new
-        {
-            name,
-            manifest_json = JsonSerializer.Serialize(manifest),
-            files_json = JsonSerializer.Serialize(new Dictionary<string, string> { ["plugin.py"] = "def broken(:" }),
-        });
-        var run = await tools.RunAsync($"plugin_{name}_go", new { });
-        await File.WriteAllTextAsync(Path.Combine(Constants.PluginsFolder, name, "plugin.py"), Script);
-        var rebuilt = await tools.RunAsync("plugin_rebuild", new { name });
-
-        Assert.True(created.IsError);
-        Assert.Contains("The build failed (exit code 1)", created.Content);
-        Assert.True(run.IsError);
-        Assert.Contains("is not ready", run.Content);
-        Assert.False(rebuilt.IsError, rebuilt.Content);
-    }
-
-    [Fact]
     public async Task Ping_ThenRemove()
     {
         var (tools, plugins, name) = await CreatePluginAsync();
@@ -174,22 +162,72 @@ public class PluginTests
     }
 
     [Fact]
-    public async Task FileChangedEvent_ReachesTheTrustedSubscriber()
+    public async Task CallTool_RunsTheTargetOnlyPastItsTrustCheck()
     {
+        var (tools, _, name) = await CreatePluginAsync();
+        var target = "echo-" + Guid.NewGuid().ToString("N")[..8];
+        var manifest = new { name = target, description = "Echo", run = "python3 -c \"import json; input(); print(json.dumps({'success': True, 'result': 'echoed'}))\"", tools = new[] { new { name = "say", description = "Say" } } };
+        var created = await tools.RunAsync("plugin_create", new { name = target, manifest_json = JsonSerializer.Serialize(manifest), files_json = "{}" });
+        var answers = new Queue<(bool, bool)>([(true, false), (false, true)]);
+        var asked = new List<string>();
+        tools.Executor.ConfirmPluginExecuteCallback = (plugin, tool) =>
+        {
+            asked.Add($"{plugin}/{tool}");
+            return Task.FromResult(plugin == target ? answers.Dequeue() : (true, false));
+        };
+
+        var allowed = await tools.RunAsync($"plugin_{name}_relay", new { tool = $"plugin_{target}_say" });
+        var refused = await tools.RunAsync($"plugin_{target}_say", new { });
+        var relayedAfterRefusal = await tools.RunAsync($"plugin_{name}_relay", new { tool = $"plugin_{target}_say" });
+
+        Assert.False(created.IsError, created.Content);
+        Assert.Equal("echoed", allowed.Content);
+        Assert.True(refused.IsError);
+        Assert.True(relayedAfterRefusal.IsError);
+        Assert.Contains($"The user denied plugin_{target}_say", relayedAfterRefusal.Content);
+        Assert.Equal([$"{name}/relay", $"{target}/say", $"{target}/say", $"{name}/relay"], asked);
+    }
+
+    [Fact]
+    public async Task FailedBuild_LeavesThePluginNotReady_AndItsEventsBeginOnceRebuilt()
+    {
+        NewProfile();
+        var tools = await ToolSetup.CreateAsync();
+        var name = "built-" + Guid.NewGuid().ToString("N")[..8];
         var watched = Directory.CreateTempSubdirectory("selrilix-watched-").FullName;
-        var (tools, _, name) = await CreatePluginAsync(new[] { new { type = "file_changed", filter = new { path = Path.Combine(watched, "*.csv") } } });
-        var settings = tools.Services.GetRequiredService<ISettingsService>();
-        settings.Current.TrustedPlugins.Add(name);
+        var manifest = new
+        {
+            name, description = "Built", run = "python3 plugin.py", build = "python3 -m py_compile plugin.py",
+            events = new[] { new { type = "file_changed", filter = new { path = Path.Combine(watched, "*.csv") } } },
+            tools = new[] { new { name = "go", description = "Go" } },
+        };
+        tools.Services.GetRequiredService<ISettingsService>().Current.TrustedPlugins.Add(name);
         var events = (PluginEventService)tools.Services.GetRequiredService<IPluginEventService>();
+
+        var created = await tools.RunAsync("plugin_create", new
+        {
+            name,
+            manifest_json = JsonSerializer.Serialize(manifest),
+            files_json = JsonSerializer.Serialize(new Dictionary<string, string> { ["plugin.py"] = "def broken(:" }),
+        });
+        var run = await tools.RunAsync($"plugin_{name}_go", new { });
         await events.StartAsync();
         try
         {
+            await File.WriteAllTextAsync(Path.Combine(Constants.PluginsFolder, name, "plugin.py"), Script);
+            var rebuilt = await tools.RunAsync("plugin_rebuild", new { name });
+            await Task.Delay(Constants.PluginEventDebounceMs + 500);
             await File.WriteAllTextAsync(Path.Combine(watched, "ignored.txt"), "x");
             await File.WriteAllTextAsync(Path.Combine(watched, "sales.csv"), "a,b");
             var received = Path.Combine(Constants.PluginsFolder, name, "event.json");
             for (var i = 0; i < 100 && !File.Exists(received); i++)
                 await Task.Delay(100);
 
+            Assert.True(created.IsError);
+            Assert.Contains("The build failed (exit code 1)", created.Content);
+            Assert.True(run.IsError);
+            Assert.Contains("is not ready", run.Content);
+            Assert.False(rebuilt.IsError, rebuilt.Content);
             using var delivered = JsonDocument.Parse(await File.ReadAllTextAsync(received));
             Assert.Equal("file_changed", delivered.RootElement.GetProperty("event").GetString());
             Assert.Equal(Path.Combine(watched, "sales.csv"), delivered.RootElement.GetProperty("data").GetProperty("path").GetString());
