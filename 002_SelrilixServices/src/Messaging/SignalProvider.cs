@@ -73,7 +73,7 @@ public class SignalProvider : IMessagingProvider
             {
                 // Each receive call drains what signal-cli has queued and prints one JSON envelope
                 // per line; the 30 is passed as the run timeout.
-                var (success, output, _) = await _setupService.RunSignalCliAsync($"-u {number} receive --json", ct, 30);
+                var (success, output, _) = await _setupService.RunSignalCliAsync($"-o json -u {number} receive", ct, 30);
                 
                 if (success && !string.IsNullOrWhiteSpace(output))
                 {
@@ -166,23 +166,11 @@ public class SignalProvider : IMessagingProvider
     public async Task SendTextAsync(string chatId, string text, CancellationToken ct = default)
     {
         string number = _settingsService.Current.SignalPhoneNumber;
-        
-        // Write to a temp file to prevent shell argument length limits/escaping issues
-        string tempFile = Path.GetTempFileName();
-        try
-        {
-            await File.WriteAllTextAsync(tempFile, text, ct);
-            var (success, _, error) = await _setupService.RunSignalCliAsync(
-                $"-u {number} send --message-from-file \"{tempFile}\" {QuoteArgument(chatId)}", 
-                ct, 30);
-                
-            if (!success)
-                _logger.LogWarning("Signal send failed: {Error}", error);
-        }
-        finally
-        {
-            try { File.Delete(tempFile); } catch { }
-        }
+        var (success, _, error) = await _setupService.RunSignalCliAsync(
+            $"-u {number} send --message-from-stdin {QuoteArgument(chatId)}", ct, 30, input: text);
+
+        if (!success)
+            _logger.LogWarning("Signal send failed: {Error}", error);
     }
 
     public async Task SendFileAsync(string chatId, string filePath, string? caption = null, CancellationToken ct = default)

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using Selrilix.Core;
 using Microsoft.Extensions.Logging;
@@ -174,7 +175,8 @@ public class SignalSetupService(IHttpClientFactory httpClientFactory, ILogger<Si
     internal async Task<(bool Success, string Output, string Error)> RunSignalCliAsync(
         string args,
         CancellationToken ct,
-        int timeoutSeconds = 60)
+        int timeoutSeconds = 60,
+        string? input = null)
     {
         string? cliBat = FindSignalCli();
         if (cliBat is null)
@@ -187,10 +189,18 @@ public class SignalSetupService(IHttpClientFactory httpClientFactory, ILogger<Si
         try
         {
             var    psi  = CreateSignalCliProcessInfo(cliBat, java, args);
+            psi.RedirectStandardInput = input is not null;
+            psi.StandardInputEncoding = input is not null ? new UTF8Encoding(false) : null;
             using var proc = Process.Start(psi);
 
             if (proc is null)
                 return (false, string.Empty, "Failed to start signal-cli.");
+
+            if (input is not null)
+            {
+                await proc.StandardInput.WriteAsync(input.AsMemory(), ct);
+                proc.StandardInput.Close();
+            }
 
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
@@ -459,8 +469,8 @@ public class SignalSetupService(IHttpClientFactory httpClientFactory, ILogger<Si
         foreach (string line in output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             string trimmed = line.Trim();
-            if (trimmed.StartsWith('+'))
-                return trimmed;
+            if (trimmed.StartsWith("Number:", StringComparison.Ordinal))
+                return trimmed["Number:".Length..].Trim();
         }
 
         return null;
