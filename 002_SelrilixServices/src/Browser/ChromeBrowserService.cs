@@ -83,7 +83,7 @@ public class ChromeBrowserService : IBrowserService
 
     private async Task<string> FillAndSubmitAsync(JsonElement args, CancellationToken ct)
     {
-        var fields = args.GetProperty("fields").Deserialize<Dictionary<string, string>>() ?? throw new ArgumentException("Invalid 'fields' argument.");
+        var fields = WebView2BrowserService.FormFields(args.GetProperty("fields"));
         var result = await FillFormAsync(fields, ct);
         if (args.TryGetProperty("submit_selector", out var submit) && submit.GetString() is { Length: > 0 } selector)
             result += " " + await ClickElementAsync(selector, ct);
@@ -150,9 +150,11 @@ public class ChromeBrowserService : IBrowserService
         var index = (int)history["currentIndex"]!;
         if (index <= 0)
             return "Cannot go back — no history.";
-        var loaded = WaitForEvent("Page.loadEventFired");
+        // A page restored from the back-forward cache fires no load event; a loaded or a restored
+        // page is shown once its frame has navigated.
+        var shown = WaitForEvent("Page.frameNavigated");
         await SendAsync("Page.navigateToHistoryEntry", new JsonObject { ["entryId"] = history["entries"]![index - 1]!["id"]!.DeepClone() }, ct);
-        await loaded.WaitAsync(TimeSpan.FromSeconds(BrowserTimeoutSeconds), ct);
+        await shown.WaitAsync(TimeSpan.FromSeconds(BrowserTimeoutSeconds), ct);
         return "Navigated back.";
     }
 

@@ -398,9 +398,7 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
     private async Task<ToolResult> HandleFillForm(ToolCall toolCall, CancellationToken ct)
     {
         using var doc = JsonDocument.Parse(toolCall.ArgumentsJson);
-        var fields = JsonSerializer.Deserialize<Dictionary<string, string>>(
-            doc.RootElement.GetProperty("fields").GetRawText())
-            ?? throw new ArgumentException("Invalid 'fields' argument.");
+        var fields = FormFields(doc.RootElement.GetProperty("fields"));
         var submitSelector = doc.RootElement.TryGetProperty("submit_selector", out var s) ? s.GetString() : null;
 
         var result = await FillFormAsync(fields, ct);
@@ -491,6 +489,11 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
     var main = document.querySelector('main') || document.querySelector('article') || document.body;
     return extractText(main).replace(/\n{3,}/g, '\n\n').trim();
 })()";
+
+    /// <summary>web_fill_form's fields: a string holding a JSON object, as its schema gives them, or the object itself.</summary>
+    internal static Dictionary<string, string> FormFields(JsonElement fields) =>
+        JsonSerializer.Deserialize<Dictionary<string, string>>(fields.ValueKind == JsonValueKind.String ? fields.GetString()! : fields.GetRawText())
+            ?? throw new ArgumentException("Invalid 'fields' argument.");
 
     /// <summary>Sets one field's value and raises its input and change events; gives 'ok' or 'not_found'.</summary>
     internal static string FillFieldScript(string name, string value)

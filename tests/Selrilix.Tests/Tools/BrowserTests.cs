@@ -31,6 +31,7 @@ public class BrowserTests
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         var site = builder.Build();
         site.MapGet("/form", () => Results.Content(FormPage, "text/html"));
+        site.MapGet("/next", () => Results.Content("<html><head><title>Next</title></head><body>Next page</body></html>", "text/html"));
         await site.StartAsync();
 
         var tools = await ToolSetup.CreateAsync(services =>
@@ -48,16 +49,19 @@ public class BrowserTests
     }
 
     [Fact]
-    public async Task NavigateThenReadPage_GivesThePagesText()
+    public async Task NavigateThenReadPage_GivesThePagesText_AndBackReturnsToIt()
     {
         var (tools, router, page, site) = await CreateAsync();
         try
         {
             var navigated = await tools.RunAsync("web_navigate", new { url = page });
             var read = await tools.RunAsync("web_read_page", new { });
+            await tools.RunAsync("web_navigate", new { url = page.Replace("/form", "/next") });
+            var back = await tools.RunAsync("web_back", new { });
             var info = await tools.RunAsync("web_get_info", new { });
 
             Assert.Equal($"Navigated to {page}. Page title: Greeting form", navigated.Content);
+            Assert.Equal("Navigated back.", back.Content);
             Assert.Contains("# Greeting", read.Content);
             Assert.Contains("Nobody greeted yet", read.Content);
             Assert.Contains($"URL: {page}", info.Content);
@@ -76,7 +80,7 @@ public class BrowserTests
         try
         {
             await tools.RunAsync("web_navigate", new { url = page });
-            var filled = await tools.RunAsync("web_fill_form", new { fields = new Dictionary<string, string> { ["#name"] = "Jana", ["#missing"] = "x" } });
+            var filled = await tools.RunAsync("web_fill_form", new { fields = """{"#name": "Jana", "#missing": "x"}""" });
             var clicked = await tools.RunAsync("web_click", new { selector = "#greet" });
             var read = await tools.RunAsync("web_read_page", new { });
 
