@@ -1085,8 +1085,9 @@ public partial class App : Application
             _trayIcon.Icon = new System.Drawing.Icon(iconStream);
         }
         _trayIcon.TrayMouseDoubleClick += (_, _) => trayVm.ShowPanelCommand.Execute(null!);
-        // A TaskbarIcon made in code (not in XAML) is only shown once it is created explicitly.
-        _trayIcon.ForceCreate();
+        // A TaskbarIcon made in code (not in XAML) is only shown once it is created explicitly;
+        // without Efficiency Mode, which would lower the priority of the app and all it starts.
+        _trayIcon.ForceCreate(enablesEfficiencyMode: false);
     }
 
     private System.Windows.Controls.ContextMenu CreateTrayContextMenu(TrayIconViewModel vm)

@@ -22,6 +22,15 @@ public class EmptyToVisibilityConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
 }
 
+/// <summary>A stored UTC time as local time, as the chat shows restored messages.</summary>
+public class LocalTimeConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value is DateTime time ? time.ToLocalTime() : value;
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
+}
+
 public class InverseBoolConverter : System.Windows.Data.IValueConverter
 {
     /// <summary>

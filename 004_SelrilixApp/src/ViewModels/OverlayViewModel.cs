@@ -1303,15 +1303,14 @@ public partial class OverlayViewModel : ObservableObject
         if (Conversations.Count <= 1) return;
 
         var index = Conversations.IndexOf(conv);
-        var wasActive = conv == ActiveConversation;
-        Conversations.Remove(conv);
-
-        if (wasActive)
+        if (conv == ActiveConversation)
         {
-            // Activates the tab that took the removed one's index. If the last tab was closed, the
-            // new last tab is activated instead.
-            ActiveConversation = Conversations[Math.Min(index, Conversations.Count - 1)];
+            // Activates the tab that takes the removed one's index. If the last tab is closed, the
+            // one before it is activated instead. This happens before the removal, so the chat
+            // window's tab list, bound two-way, never writes back a null selection.
+            ActiveConversation = Conversations[index == Conversations.Count - 1 ? index - 1 : index + 1];
         }
+        Conversations.Remove(conv);
     }
 
     /// <summary>

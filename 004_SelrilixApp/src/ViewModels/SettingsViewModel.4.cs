@@ -187,9 +187,9 @@ public partial class SettingsViewModel : ObservableObject
         if (HasGoogleKey)
             AvailablePluginCreationAgents.Add(new PluginCreationAgentOption("gemini", "Gemini"));
         // A previously chosen agent whose key has since been removed falls back to "auto".
-        // `current` is captured before Clear so the old choice can still be compared.
-        if (AvailablePluginCreationAgents.All(a => a.Tag != current))
-            PluginCreationAgent = "auto";
+        // `current` is captured before Clear, which can make the bound ComboBox reset the
+        // selection, so the old choice is set back while it is still offered.
+        PluginCreationAgent = AvailablePluginCreationAgents.Any(a => a.Tag == current) ? current : "auto";
     }
 
     [RelayCommand]
