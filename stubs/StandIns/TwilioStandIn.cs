@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -10,7 +11,8 @@ namespace Selrilix.StandIns;
 /// token of 32 hex digits is an account of its own, kept in memory, that owns one number,
 /// +15005550006; other credentials are refused (20003). It reaches no telephone network: a call
 /// placed from the account's number rings out unanswered, reported to its StatusCallback as
-/// "no-answer", and stays in the account's call history.
+/// "no-answer", and stays in the account's call history. Its callbacks are signed as Twilio signs
+/// them (<see cref="Signature"/>).
 /// </summary>
 public static partial class TwilioStandIn
 {
@@ -18,6 +20,7 @@ public static partial class TwilioStandIn
 
     private sealed class Account
     {
+        public string AuthToken = "";
         public readonly ConcurrentQueue<Dictionary<string, object?>> Calls = new();
         public string VoiceUrl = "";
         public string StatusCallback = "";
@@ -85,7 +88,7 @@ public static partial class TwilioStandIn
                     ["date_created"] = DateTimeOffset.UtcNow.ToString("R"),
                 };
                 account.Calls.Enqueue(call);
-                _ = RingOutAsync(call, callSid, form["StatusCallback"].ToString());
+                _ = RingOutAsync(call, callSid, form["StatusCallback"].ToString(), account.AuthToken);
                 return Results.Json(call, statusCode: 201);
             });
         });
@@ -114,7 +117,7 @@ public static partial class TwilioStandIn
     }
 
     /// <summary>Nobody answers: after a short ring the call ends as "no-answer".</summary>
-    private static async Task RingOutAsync(Dictionary<string, object?> call, string callSid, string statusCallback)
+    private static async Task RingOutAsync(Dictionary<string, object?> call, string callSid, string statusCallback, string authToken)
     {
         await Task.Delay(500);
         call["status"] = "no-answer";
@@ -122,15 +125,22 @@ public static partial class TwilioStandIn
         {
             try
             {
-                await Callbacks.PostAsync(callback, new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["CallSid"] = callSid,
-                    ["CallStatus"] = "no-answer",
-                }));
+                var fields = new Dictionary<string, string> { ["CallSid"] = callSid, ["CallStatus"] = "no-answer" };
+                using var request = new HttpRequestMessage(HttpMethod.Post, callback) { Content = new FormUrlEncodedContent(fields) };
+                request.Headers.Add("X-Twilio-Signature", Signature(authToken, statusCallback, fields));
+                await Callbacks.SendAsync(request);
             }
             catch (HttpRequestException) { }
         }
     }
+
+    /// <summary>
+    /// X-Twilio-Signature: the base64 HMAC-SHA1, keyed with the auth token, of the address called
+    /// followed by each form field's name and value, sorted by name.
+    /// </summary>
+    public static string Signature(string authToken, string url, IDictionary<string, string> fields) =>
+        Convert.ToBase64String(HMACSHA1.HashData(Encoding.UTF8.GetBytes(authToken), Encoding.UTF8.GetBytes(
+            url + string.Concat(fields.OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + f.Value)))));
 
     private static object Number(string sid, Account account) => new
     {
@@ -155,7 +165,7 @@ public static partial class TwilioStandIn
         }
         if (credentials.Length != 2 || credentials[0] != sid || !SidRule().IsMatch(sid) || !TokenRule().IsMatch(credentials[1]))
             return TwilioError(20003, "Authenticate", 401);
-        return handle(Accounts.GetOrAdd($"{sid}:{credentials[1]}", _ => new Account()));
+        return handle(Accounts.GetOrAdd($"{sid}:{credentials[1]}", _ => new Account { AuthToken = credentials[1] }));
     }
 
     private static IResult TwilioError(int code, string message, int status) =>

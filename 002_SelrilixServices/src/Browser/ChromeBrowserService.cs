@@ -138,8 +138,8 @@ public class ChromeBrowserService : IBrowserService
 
     public async Task<string> ExecuteJavaScriptAsync(string script, CancellationToken ct = default)
     {
-        // As in WebView2BrowserService: asked only when the setting is on and a callback is set.
-        if (_settingsService.Current.BrowserRequireConfirmationForJs && ConfirmJsCallback != null && !await ConfirmJsCallback(script))
+        // As in WebView2BrowserService: with the setting on, the script runs only when a callback confirms it.
+        if (_settingsService.Current.BrowserRequireConfirmationForJs && (ConfirmJsCallback == null || !await ConfirmJsCallback(script)))
             return "User denied JavaScript execution.";
         return await EvaluateAsync(script, ct);
     }

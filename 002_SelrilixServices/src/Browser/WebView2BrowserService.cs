@@ -299,11 +299,11 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
     {
         await EnsureBrowserReadyAsync(ct);
 
-        // Confirmation is asked only when the setting is on and a callback is wired up; with no
-        // callback the script runs without prompting.
-        if (_settingsService.Current.BrowserRequireConfirmationForJs && ConfirmJsCallback != null)
+        // Confirmation is asked whenever the setting is on; with no callback wired up there is no
+        // one to ask, so the script does not run.
+        if (_settingsService.Current.BrowserRequireConfirmationForJs)
         {
-            var confirmed = await ConfirmJsCallback(script);
+            var confirmed = ConfirmJsCallback != null && await ConfirmJsCallback(script);
             if (!confirmed)
                 return "User denied JavaScript execution.";
         }
@@ -311,7 +311,8 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
         return await RunOnDispatcherAsync(async () =>
         {
             var result = await _window!.WebViewControl.ExecuteScriptAsync(script);
-            return JsonSerializer.Deserialize<string>(result) ?? result;
+            // The script may return any JSON value; only a string is unwrapped.
+            return JsonSerializer.Deserialize<JsonElement>(result) is { ValueKind: JsonValueKind.String } text ? text.GetString()! : result;
         }, ct, timeoutSeconds: null);
     }
 

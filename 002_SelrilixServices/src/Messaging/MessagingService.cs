@@ -91,6 +91,10 @@ public class MessagingService
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Failed to start messaging provider {Name}", provider.Name);
+                    // StopAsync skips a provider that is not running, so its handlers go now.
+                    provider.MessageReceived -= OnMessageReceived;
+                    if (provider is TwilioVoiceProvider failedTwilio)
+                        failedTwilio.CallSummaryAvailable -= OnCallSummaryAvailable;
                 }
             }
         }
@@ -128,17 +132,21 @@ public class MessagingService
     {
         var key = (msg.Provider, msg.ChatId);
 
-        if (_pendingConfirmations.TryRemove(key, out var tcs))
+        // Only the owner's reply answers a pending question; anyone else in a shared chat is
+        // handled, and turned away, as a message of their own.
+        if (IsAuthorized(msg, _settingsService.Current) && _pendingConfirmations.TryRemove(key, out var tcs))
         {
             tcs.TrySetResult(msg.Text ?? string.Empty);
             return;
         }
 
         var chatLock = _chatLocks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+        var acquired = false;
 
         try
         {
             await chatLock.WaitAsync(_cts?.Token ?? CancellationToken.None);
+            acquired = true;
             await HandleMessageAsync(msg);
         }
         catch (OperationCanceledException) when (_cts?.IsCancellationRequested == true)
@@ -151,7 +159,7 @@ public class MessagingService
         }
         finally
         {
-            if (chatLock.CurrentCount == 0)
+            if (acquired)
                 chatLock.Release();
         }
     }
@@ -547,7 +555,7 @@ public class MessagingService
     private static bool IsTwilioCallerAuthorized(string senderId, AppSettings settings)
     {
         if (string.IsNullOrWhiteSpace(settings.TwilioAllowedCallers))
-            return true;
+            return false;
 
         var allowed = settings.TwilioAllowedCallers
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Selrilix.Core.Models;
@@ -116,6 +117,12 @@ public class TwilioVoiceProvider : IMessagingProvider
                 ctx.Response.StatusCode = StatusCodes.Status400BadRequest;
                 return;
             }
+            // Twilio signs the handshake for the wss:// address that the TwiML gave it.
+            if (!IsSignedByTwilio(ctx, "wss"))
+            {
+                ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
+                return;
+            }
 
             var twilioWs = await ctx.WebSockets.AcceptWebSocketAsync();
             var startBuffer = new byte[8192];
@@ -125,6 +132,11 @@ public class TwilioVoiceProvider : IMessagingProvider
             while (true)
             {
                 var startResult = await twilioWs.ReceiveAsync(startBuffer, _cts?.Token ?? CancellationToken.None);
+                if (startResult.MessageType == WebSocketMessageType.Close)
+                {
+                    await twilioWs.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                    return;
+                }
                 var startMsg = Encoding.UTF8.GetString(startBuffer, 0, startResult.Count);
                 DebugLog($"[WebSocket] Message from Twilio: {startMsg}");
                 
@@ -223,6 +235,11 @@ public class TwilioVoiceProvider : IMessagingProvider
     private async Task HandleCallWebhookAsync(HttpContext ctx, bool isOutgoing)
     {
         var form = await ctx.Request.ReadFormAsync();
+        if (!IsSignedByTwilio(ctx, form: form))
+        {
+            ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
+            return;
+        }
         var callSid = form["CallSid"].FirstOrDefault() ?? "";
         var from = form["From"].FirstOrDefault() ?? "";
         var to = form["To"].FirstOrDefault() ?? "";
@@ -395,6 +412,11 @@ public class TwilioVoiceProvider : IMessagingProvider
     private async Task HandleStatusCallbackAsync(HttpContext ctx)
     {
         var form = await ctx.Request.ReadFormAsync();
+        if (!IsSignedByTwilio(ctx, form: form))
+        {
+            ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
+            return;
+        }
         var callSid = form["CallSid"].FirstOrDefault() ?? "";
         var status = form["CallStatus"].FirstOrDefault() ?? "";
         _logger.LogInformation("Call {CallSid} status: {Status}", callSid, status);
@@ -640,10 +662,30 @@ public class TwilioVoiceProvider : IMessagingProvider
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Twilio signs each request with the account's auth token: X-Twilio-Signature is the base64
+    /// HMAC-SHA1 of the address it called followed by each form field's name and value, sorted by
+    /// name. The address is rebuilt from the request, with the scheme the tunnel forwarded for.
+    /// </summary>
+    private bool IsSignedByTwilio(HttpContext ctx, string? scheme = null, IFormCollection? form = null)
+    {
+        scheme ??= ctx.Request.Headers["X-Forwarded-Proto"].FirstOrDefault() ?? ctx.Request.Scheme;
+        var data = new StringBuilder($"{scheme}://{ctx.Request.Host}{ctx.Request.PathBase}{ctx.Request.Path}{ctx.Request.QueryString}");
+        foreach (var key in (form?.Keys ?? []).Order(StringComparer.Ordinal))
+            foreach (var value in form![key])
+                data.Append(key).Append(value);
+
+        var authToken = _protector.Unprotect(_settingsService.Current.TwilioAuthToken);
+        var expected = HMACSHA1.HashData(Encoding.UTF8.GetBytes(authToken), Encoding.UTF8.GetBytes(data.ToString()));
+        return CryptographicOperations.FixedTimeEquals(
+            Encoding.ASCII.GetBytes(Convert.ToBase64String(expected)),
+            Encoding.ASCII.GetBytes(ctx.Request.Headers["X-Twilio-Signature"].ToString()));
+    }
+
     private bool IsCallerAllowed(string callerNumber, AppSettings settings)
     {
         if (string.IsNullOrWhiteSpace(settings.TwilioAllowedCallers))
-            return true; // Allow all if no whitelist
+            return false; // Nobody is allowed until callers are listed
 
         var allowed = settings.TwilioAllowedCallers
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

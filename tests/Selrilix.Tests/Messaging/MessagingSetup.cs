@@ -117,21 +117,26 @@ internal sealed class MessagingSetup : IAsyncDisposable
 
             case "twilio":
                 var webhookPort = FreePort();
+                var authToken = Guid.NewGuid().ToString("N");
                 settings.TwilioEnabled = true;
                 settings.TwilioAccountSid = protector.Protect("AC" + Guid.NewGuid().ToString("N"));
-                settings.TwilioAuthToken = protector.Protect(Guid.NewGuid().ToString("N"));
+                settings.TwilioAuthToken = protector.Protect(authToken);
                 settings.TwilioPhoneNumber = TwilioStandIn.OwnedNumber;
                 settings.TwilioAllowOutgoing = true;
                 settings.TwilioAutoTunnel = false;
                 settings.TwilioWebhookPort = webhookPort;
                 settings.TwilioAllowedCallers = "+420111222333";
-                // A caller reaches the assistant by phone; what it says goes into the call, not a chat.
+                // A caller reaches the assistant by phone, through Twilio, which signs its webhook;
+                // what the caller says goes into the call, not a chat.
                 return new Channel("+420111222333", "+420999888777",
                     async (from, _) =>
                     {
                         using var twilio = new HttpClient();
-                        var call = new FormUrlEncodedContent(new Dictionary<string, string> { ["CallSid"] = "CA" + Guid.NewGuid().ToString("N"), ["From"] = from, ["To"] = TwilioStandIn.OwnedNumber });
-                        LastTwiml = await (await twilio.PostAsync($"http://127.0.0.1:{webhookPort}/voice/incoming", call)).Content.ReadAsStringAsync();
+                        var url = $"http://127.0.0.1:{webhookPort}/voice/incoming";
+                        var fields = new Dictionary<string, string> { ["CallSid"] = "CA" + Guid.NewGuid().ToString("N"), ["From"] = from, ["To"] = TwilioStandIn.OwnedNumber };
+                        using var call = new HttpRequestMessage(HttpMethod.Post, url) { Content = new FormUrlEncodedContent(fields) };
+                        call.Headers.Add("X-Twilio-Signature", TwilioStandIn.Signature(authToken, url, fields));
+                        LastTwiml = await (await twilio.SendAsync(call)).Content.ReadAsStringAsync();
                     },
                     _ => []);
 

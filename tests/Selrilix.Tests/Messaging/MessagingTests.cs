@@ -1,6 +1,13 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using Selrilix.Core;
 using Selrilix.Core.Models;
+using Selrilix.Core.Services;
+using Selrilix.Services.Security;
+using Selrilix.StandIns;
 
 namespace Selrilix.Tests.Messaging;
 
@@ -71,6 +78,25 @@ public class MessagingTests
     }
 
     [Fact]
+    public async Task Telegram_AStrangersYesInTheOwnersGroup_DoesNotConfirm()
+    {
+        await using var messaging = await MessagingSetup.StartAsync("telegram");
+        var chat = messaging.Chat;
+        var token = messaging.Tools.Services.GetRequiredService<DpapiProtector>().Unprotect(
+            messaging.Tools.Services.GetRequiredService<ISettingsService>().Current.TelegramBotToken);
+        var file = messaging.Tools.PathOf("group.txt");
+
+        await chat.WriteAsync(chat.Owner, "call write_file " + JsonSerializer.Serialize(new { path = file, content = "from the group" }));
+        await MessagingSetup.WaitForAsync(() => chat.SentTo(chat.Owner), sent => sent.Any(s => s.StartsWith("Write file?")));
+        TelegramStandIn.Enqueue(token, long.Parse(chat.Owner), long.Parse(chat.Stranger), "yes");
+        await chat.WriteAsync(chat.Owner, "no");
+        var answered = await MessagingSetup.WaitForAsync(() => chat.SentTo(chat.Owner), sent => sent.Any(s => s.StartsWith("Tool write_file")));
+
+        Assert.Contains("Tool write_file returned: The user denied write_file. The action was not performed.", answered);
+        Assert.False(File.Exists(file));
+    }
+
+    [Fact]
     public async Task MessagesPastTheRateLimit_AreAnsweredWithTheLimitNotice()
     {
         await using var messaging = await MessagingSetup.StartAsync("whatsapp", settings => settings.MessagingRateLimitPerMinute = 1);
@@ -85,12 +111,39 @@ public class MessagingTests
     }
 
     [Fact]
+    public async Task AProviderThatFailedToStart_AnswersOnceAfterARestart()
+    {
+        TcpListener? taken = null;
+        await using var messaging = await MessagingSetup.StartAsync("whatsapp", settings =>
+        {
+            taken = new TcpListener(IPAddress.Any, settings.WhatsAppWebhookPort);
+            taken.Start();
+        });
+        await messaging.Service.StopAsync();
+        taken!.Stop();
+        await messaging.Service.StartAsync();
+        var chat = messaging.Chat;
+
+        await chat.WriteAsync(chat.Owner, "reply once");
+        await MessagingSetup.WaitForAsync(() => chat.SentTo(chat.Owner), sent => sent.Count > 0);
+        await Task.Delay(1000);
+
+        Assert.Equal(["once"], chat.SentTo(chat.Owner));
+    }
+
+    [Fact]
     public async Task Twilio_AllowedCallerIsConnectedOthersRejected_AndAnOutgoingCallIsPlaced()
     {
         var messaging = await MessagingSetup.StartAsync("twilio");
         var chat = messaging.Chat;
-        string allowed, rejected;
+        var settings = messaging.Tools.Services.GetRequiredService<ISettingsService>().Current;
+        var authToken = messaging.Tools.Services.GetRequiredService<DpapiProtector>().Unprotect(settings.TwilioAuthToken);
+        var stream = new Uri($"ws://127.0.0.1:{settings.TwilioWebhookPort}/voice/media-stream");
+        string allowed, rejected, unlisted;
         ToolResult call, history;
+        HttpResponseMessage unsigned;
+        Exception? unsignedStream;
+        using var signedStream = new ClientWebSocket();
         try
         {
             await chat.WriteAsync(chat.Owner, "");
@@ -99,6 +152,22 @@ public class MessagingTests
             rejected = MessagingSetup.LastTwiml;
             call = await messaging.Tools.RunAsync("make_call", new { to = "+420777000111", purpose = "Ask about the order" });
             history = await messaging.Tools.RunAsync("call_history", new { limit = 5 });
+
+            // What Twilio did not sign is not served: neither the call webhook nor the media stream.
+            using var http = new HttpClient();
+            unsigned = await http.PostAsync($"http://127.0.0.1:{settings.TwilioWebhookPort}/voice/incoming",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["CallSid"] = "CA1", ["From"] = chat.Owner }));
+            using var notSigned = new ClientWebSocket();
+            unsignedStream = await Record.ExceptionAsync(() => notSigned.ConnectAsync(stream, default));
+            signedStream.Options.SetRequestHeader("X-Twilio-Signature",
+                TwilioStandIn.Signature(authToken, $"wss://127.0.0.1:{settings.TwilioWebhookPort}/voice/media-stream", new Dictionary<string, string>()));
+            await signedStream.ConnectAsync(stream, default);
+            await signedStream.CloseAsync(WebSocketCloseStatus.NormalClosure, null, default);
+
+            // With no caller listed, nobody gets through.
+            settings.TwilioAllowedCallers = "";
+            await chat.WriteAsync(chat.Owner, "");
+            unlisted = MessagingSetup.LastTwiml;
         }
         finally
         {
@@ -108,6 +177,10 @@ public class MessagingTests
         Assert.Contains("<Connect>", allowed);
         Assert.Contains("<Parameter name=\"caller\" value=\"+420111222333\" />", allowed);
         Assert.Contains("<Reject reason=\"rejected\" />", rejected);
+        Assert.Equal(HttpStatusCode.Forbidden, unsigned.StatusCode);
+        Assert.IsType<WebSocketException>(unsignedStream);
+        Assert.Equal(WebSocketState.Closed, signedStream.State);
+        Assert.Contains("<Reject reason=\"rejected\" />", unlisted);
         Assert.False(call.IsError, call.Content);
         Assert.EndsWith("summary:\nNo answer.", call.Content);
         Assert.Contains("+420777000111  |  no-answer", history.Content);

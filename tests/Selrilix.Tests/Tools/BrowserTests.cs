@@ -101,15 +101,18 @@ public class BrowserTests
         var (tools, router, page, site) = await CreateAsync();
         var answers = new Queue<bool>([false, true]);
         var asked = new List<string>();
-        router.ConfirmJsCallback = script => { asked.Add(script); return Task.FromResult(answers.Dequeue()); };
         try
         {
             await tools.RunAsync("web_navigate", new { url = page });
             const string script = "document.title = 'Changed'; document.title";
+            // With nobody to ask, the script does not run.
+            var unasked = await tools.RunAsync("web_execute_js", new { script });
+            router.ConfirmJsCallback = question => { asked.Add(question); return Task.FromResult(answers.Dequeue()); };
             var refused = await tools.RunAsync("web_execute_js", new { script });
             var titleAfterRefusal = (await tools.RunAsync("web_get_info", new { })).Content;
             var allowed = await tools.RunAsync("web_execute_js", new { script });
 
+            Assert.Equal("User denied JavaScript execution.", unasked.Content);
             Assert.Equal("User denied JavaScript execution.", refused.Content);
             Assert.Contains("Title: Greeting form", titleAfterRefusal);
             Assert.Equal("Changed", allowed.Content);
