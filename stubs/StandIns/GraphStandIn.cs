@@ -115,6 +115,8 @@ public static class GraphStandIn
             {
                 if (body?["subject"] is null || body["start"] is null || body["end"] is null)
                     return BadRequest("An event needs subject, start and end.");
+                if (!DateTime.TryParse((string?)body["start"]?["dateTime"], out _) || !DateTime.TryParse((string?)body["end"]?["dateTime"], out _))
+                    return BadRequest("Cannot convert the literal to a date and time.");
                 var created = (JsonObject)body.DeepClone();
                 created["id"] = Guid.NewGuid().ToString("N");
                 created["createdDateTime"] = DateTimeOffset.UtcNow.ToString("o");

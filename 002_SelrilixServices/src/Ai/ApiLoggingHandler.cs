@@ -32,12 +32,15 @@ public class ApiLoggingHandler(ISettingsService settingsService) : DelegatingHan
         string? requestBody = null;
         if (request.Content is not null)
         {
-            // Reading the body consumes the original content, so it is replaced with a fresh
-            // StringContent holding the same text; only the media type is carried over, not the
-            // charset or other content headers.
-            requestBody = await request.Content.ReadAsStringAsync(cancellationToken);
-            request.Content = new StringContent(requestBody, System.Text.Encoding.UTF8,
-                request.Content.Headers.ContentType?.MediaType ?? "application/json");
+            // Reading the body consumes the original content, so it is replaced with the same
+            // bytes under the same content headers (a multipart boundary among them); the log
+            // shows the bytes as UTF-8 text.
+            var requestBytes = await request.Content.ReadAsByteArrayAsync(cancellationToken);
+            requestBody = System.Text.Encoding.UTF8.GetString(requestBytes);
+            var requestContent = new ByteArrayContent(requestBytes);
+            foreach (var header in request.Content.Headers)
+                requestContent.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            request.Content = requestContent;
         }
 
         var reqLog = new System.Text.StringBuilder();
@@ -74,7 +77,7 @@ public class ApiLoggingHandler(ISettingsService settingsService) : DelegatingHan
             reqLog.AppendLine(ex.ToString());
             // The log is written before rethrowing, so failed exchanges get a file with an
             // "_error" suffix.
-            await File.WriteAllTextAsync(Path.Combine(LogFolder, fileName + "_error.log"), reqLog.ToString(), cancellationToken);
+            await File.WriteAllTextAsync(Path.Combine(LogFolder, fileName + "_error.log"), reqLog.ToString());
             throw;
         }
 
@@ -86,17 +89,14 @@ public class ApiLoggingHandler(ISettingsService settingsService) : DelegatingHan
         // For non-streaming responses, buffer the full body so we can log it
         if (response.Content.Headers.ContentType?.MediaType != "text/event-stream")
         {
-            var responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
-            reqLog.AppendLine(responseBody);
+            var responseBytes = await response.Content.ReadAsByteArrayAsync(cancellationToken);
+            reqLog.AppendLine(System.Text.Encoding.UTF8.GetString(responseBytes));
 
-            // Rebuild response content so downstream code can still read it
-            var newContent = new StringContent(responseBody, System.Text.Encoding.UTF8,
-                response.Content.Headers.ContentType?.MediaType ?? "application/json");
-            // Content-Type and Content-Length are skipped because the new StringContent sets its
-            // own, and a copied length could disagree with the re-encoded body.
+            // Rebuild response content from the same bytes and headers so downstream code can
+            // still read it, binary bodies included.
+            var newContent = new ByteArrayContent(responseBytes);
             foreach (var header in response.Content.Headers)
-                if (header.Key != "Content-Type" && header.Key != "Content-Length")
-                    newContent.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                newContent.Headers.TryAddWithoutValidation(header.Key, header.Value);
             response.Content = newContent;
         }
         else

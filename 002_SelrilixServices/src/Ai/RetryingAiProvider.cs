@@ -191,6 +191,7 @@ public class RetryingAiProvider : IAiProvider
         if (msg.Contains("500", StringComparison.Ordinal) ||
             msg.Contains("502", StringComparison.Ordinal) ||
             msg.Contains("503", StringComparison.Ordinal) ||
+            msg.Contains("504", StringComparison.Ordinal) ||
             msg.Contains("Service Unavailable", StringComparison.OrdinalIgnoreCase) ||
             msg.Contains("Internal Server Error", StringComparison.OrdinalIgnoreCase))
             return true;

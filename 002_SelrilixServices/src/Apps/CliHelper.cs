@@ -8,7 +8,8 @@ namespace Selrilix.Services.Apps;
 public static class CliHelper
 {
     /// <summary>
-    /// Runs a CLI command and returns stdout. Kills the process tree on cancellation or timeout.
+    /// Runs a CLI command and returns stdout. Kills the process tree on cancellation or timeout; a
+    /// non-zero exit code throws with the tool's error output.
     /// </summary>
     public static async Task<string> RunAsync(string exe, string args, CancellationToken ct, int timeoutMs = 60000)
     {
@@ -34,7 +35,9 @@ public static class CliHelper
             var stderrTask = process.StandardError.ReadToEndAsync(cts.Token);
             var stdout = await process.StandardOutput.ReadToEndAsync(cts.Token);
             await process.WaitForExitAsync(cts.Token);
-            await stderrTask;
+            var stderr = await stderrTask;
+            if (process.ExitCode != 0)
+                throw new InvalidOperationException($"{Path.GetFileName(exe)} exited with code {process.ExitCode}: {(string.IsNullOrWhiteSpace(stderr) ? stdout : stderr).Trim()}");
             return stdout;
         }
         catch (OperationCanceledException)
@@ -57,7 +60,7 @@ public static class CliHelper
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        var process = Process.Start(psi);
+        using var process = Process.Start(psi);
         return process?.Id ?? -1;
     }
 

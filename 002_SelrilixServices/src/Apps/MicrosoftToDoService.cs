@@ -83,10 +83,11 @@ public class MicrosoftToDoService : IMicrosoftToDoService, IOfficeToolService
 
         var response = await client.PostAsync(
             $"https://graph.microsoft.com/v1.0/me/todo/lists/{listId}/tasks", content, ct);
-        // The response body is returned whatever the status code, so a Graph error body still
-        // appears after "Task created.".
+        // A status Graph refuses with is an error result carrying Graph's error body.
         var result = await response.Content.ReadAsStringAsync(ct);
-        return new ToolResult(id, $"Task created.\n{result}");
+        return response.IsSuccessStatusCode
+            ? new ToolResult(id, $"Task created.\n{result}")
+            : new ToolResult(id, $"Error: {response.StatusCode}\n{result}", true);
     }
 
     private async Task<ToolResult> CompleteTaskAsync(string token, JsonElement args, string id, CancellationToken ct)
@@ -99,11 +100,11 @@ public class MicrosoftToDoService : IMicrosoftToDoService, IOfficeToolService
             JsonSerializer.Serialize(new { status = "completed" }),
             System.Text.Encoding.UTF8, "application/json");
 
-        // The PATCH response status is not read, so the success message is returned whenever the
-        // request itself completes.
-        await client.PatchAsync(
+        using var response = await client.PatchAsync(
             $"https://graph.microsoft.com/v1.0/me/todo/lists/{listId}/tasks/{taskId}", content, ct);
-        return new ToolResult(id, $"Task {taskId} completed.");
+        return response.IsSuccessStatusCode
+            ? new ToolResult(id, $"Task {taskId} completed.")
+            : new ToolResult(id, $"Error: {response.StatusCode}\n{await response.Content.ReadAsStringAsync(ct)}", true);
     }
 
     private async Task<ToolResult> ListListsAsync(string token, string id, CancellationToken ct)

@@ -57,7 +57,7 @@ public class TeamsService : ITeamsService
             JsonSerializer.Serialize(new { body = new { content = message } }),
             Encoding.UTF8, "application/json");
         var response = await client.PostAsync($"https://graph.microsoft.com/v1.0/chats/{chatId}/messages", content, ct);
-        return new(id, response.IsSuccessStatusCode ? "Message sent." : $"Error: {response.StatusCode}", false);
+        return new(id, response.IsSuccessStatusCode ? "Message sent." : $"Error: {response.StatusCode}", !response.IsSuccessStatusCode);
     }
 
     private async Task<ToolResult> ListChatsAsync(string token, string id, CancellationToken ct)
@@ -89,7 +89,9 @@ public class TeamsService : ITeamsService
             Encoding.UTF8, "application/json");
         var response = await client.PostAsync("https://graph.microsoft.com/v1.0/me/events", content, ct);
         var result = await response.Content.ReadAsStringAsync(ct);
-        return new(id, $"Meeting created.\n{result}", false);
+        return response.IsSuccessStatusCode
+            ? new(id, $"Meeting created.\n{result}", false)
+            : new(id, $"Error: {response.StatusCode}\n{result}", true);
     }
 
     private HttpClient CreateClient(string token)

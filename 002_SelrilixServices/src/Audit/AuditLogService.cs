@@ -90,11 +90,15 @@ public sealed class AuditLogService : IAuditLogService, IDisposable
                 // Rotation happens before the append, so a batch may push the file past the limit;
                 // it is rotated on the next flush.
                 RotateIfNeeded();
-                var entries = new List<string>();
-                while (_buffer.TryDequeue(out var entry))
-                    entries.Add(JsonSerializer.Serialize(entry, JsonOptions));
+                // Entries leave the buffer only once they are written, so a failed append keeps
+                // them for the next flush. Only this method dequeues, under the lock, so the first
+                // pending.Length entries are the ones written.
+                var pending = _buffer.ToArray();
+                var entries = pending.Select(entry => JsonSerializer.Serialize(entry, JsonOptions)).ToList();
                 if (entries.Count > 0)
                     File.AppendAllLines(AuditFilePath, entries);
+                for (var i = 0; i < pending.Length; i++)
+                    _buffer.TryDequeue(out _);
             }
             catch { }
         }

@@ -179,6 +179,11 @@ public class WebView2BrowserService : IBrowserService, IOfficeToolService
         catch (Exception ex)
         {
             DiagLog($"EnsureBrowserReadyAsync FAILED: {ex.GetType().Name}: {ex.Message}");
+            // The window of the failed attempt is closed, since the next call shows a new one.
+            var failedWindow = _window;
+            _window = null;
+            if (failedWindow != null)
+                _ = _dispatcher.InvokeAsync(() => { failedWindow.SetAppShutdown(); failedWindow.Close(); });
             throw;
         }
         finally

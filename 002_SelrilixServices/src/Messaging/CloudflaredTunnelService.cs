@@ -222,9 +222,11 @@ public class CloudflaredTunnelService
                 _logger.LogInformation("Cloudflare tunnel ready: {Url}", url);
                 return url;
             }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            catch (OperationCanceledException)
             {
+                // The started process is stopped whether the wait timed out or was cancelled.
                 StopTunnel();
+                if (ct.IsCancellationRequested) throw;
                 throw new TimeoutException(
                     $"cloudflared did not produce a tunnel URL within {30}s.");
             }

@@ -78,8 +78,18 @@ public class DiscordProvider : IMessagingProvider
             return Task.CompletedTask;
         };
 
-        await _client.LoginAsync(TokenType.Bot, token);
-        await _client.StartAsync();
+        try
+        {
+            await _client.LoginAsync(TokenType.Bot, token);
+            await _client.StartAsync();
+        }
+        catch
+        {
+            // A client that failed to log in is stopped and disposed here, since StopAsync is
+            // only called for a running provider.
+            await StopAsync();
+            throw;
+        }
 
         // Linked to the caller's token, so the wait also ends early if the caller cancels, which
         // is handled the same as a timeout.
@@ -154,13 +164,14 @@ public class DiscordProvider : IMessagingProvider
         {
             try
             {
-                var attachmentDir = Path.Combine(Path.GetTempPath(), "selrilix_attachments");
+                // Each download gets a folder of its own, so two files of the same name do not
+                // overwrite each other.
+                var attachmentDir = Path.Combine(Path.GetTempPath(), "selrilix_attachments", Guid.NewGuid().ToString("N"));
                 // GetFileName keeps only the last segment, so a sender-supplied name with
                 // directory parts cannot write outside the attachment folder.
                 var fileName = Path.GetFileName(attachment.Filename ?? string.Empty);
                 if (string.IsNullOrWhiteSpace(fileName) || fileName is "." or "..")
                     fileName = $"discord_{Guid.NewGuid():N}";
-                // Reusing a file name overwrites the earlier download in the shared temp folder.
                 attachmentPath = Path.Combine(attachmentDir, fileName);
                 Directory.CreateDirectory(attachmentDir);
 
@@ -170,6 +181,8 @@ public class DiscordProvider : IMessagingProvider
             }
             catch (Exception ex)
             {
+                // A failed download still raises the message, just without an attachment path.
+                attachmentPath = null;
                 _logger.LogWarning(ex, "Failed to download Discord attachment");
             }
         }

@@ -109,7 +109,7 @@ public class SignalProvider : IMessagingProvider
             // the parse.
             if (string.IsNullOrEmpty(jsonLine) || !jsonLine.StartsWith("{")) return;
 
-            var doc = System.Text.Json.JsonDocument.Parse(jsonLine);
+            using var doc = System.Text.Json.JsonDocument.Parse(jsonLine);
             var root = doc.RootElement;
             
             if (root.TryGetProperty("envelope", out var envelope))

@@ -98,7 +98,9 @@ public class TelegramProvider : IMessagingProvider
                     // Names reduced to empty, "." or ".." would resolve to the folder itself, so
                     // the generated name is used.
                     if (string.IsNullOrWhiteSpace(fn) || fn == "." || fn == "..") fn = fallbackName;
-                    attachmentPath = Path.Combine(Path.GetTempPath(), "selrilix_attachments", fn);
+                    // Each download gets a folder of its own, so two files of the same name do
+                    // not overwrite each other.
+                    attachmentPath = Path.Combine(Path.GetTempPath(), "selrilix_attachments", Guid.NewGuid().ToString("N"), fn);
                     Directory.CreateDirectory(Path.GetDirectoryName(attachmentPath)!);
 
                     await using var stream = System.IO.File.Create(attachmentPath);
@@ -108,6 +110,7 @@ public class TelegramProvider : IMessagingProvider
             catch (Exception ex)
             {
                 // A failed download still raises the message, just without an attachment path.
+                attachmentPath = null;
                 _logger.LogWarning(ex, "Failed to download Telegram attachment");
             }
         }

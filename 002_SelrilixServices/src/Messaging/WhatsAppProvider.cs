@@ -143,7 +143,9 @@ public class WhatsAppProvider : IMessagingProvider
                         if (mediaId is not null)
                             attachmentPath = await DownloadMediaAsync(mediaId);
 
-                        if (msg.TryGetProperty("caption", out var captionObj))
+                        // An image or document carries its caption inside its own object.
+                        if ((msg.TryGetProperty("image", out var media) || msg.TryGetProperty("document", out media))
+                            && media.TryGetProperty("caption", out var captionObj))
                         {
                             var caption = captionObj.GetString();
                             if (!string.IsNullOrEmpty(caption))
@@ -196,7 +198,8 @@ public class WhatsAppProvider : IMessagingProvider
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
 
         var payload = new { messaging_product = "whatsapp", to = chatId, type = "text", text = new { body = text } };
-        await http.PostAsJsonAsync($"{GraphApiBase}/{settings.WhatsAppPhoneNumberId}/messages", payload, ct);
+        using var response = await http.PostAsJsonAsync($"{GraphApiBase}/{settings.WhatsAppPhoneNumberId}/messages", payload, ct);
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task SendFileAsync(string chatId, string filePath, string? caption = null, CancellationToken ct = default)
@@ -213,12 +216,13 @@ public class WhatsAppProvider : IMessagingProvider
         form.Add(fileContent, "file", Path.GetFileName(filePath));
         form.Add(new StringContent("application/octet-stream"), "type");
 
-        var response = await http.PostAsync(
+        using var response = await http.PostAsync(
             $"{GraphApiBase}/{settings.WhatsAppPhoneNumberId}/media",
             form, ct);
 
         var mediaResponse = await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken: ct);
-        if (!mediaResponse.TryGetProperty("id", out var mediaIdProp)) return;
+        if (!mediaResponse.TryGetProperty("id", out var mediaIdProp))
+            throw new HttpRequestException($"WhatsApp media upload failed: {mediaResponse}");
 
         var payload = new
         {
@@ -227,7 +231,8 @@ public class WhatsAppProvider : IMessagingProvider
             type = "document",
             document = new { id = mediaIdProp.GetString(), caption = caption ?? Path.GetFileName(filePath), filename = Path.GetFileName(filePath) }
         };
-        await http.PostAsJsonAsync($"{GraphApiBase}/{settings.WhatsAppPhoneNumberId}/messages", payload, ct);
+        using var sent = await http.PostAsJsonAsync($"{GraphApiBase}/{settings.WhatsAppPhoneNumberId}/messages", payload, ct);
+        sent.EnsureSuccessStatusCode();
     }
 
     private static string MimeToExtension(string mimeType) => mimeType switch

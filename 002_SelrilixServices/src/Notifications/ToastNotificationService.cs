@@ -20,6 +20,8 @@ public class ToastNotificationService : INotificationService
     /// <summary>History store — max 200 entries, persisted to disk.</summary>
     private readonly List<NotificationHistoryItem> _history = [];
     private readonly object _historyLock = new();
+    // Taken around a whole save, so snapshots reach the file in the order they were taken.
+    private readonly object _saveLock = new();
 
     /// <summary>Completion sources for <see cref="SendWithActionsAsync"/>. Tapping an action resolves the matching source.</summary>
     private readonly ConcurrentDictionary<string, TaskCompletionSource<string?>> _pendingActions = new();
@@ -250,6 +252,9 @@ public class ToastNotificationService : INotificationService
             // ResolveAction. Tag/group are set on the compiled ToastNotification in the Show callback below.
             builder.AddArgument("action", "show_notifications");
             builder.AddArgument("notif_id", notifId);
+            // The tag comes back on a body tap, for NotificationClicked.
+            if (!string.IsNullOrEmpty(request.Tag))
+                builder.AddArgument("tag", request.Tag);
 
             var actions = request.Actions;
             if (actions is not null && actions.Count > 0)
@@ -441,6 +446,7 @@ public class ToastNotificationService : INotificationService
 
     private void SaveHistory()
     {
+        lock (_saveLock)
         try
         {
             List<NotificationDto> snapshot;

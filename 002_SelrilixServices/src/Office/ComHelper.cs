@@ -116,7 +116,10 @@ public static class ComHelper
             Marshal.ReleaseComObject(comObject);
     }
 
-    private static bool IsRunning(string progId)
+    /// <summary>
+    /// Whether the application is running; the reference taken to find out is released.
+    /// </summary>
+    public static bool IsRunning(string progId)
     {
         object? instance = TryGetActiveObject(progId);
         ReleaseCom(instance);

@@ -13,7 +13,7 @@ public class ExcelService : IExcelService, IOfficeToolService
 {
     public string ToolPrefix => "excel_";
 
-    public bool IsAvailable() => ComHelper.TryGetActiveObject("Excel.Application") != null;
+    public bool IsAvailable() => ComHelper.IsRunning("Excel.Application");
 
     public async Task<ToolResult> ExecuteToolAsync(ToolCall toolCall, CancellationToken cancellationToken = default)
     {

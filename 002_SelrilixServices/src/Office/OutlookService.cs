@@ -24,7 +24,7 @@ public class OutlookService : IOutlookService, IOfficeToolService
     /// </summary>
     public bool IsAvailable()
     {
-        return ComHelper.TryGetActiveObject("Outlook.Application") != null;
+        return ComHelper.IsRunning("Outlook.Application");
     }
 
     public async Task<ToolResult> ExecuteToolAsync(ToolCall toolCall, CancellationToken cancellationToken = default)
@@ -276,13 +276,14 @@ public class OutlookService : IOutlookService, IOfficeToolService
         var replyAll = args.TryGetProperty("reply_all", out var raEl) && raEl.GetBoolean();
 
         // The work runs in two separate STA calls with the confirmation awaited between them. The
-        // second pass locates the message by index again, so the reply goes to whatever sits at
-        // that position when the user confirms.
+        // second pass finds the message by the EntryID read in the first, so mail arriving while
+        // the user confirms cannot change which message is answered.
         return await Task.Run(async () =>
         {
             // Get original email info for confirmation
             string? originalSubject = null;
             string? originalSender = null;
+            string? originalEntryId = null;
             ComHelper.InvokeOnSta(() =>
             {
                 var app = ComHelper.GetActiveObjectOrThrow("Outlook.Application", "Outlook");
@@ -306,6 +307,7 @@ public class OutlookService : IOutlookService, IOfficeToolService
                             if (i != index) continue;
                             originalSubject = (string)item.Subject;
                             originalSender = (string)item.SenderName;
+                            originalEntryId = (string)item.EntryID;
                             break;
                         }
                         catch
@@ -354,13 +356,11 @@ public class OutlookService : IOutlookService, IOfficeToolService
                     items = inbox.Items;
                     items.Sort("[ReceivedTime]", true);
 
-                    var i = 0;
                     foreach (dynamic item in items)
                     {
                         try
                         {
-                            i++;
-                            if (i != index) continue;
+                            if ((string)item.EntryID != originalEntryId) continue;
 
                             dynamic? reply = null;
                             try

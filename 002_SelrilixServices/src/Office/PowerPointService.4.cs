@@ -59,10 +59,10 @@ public partial class PowerPointService : IPowerPointService, IOfficeToolService
                     {
                         try
                         {
-                            // Placeholder type 15 is accepted alongside 2; only the first match
-                            // gets the content.
+                            // The body (2) or, on the title layout, the subtitle (4) takes the
+                            // content; only the first match gets it.
                             if ((int)shape.PlaceholderFormat.Type == 2 ||
-                                (int)shape.PlaceholderFormat.Type == 15) // 2 = body placeholder
+                                (int)shape.PlaceholderFormat.Type == 4) // 2 = body, 4 = subtitle
                             {
                                 shape.TextFrame.TextRange.Text = content;
                                 // Each enumerated shape is released in its own finally, including

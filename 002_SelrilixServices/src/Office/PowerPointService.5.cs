@@ -61,9 +61,9 @@ namespace Selrilix.Services.Office
                         {
                             try
                             {
-                                // Placeholder types 2 and 15 are the ones accepted as the body;
-                                // only the first match is written, then the loop stops.
-                                if ((int)shape.PlaceholderFormat.Type == 2 || (int)shape.PlaceholderFormat.Type == 15)
+                                // The body (2) or subtitle (4) placeholder is the one accepted as
+                                // the content; only the first match is written, then the loop stops.
+                                if ((int)shape.PlaceholderFormat.Type == 2 || (int)shape.PlaceholderFormat.Type == 4)
                                 {
                                     shape.TextFrame.TextRange.Text = newContent;
                                     changes.Add($"content updated");

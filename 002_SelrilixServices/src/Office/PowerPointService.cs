@@ -12,8 +12,7 @@ public partial class PowerPointService : IPowerPointService, IOfficeToolService
 
     public bool IsAvailable()
     {
-        dynamic app = ComHelper.TryGetActiveObject("PowerPoint.Application");
-        return app != null;
+        return ComHelper.IsRunning("PowerPoint.Application");
     }
 
     public async Task<ToolResult> ExecuteToolAsync(ToolCall toolCall, CancellationToken cancellationToken = default)

@@ -17,7 +17,7 @@ public class WordService : IWordService
 
     public bool IsAvailable()
     {
-        return ComHelper.TryGetActiveObject("Word.Application") != null;
+        return ComHelper.IsRunning("Word.Application");
     }
 
     public async Task<ToolResult> ExecuteToolAsync(ToolCall toolCall, CancellationToken cancellationToken = default)

@@ -20,6 +20,7 @@ public class SchedulerService : ISchedulerService
     private readonly ISettingsService _settingsService;
     private System.Threading.Timer? _timer;
     private bool _running;
+    private int _ticking;
 
     public event EventHandler<SchedulerTaskFiredEventArgs>? TaskFired;
 
@@ -91,55 +92,65 @@ public class SchedulerService : ISchedulerService
     private async Task TickAsync()
     {
         if (!_running) return;
-        var now = DateTimeOffset.UtcNow;
-        List<ScheduledTask> tasksToFire;
-        lock (_lock)
+        // A tick whose handlers are still running holds the flag, so the next tick skips instead
+        // of firing the same due tasks again.
+        if (Interlocked.Exchange(ref _ticking, 1) == 1) return;
+        try
         {
-            // Due tasks are copied under the lock so handlers run without holding it; tasks added
-            // or removed meanwhile are not seen until the next tick.
-            tasksToFire = _tasks
-                .Where(t => t.IsEnabled && t.NextRun.HasValue && t.NextRun.Value <= now)
-                .ToList();
+            var now = DateTimeOffset.UtcNow;
+            List<ScheduledTask> tasksToFire;
+            lock (_lock)
+            {
+                // Due tasks are copied under the lock so handlers run without holding it; tasks added
+                // or removed meanwhile are not seen until the next tick.
+                tasksToFire = _tasks
+                    .Where(t => t.IsEnabled && t.NextRun.HasValue && t.NextRun.Value <= now)
+                    .ToList();
+            }
+
+            foreach (var task in tasksToFire)
+            {
+                var firedSuccessfully = false;
+                try
+                {
+                    firedSuccessfully = await FireTaskAsync(task);
+                }
+                catch
+                {
+                    // Continue to next task, don't break the whole scheduler loop
+                }
+
+                if (!firedSuccessfully)
+                {
+                    // Reschedule for next tick (15s) without incrementing LastRun
+                    task.NextRun = now.AddMilliseconds(15_000);
+                    continue;
+                }
+
+                // Task fired successfully
+                task.LastRun = now;
+
+                // One-time tasks are disabled after firing so they don't fire again.
+                if (task.TriggerType == TriggerType.OneShot)
+                {
+                    task.IsEnabled = false;
+                    task.NextRun = null;
+                }
+                else
+                {
+                    ComputeNextRun(task);
+                }
+            }
+
+            if (tasksToFire.Count > 0)
+            {
+                // Saving errors are ignored so one failed write doesn't stop later ticks.
+                try { await PersistAsync(); } catch { }
+            }
         }
-
-        foreach (var task in tasksToFire)
+        finally
         {
-            var firedSuccessfully = false;
-            try
-            {
-                firedSuccessfully = await FireTaskAsync(task);
-            }
-            catch
-            {
-                // Continue to next task, don't break the whole scheduler loop
-            }
-
-            if (!firedSuccessfully)
-            {
-                // Reschedule for next tick (15s) without incrementing LastRun
-                task.NextRun = now.AddMilliseconds(15_000);
-                continue;
-            }
-
-            // Task fired successfully
-            task.LastRun = now;
-
-            // One-time tasks are disabled after firing so they don't fire again.
-            if (task.TriggerType == TriggerType.OneShot)
-            {
-                task.IsEnabled = false;
-                task.NextRun = null;
-            }
-            else
-            {
-                ComputeNextRun(task);
-            }
-        }
-
-        if (tasksToFire.Count > 0)
-        {
-            // Saving errors are ignored so one failed write doesn't stop later ticks.
-            try { await PersistAsync(); } catch { }
+            Volatile.Write(ref _ticking, 0);
         }
     }
 
@@ -230,21 +241,24 @@ public class SchedulerService : ISchedulerService
                 }
             }
         }
-        catch { }
+        catch
+        {
+            // The list starts empty, and the next save would write over the unreadable file, so
+            // it is kept aside first.
+            try { File.Copy(path, path + ".bak", overwrite: true); } catch { }
+        }
     }
 
     private async Task PersistAsync(CancellationToken ct = default)
     {
         List<ScheduledTask> snapshot;
         lock (_lock) { snapshot = _tasks.ToList(); }
-        try
-        {
-            var dir = Path.GetDirectoryName(Constants.SchedulesFilePath);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            var json = JsonSerializer.Serialize(snapshot, JsonOptions);
-            // Writes the file directly, so a failure partway can leave it truncated.
-            await File.WriteAllTextAsync(Constants.SchedulesFilePath, json, ct);
-        }
-        catch { }
+        // A failed write reaches the caller, so a change that was not saved is not reported as
+        // done.
+        var dir = Path.GetDirectoryName(Constants.SchedulesFilePath);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+        var json = JsonSerializer.Serialize(snapshot, JsonOptions);
+        // Writes the file directly, so a failure partway can leave it truncated.
+        await File.WriteAllTextAsync(Constants.SchedulesFilePath, json, ct);
     }
 }

@@ -52,7 +52,7 @@ public class ElevenLabsTtsService : ITextToSpeechService, IDisposable
 
         // ResponseHeadersRead lets status checking happen before the body is read; a non-success
         // status throws before any playback starts.
-        var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();
 
         var audioStream = await response.Content.ReadAsStreamAsync(token);

@@ -49,7 +49,7 @@ public class OpenAiTtsService : ITextToSpeechService
 
         // Only headers are awaited here, and the body is then buffered fully in memory before
         // playback starts.
-        var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();
 
         var audioStream = await response.Content.ReadAsStreamAsync(token);

@@ -9,6 +9,7 @@ namespace Selrilix.Services.Voice;
 public class WindowsTtsService : ITextToSpeechService
 {
     private SpeechSynthesizer? _synthesizer;
+    private TaskCompletionSource? _speaking;
     private bool _disposed;
 
     public string Name => "windows";
@@ -16,11 +17,13 @@ public class WindowsTtsService : ITextToSpeechService
 
     public Task SpeakAsync(string text, CancellationToken ct = default)
     {
+        // A request cancelled before it starts says nothing.
+        if (ct.IsCancellationRequested) return Task.CompletedTask;
         StopSpeaking();
         _synthesizer = new SpeechSynthesizer();
         _synthesizer.SetOutputToDefaultAudioDevice();
 
-        var tcs = new TaskCompletionSource();
+        var tcs = _speaking = new TaskCompletionSource();
         _synthesizer.SpeakCompleted += (_, _) =>
         {
             IsSpeaking = false;
@@ -45,6 +48,8 @@ public class WindowsTtsService : ITextToSpeechService
 
     public void StopSpeaking()
     {
+        // The disposed synthesizer raises no SpeakCompleted, so its caller is released here.
+        _speaking?.TrySetResult();
         if (_synthesizer is not null)
         {
             _synthesizer.SpeakAsyncCancelAll();

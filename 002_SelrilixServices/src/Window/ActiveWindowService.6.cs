@@ -26,7 +26,7 @@ public partial class ActiveWindowService : IActiveWindowService
             items.Sort("[ReceivedTime]", true);
 
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine($"[Outlook Inbox — {inbox.Items.Count} total, showing 10 most recent]");
+            sb.AppendLine($"[Outlook Inbox — {items.Count} total, showing 10 most recent]");
 
             int shown = 0;
             foreach (dynamic? item in items)

@@ -1,3 +1,4 @@
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Services.Audit;
 
@@ -22,6 +23,21 @@ public class AuditLogTests
         // A new instance reads what the first one wrote.
         using var again = new AuditLogService();
         Assert.Equal(2, (await again.GetRecentAsync(1000)).Count(e => e.Source == source));
+    }
+
+    [Fact]
+    public async Task EntriesOfAFailedFlush_AreWrittenByTheNextOne()
+    {
+        var source = "test-" + Guid.NewGuid().ToString("N");
+        using var audit = new AuditLogService();
+        using (File.Open(Path.Combine(Constants.AppDataFolder, "audit.jsonl"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        {
+            await audit.LogAsync(new AuditEntry(DateTime.UtcNow, source, "write_file", "locked.txt"));
+            // The file is held by another process: the flush fails, and so does the read after it.
+            await Assert.ThrowsAsync<IOException>(() => audit.GetRecentAsync(1000));
+        }
+
+        Assert.Contains(await audit.GetRecentAsync(1000), e => e.Source == source);
     }
 
     [Fact]

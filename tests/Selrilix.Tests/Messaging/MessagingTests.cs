@@ -1,10 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Selrilix.Core;
 using Selrilix.Core.Models;
+using Selrilix.Core.Providers;
 using Selrilix.Core.Services;
 using Selrilix.Services.Security;
 using Selrilix.StandIns;
@@ -108,6 +110,24 @@ public class MessagingTests
         var sent = await MessagingSetup.WaitForAsync(() => chat.SentTo(chat.Owner), sent => sent.Count == 2);
 
         Assert.Equal(["first", "S.Messaging.RateLimited"], sent);
+    }
+
+    [Fact]
+    public async Task WhatsApp_AnImagesCaptionIsItsText_AndARefusedSendThrows()
+    {
+        await using var messaging = await MessagingSetup.StartAsync("whatsapp");
+        var chat = messaging.Chat;
+        var settings = messaging.Tools.Services.GetRequiredService<ISettingsService>().Current;
+
+        using var meta = new HttpClient();
+        var image = new { entry = new[] { new { changes = new[] { new { value = new { messages = new[] { new { from = chat.Owner, image = new { id = "unknown-media", caption = "reply Nice photo" } } } } } } } } };
+        (await meta.PostAsJsonAsync($"http://127.0.0.1:{settings.WhatsAppWebhookPort}/webhook", image)).EnsureSuccessStatusCode();
+        var answers = await MessagingSetup.WaitForAsync(() => chat.SentTo(chat.Owner), sent => sent.Count > 0);
+        settings.WhatsAppAccessToken = messaging.Tools.Services.GetRequiredService<DpapiProtector>().Protect("expired");
+        var provider = messaging.Tools.Services.GetServices<IMessagingProvider>().Single(p => p.Name == "whatsapp");
+
+        Assert.Equal(["Nice photo"], answers);
+        await Assert.ThrowsAsync<HttpRequestException>(() => provider.SendTextAsync(chat.Owner, "Hello"));
     }
 
     [Fact]

@@ -97,6 +97,14 @@ public class SetupServiceTests
         var linked = await setup.WaitForLinkingCompleteAsync(process!, TimeSpan.FromSeconds(30));
         var test = await setup.TestConnectionAsync(phone, "+420111222333", "Test from the wizard");
         var unlinked = await setup.TestConnectionAsync("+420999999999", "+420111222333", "Test from the wizard");
+        // Closing the wizard while the QR code is shown ends the link: a later scan reaches nobody.
+        var (_, _, closed, _) = await setup.StartLinkingAsync();
+        var cancelled = await setup.WaitForLinkingCompleteAsync(closed!, TimeSpan.FromSeconds(30), new CancellationTokenSource(300).Token);
+        var lateScan = Path.Combine(Constants.SignalCliDataFolder, "link-scanned.txt");
+        await File.WriteAllTextAsync(lateScan, "+420999999999");
+        await Task.Delay(1000);
+        var scanTaken = !File.Exists(lateScan);
+        File.Delete(lateScan);
 
         Assert.True(ready.Success, ready.Error);
         Assert.True(started, error);
@@ -106,5 +114,7 @@ public class SetupServiceTests
         Assert.Equal(["Test from the wizard"], MessagingSetup.SignalSent(phone, "+420111222333"));
         Assert.False(unlinked.Success);
         Assert.Contains("not registered", unlinked.Error);
+        Assert.False(cancelled.Success);
+        Assert.False(scanTaken);
     }
 }

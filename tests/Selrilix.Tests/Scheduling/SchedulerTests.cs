@@ -19,7 +19,10 @@ public class SchedulerTests
         scheduler.TaskFired += (_, e) =>
         {
             fired.Enqueue(e.Task.Name);
-            e.RegisterHandler(Task.FromResult(true));
+            // The one-shot's handler outlasts the next 15-second tick, which must not fire it again.
+            e.RegisterHandler(e.Task.TriggerType == TriggerType.OneShot
+                ? Task.Delay(17_000).ContinueWith(_ => true)
+                : Task.FromResult(true));
             if (e.Task.TriggerType == TriggerType.Recurring)
                 recurringFired.TrySetResult();
         };

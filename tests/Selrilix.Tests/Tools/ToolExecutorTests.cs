@@ -170,7 +170,9 @@ public class ToolExecutorTests
         await File.WriteAllBytesAsync(wav, MakeWav(sampleRate: 8000, seconds: 2));
 
         var info = await tools.RunAsync("ffmpeg_info", new { path = wav });
+        var missing = await tools.RunAsync("ffmpeg_convert", new { input = tools.PathOf("missing.wav"), output = tools.PathOf("out.mp3") });
 
+        Assert.True(missing.IsError, missing.Content);
         var stream = JsonDocument.Parse(info.Content).RootElement.GetProperty("streams")[0];
         Assert.Equal("pcm_s16le", stream.GetProperty("codec_name").GetString());
         Assert.Equal("8000", stream.GetProperty("sample_rate").GetString());
@@ -205,7 +207,15 @@ public class ToolExecutorTests
         var tasks = await tools.RunAsync("todo_list_tasks", new { list_id = listId });
         var sent = await tools.RunAsync("teams_send_message", new { chat_id = "48:notes", message = "Hello from Selrilix" });
         var lost = await tools.RunAsync("teams_send_message", new { chat_id = "19:no-such-chat", message = "Hello" });
+        // What Graph refuses is reported as an error.
+        var noList = await tools.RunAsync("todo_create_task", new { list_id = "no-such-list", title = "Lost" });
+        var noTask = await tools.RunAsync("todo_complete_task", new { list_id = listId, task_id = "no-such-task" });
+        var badDate = await tools.RunAsync("teams_create_meeting", new { subject = "Sync", start_time = "tomorrow", end_time = "later" });
 
+        Assert.True(noList.IsError, noList.Content);
+        Assert.True(noTask.IsError, noTask.Content);
+        Assert.True(badDate.IsError, badDate.Content);
+        Assert.True(lost.IsError);
         Assert.StartsWith("Task created.", created.Content);
         var task = Assert.Single(JsonDocument.Parse(tasks.Content).RootElement.GetProperty("value").EnumerateArray());
         Assert.Equal("Buy milk", task.GetProperty("title").GetString());

@@ -131,9 +131,10 @@ public class SignalSetupService(IHttpClientFactory httpClientFactory, ILogger<Si
                 ? (true, phone, string.Empty)
                 : (false, string.Empty, "Linked but couldn't determine phone number.");
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
-            try { linkProcess.Kill(); } catch { }
+            // Timeout and the caller's cancellation both end the link process.
+            try { linkProcess.Kill(entireProcessTree: true); } catch { }
             return (false, string.Empty, "Timeout — QR code was not scanned.");
         }
         finally
@@ -205,13 +206,24 @@ public class SignalSetupService(IHttpClientFactory httpClientFactory, ILogger<Si
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
 
-            string stdout = await proc.StandardOutput.ReadToEndAsync(cts.Token);
-            string stderr = await proc.StandardError.ReadToEndAsync(cts.Token);
-            await proc.WaitForExitAsync(cts.Token);
+            try
+            {
+                // Both pipes are read at once, so a full stderr cannot block signal-cli while
+                // stdout is awaited.
+                var stderrTask = proc.StandardError.ReadToEndAsync(cts.Token);
+                string stdout = await proc.StandardOutput.ReadToEndAsync(cts.Token);
+                string stderr = await stderrTask;
+                await proc.WaitForExitAsync(cts.Token);
 
-            return proc.ExitCode == 0
-                ? (true,  stdout, string.Empty)
-                : (false, stdout, stderr);
+                return proc.ExitCode == 0
+                    ? (true,  stdout, string.Empty)
+                    : (false, stdout, stderr);
+            }
+            catch (OperationCanceledException)
+            {
+                try { proc.Kill(entireProcessTree: true); } catch { }
+                throw;
+            }
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex) { return (false, string.Empty, ex.Message); }
