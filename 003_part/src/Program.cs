@@ -34,14 +34,17 @@ class Program
                 {
                     // Move the running exe aside first, then put the pending file in its place;
                     // Windows allows renaming a running image but not overwriting it. If the
-                    // second move fails, no exe is left under the original name until the .old
-                    // file is restored.
+                    // second move fails, the running exe is moved back, so an updater stays under
+                    // the original name and the pending file is tried again on the next start.
                     try
                     {
                         File.Move(thisExePath, oldExe);
                         File.Move(pendingExe, thisExePath);
                     }
-                    catch { }
+                    catch
+                    {
+                        try { if (!File.Exists(thisExePath) && File.Exists(oldExe)) File.Move(oldExe, thisExePath); } catch { }
+                    }
                 }
             }
         }

@@ -1452,17 +1452,18 @@ public partial class App : Application
         e.SetObserved();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // Unregister user preference handler to prevent memory leak
         Microsoft.Win32.SystemEvents.UserPreferenceChanged -= OnUserPreferenceChanged;
 
         // Dispose synchronous resources immediately
         try { _pipeCts?.Cancel(); _pipeCts?.Dispose(); } catch { }
-        // The mutex was acquired on the UI thread, and ReleaseMutex must run on the owning thread.
-        // It is released here, before the first await in this method, so any continuation that
-        // might resume elsewhere cannot affect it. If this instance never owned the mutex, the
-        // call throws and the catch absorbs it.
+        // The mutex was acquired on the UI thread, and ReleaseMutex must run on the owning thread,
+        // which this method stays on. If this instance never owned the mutex, the call throws and
+        // the catch absorbs it.
+        // The dispatcher is shutting down and no await would resume, so the asynchronous stops
+        // below are waited for on the thread pool, where they need no dispatcher.
         try { _singleInstanceMutex?.ReleaseMutex(); _singleInstanceMutex?.Dispose(); } catch { }
 
         // Stop periodic license checks
@@ -1489,7 +1490,7 @@ public partial class App : Application
         var schedulerService = _host?.Services.GetService(typeof(ISchedulerService)) as ISchedulerService;
         if (schedulerService != null)
         {
-            try { await schedulerService.StopAsync(); } catch { }
+            try { Task.Run(() => schedulerService.StopAsync()).GetAwaiter().GetResult(); } catch { }
         }
 
         var pluginEventService = _host?.Services.GetService(typeof(IPluginEventService)) as IDisposable;
@@ -1503,7 +1504,7 @@ public partial class App : Application
         var messagingService = _host?.Services.GetService(typeof(MessagingService)) as MessagingService;
         if (messagingService != null)
         {
-            try { await messagingService.StopAsync(); } catch { }
+            try { Task.Run(() => messagingService.StopAsync()).GetAwaiter().GetResult(); } catch { }
         }
 
         var browserRouter = _host?.Services.GetService(typeof(BrowserServiceRouter)) as BrowserServiceRouter;
@@ -1527,10 +1528,10 @@ public partial class App : Application
             {
                 // Settings are saved before the host is disposed, because disposing the host
                 // disposes the settings service.
-                try { await settings.SaveAsync(); } catch { }
+                try { Task.Run(() => settings.SaveAsync()).GetAwaiter().GetResult(); } catch { }
             }
 
-            await _host.StopAsync();
+            Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
             _host.Dispose();
         }
 

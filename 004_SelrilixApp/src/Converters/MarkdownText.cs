@@ -78,7 +78,8 @@ public static partial class MarkdownTextBehavior
             {
                 var url = match.Groups["url"].Value;
                 var link = CreateStyledHyperlink(textBlock, url);
-                link.NavigateUri = new Uri(url);
+                // Text that only looks like an address (e.g. a bad port) stays an inert link.
+                link.NavigateUri = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri : null;
                 link.RequestNavigate += (_, args) =>
                 {
                     try
@@ -111,7 +112,7 @@ public static partial class MarkdownTextBehavior
                 {
                     var codeLink = CreateStyledHyperlink(textBlock, content);
                     codeLink.FontFamily = new FontFamily("Cascadia Code, Consolas, Courier New");
-                    codeLink.NavigateUri = new Uri(content);
+                    codeLink.NavigateUri = Uri.TryCreate(content, UriKind.Absolute, out var codeUri) ? codeUri : null;
                     codeLink.RequestNavigate += (_, args) =>
                     {
                         try
@@ -345,7 +346,7 @@ public static partial class MarkdownTextBehavior
                 var link = CreateStyledHyperlink(textBlock, url);
                 if (fontWeight.HasValue) link.FontWeight = fontWeight.Value;
                 if (fontStyle.HasValue) link.FontStyle = fontStyle.Value;
-                link.NavigateUri = new Uri(url);
+                link.NavigateUri = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri : null;
                 link.RequestNavigate += (_, args) =>
                 {
                     try

@@ -36,8 +36,9 @@ internal static class EmojiImageProvider
         if (string.IsNullOrEmpty(codepoints))
             return null;
 
-        // 1. Check memory cache
-        if (MemoryCache.TryGetValue(codepoints, out var cached) && cached != null)
+        // 1. Check memory cache; a bitmap is decoded for its size, so the size is part of the key.
+        string memoryKey = $"{codepoints}@{size}";
+        if (MemoryCache.TryGetValue(memoryKey, out var cached) && cached != null)
             return cached;
 
         // 2. Check disk cache
@@ -47,7 +48,7 @@ internal static class EmojiImageProvider
             try
             {
                 var img = LoadFromFile(cachedPath, size);
-                MemoryCache[codepoints] = img;
+                MemoryCache[memoryKey] = img;
                 return img;
             }
             catch

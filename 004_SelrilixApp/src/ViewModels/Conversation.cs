@@ -19,6 +19,8 @@ public partial class Conversation : ObservableObject
     public int UserMessageCount { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public DateTime LastMessageAt { get; set; } = DateTime.UtcNow;
+    /// <summary>The messaging channel the conversation came from, kept through FromData and ToData.</summary>
+    public string? Source { get; set; }
 
     /// <summary>
     /// History is what gets persisted and sent to the model, while Bubbles is only what the view
@@ -61,6 +63,7 @@ public partial class Conversation : ObservableObject
         UserMessageCount = UserMessageCount,
         CreatedAt = CreatedAt,
         LastMessageAt = LastMessageAt,
+        Source = Source,
     };
 
     /// <summary>
@@ -76,6 +79,7 @@ public partial class Conversation : ObservableObject
             UserMessageCount = data.UserMessageCount,
             CreatedAt = data.CreatedAt,
             LastMessageAt = data.LastMessageAt,
+            Source = data.Source,
         };
 
         foreach (var msg in data.History)

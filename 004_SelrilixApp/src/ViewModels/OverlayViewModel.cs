@@ -754,6 +754,7 @@ public partial class OverlayViewModel : ObservableObject
         }
         catch (OperationCanceledException) when (conv.Cts?.IsCancellationRequested != true)
         {
+            conv.History.RemoveAt(conv.History.Count - 1);
             if (bubbleAdded && streamingBubble != null)
                 conv.Bubbles.Remove(streamingBubble);
             SetConv(conv, c => { c.ErrorMessage = Loc.Get("S.Error.Timeout"); c.HasError = true; });
@@ -787,7 +788,8 @@ public partial class OverlayViewModel : ObservableObject
                 tokenBuffer.Clear();
 
                 // Unlike the first attempt, the bubble is added as soon as the first token
-                // arrives, marshalled to the UI thread under the buffer lock. bubbleAdded is set
+                // arrives, queued to the UI thread under the buffer lock without waiting for it,
+                // since the flush timer takes the same lock on that thread. bubbleAdded is set
                 // before the dispatch so that only one add is ever queued.
                 var retryOnToken = new System.Action<string>(token =>
                 {
@@ -797,7 +799,7 @@ public partial class OverlayViewModel : ObservableObject
                         if (!bubbleAdded)
                         {
                             bubbleAdded = true;
-                            System.Windows.Application.Current.Dispatcher.Invoke(() => conv.Bubbles.Add(streamingBubble));
+                            System.Windows.Application.Current.Dispatcher.BeginInvoke(() => conv.Bubbles.Add(streamingBubble));
                         }
                     }
                 });

@@ -92,8 +92,9 @@ public partial class SettingsViewModel : ObservableObject
 
             ((App)Application.Current).RestartApp(true);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MessageBox.Show(ex.Message, "Selrilix", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -413,7 +414,10 @@ public partial class SettingsViewModel : ObservableObject
             // outside these collections.
             await LoadMemoryAsync();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "Selrilix", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         finally
         {
             IsRegeneratingMemory = false;

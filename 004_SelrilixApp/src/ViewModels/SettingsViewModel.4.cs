@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Selrilix.Core.Models;
@@ -237,10 +238,11 @@ public partial class SettingsViewModel : ObservableObject
             await _pluginService.RemovePluginAsync(name);
             await RefreshPluginsAsync();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Any failure is dropped and the plugin list is not refreshed.
-            return;
+            // The list is reloaded to show what is really installed, and the failure is shown.
+            await RefreshPluginsAsync();
+            MessageBox.Show(ex.Message, "Selrilix", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -258,13 +260,16 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             // Results are cleared inside the try, so a failed search leaves the list empty rather
-            // than stale.
+            // than stale, with the failure in the status line.
             RepoResults.Clear();
             var entries = await _pluginRepositoryService.SearchAsync(query);
             foreach (var e in entries)
                 RepoResults.Add(e);
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            RepoInstallStatus = $"Failed: {ex.Message}";
+        }
         finally
         {
             // The searching flag is reset on success and on failure.

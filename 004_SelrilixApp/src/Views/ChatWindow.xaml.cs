@@ -33,7 +33,8 @@ public partial class ChatWindow : Window
         _settingsService = settingsService;
         DataContext = _viewModel;
 
-        _viewModel.ActiveConversation.Bubbles.CollectionChanged += OnChatHistoryChanged;
+        _subscribedConversation = _viewModel.ActiveConversation;
+        _subscribedConversation.Bubbles.CollectionChanged += OnChatHistoryChanged;
         _viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         // Opacity is reapplied on every show, and the placeholder animation restarts each time the

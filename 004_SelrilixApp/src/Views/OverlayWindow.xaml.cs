@@ -250,10 +250,10 @@ namespace Selrilix.App.Views
 
             if (GetCursorPos(out POINT cursorPos))
             {
-                // The edge zone uses the primary screen's centre and raw cursor pixels;
-                // PrimaryScreenWidth is in device-independent units, so on a scaled display the
-                // ±150 band sits away from true centre.
-                double screenCenterX = System.Windows.SystemParameters.PrimaryScreenWidth / 2;
+                // The edge zone uses the primary screen's centre in raw cursor pixels;
+                // PrimaryScreenWidth is in device-independent units, so it is scaled to pixels.
+                double screenCenterX = System.Windows.SystemParameters.PrimaryScreenWidth
+                    * System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX / 2;
 
                 // 鼠标在屏幕最顶端 & 在中心±150px 范围内
                 bool inEdgeZone = cursorPos.Y <= EdgeZoneHeight &&
@@ -654,8 +654,8 @@ namespace Selrilix.App.Views
                 _hideDelayTimer?.Stop();
                 _hideDelayTimer = null;
                 // State is checked again when the timer fires, since the window may have been
-                // hidden, reshown or become busy during the delay.
-                if (!_isShowing || _isAnimating) return;
+                // hidden, reshown, activated again or become busy during the delay.
+                if (!_isShowing || _isAnimating || IsActive) return;
                 // 处理中的请求不关闭浮窗
                 if (_viewModel.IsLoading || _viewModel.IsRecording || _viewModel.IsExecutingTool) return;
                 AnimateHide();

@@ -149,8 +149,8 @@ public class DiscordSetupViewModel : IWizardViewModel
         if (!string.IsNullOrEmpty(_token))
             passwordBox.Password = _token;
         // _token is the only copy of the input. Verify, detection and the test all read it rather
-        // than the control.
-        passwordBox.PasswordChanged += (s, _) => _token = ((PasswordBox)s!).Password;
+        // than the control. An edited token is no longer the verified one.
+        passwordBox.PasswordChanged += (s, _) => { _token = ((PasswordBox)s!).Password; _botName = string.Empty; };
         panel.Children.Add(passwordBox);
 
         // Verify Button
@@ -256,6 +256,7 @@ public class DiscordSetupViewModel : IWizardViewModel
             // A new detection cancels any wait still running, so only the latest one owns _cts.
             // Cancel() uses the same source to stop a pending wait when the wizard closes.
             _cts?.Cancel();
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
 
             // Waits up to 120 seconds for the owner to send the bot a direct message. On failure

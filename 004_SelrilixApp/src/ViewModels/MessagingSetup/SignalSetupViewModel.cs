@@ -139,8 +139,10 @@ public class SignalSetupViewModel : IWizardViewModel
 
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
+            // Kept, because closing the wizard sets _cts to null while the link is awaited.
+            var token = _cts.Token;
 
-            var (success, qrLink, process, error) = await _setupService.StartLinkingAsync("Selrilix", _cts.Token);
+            var (success, qrLink, process, error) = await _setupService.StartLinkingAsync("Selrilix", token);
 
             if (success && !string.IsNullOrEmpty(qrLink))
             {
@@ -173,7 +175,7 @@ public class SignalSetupViewModel : IWizardViewModel
 
                 // Wait for user to scan
                 var (linked, phone, linkError) = await _setupService.WaitForLinkingCompleteAsync(
-                    process, TimeSpan.FromMinutes(2), _cts.Token);
+                    process, TimeSpan.FromMinutes(2), token);
 
                 _linkProcess = null;
                 progress.Visibility = Visibility.Collapsed;

@@ -124,8 +124,9 @@ public class TelegramSetupViewModel : IWizardViewModel
         if (!string.IsNullOrEmpty(_token))
             passwordBox.Password = _token;
         // The token lives only in this field. The step is rebuilt each time it is shown, so the
-        // saved value is written back into the new box above.
-        passwordBox.PasswordChanged += (s, _) => _token = ((PasswordBox)s).Password;
+        // saved value is written back into the new box above. An edited token is no longer the
+        // verified one.
+        passwordBox.PasswordChanged += (s, _) => { _token = ((PasswordBox)s).Password; _botName = string.Empty; };
         panel.Children.Add(passwordBox);
 
         var verifyPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
@@ -147,8 +148,7 @@ public class TelegramSetupViewModel : IWizardViewModel
             statusLabel.Text = Helpers.Loc.Get("S.Wizard.Verifying");
             statusLabel.Foreground = (Brush)Application.Current.FindResource("SettingsSecondaryForeground");
             // This validates whatever _token holds at the moment of the click. Editing the box
-            // afterwards does not clear _botName, so a later Next can go ahead on a stale
-            // verification.
+            // afterwards clears _botName, so a later Next checks the edited token.
             var (success, botName, error) = await _setupService.ValidateTokenAsync(_token);
             if (success)
             {

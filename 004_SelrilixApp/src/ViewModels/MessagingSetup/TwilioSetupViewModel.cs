@@ -122,7 +122,8 @@ public class TwilioSetupViewModel : IWizardViewModel
             Width = 350,
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        accountSidBox.TextChanged += (s, _) => _accountSid = ((TextBox)s).Text;
+        // Edited credentials are no longer the verified ones.
+        accountSidBox.TextChanged += (s, _) => { _accountSid = ((TextBox)s).Text; _accountName = string.Empty; };
         panel.Children.Add(accountSidBox);
 
         panel.Children.Add(new TextBlock { Text = "Auth Token", Style = (Style)Application.Current.FindResource("WizardFieldLabel") });
@@ -135,7 +136,7 @@ public class TwilioSetupViewModel : IWizardViewModel
         // step.
         if (!string.IsNullOrEmpty(_authToken))
             passwordBox.Password = _authToken;
-        passwordBox.PasswordChanged += (s, _) => _authToken = ((PasswordBox)s).Password;
+        passwordBox.PasswordChanged += (s, _) => { _authToken = ((PasswordBox)s).Password; _accountName = string.Empty; };
         panel.Children.Add(passwordBox);
 
         var verifyButton = new Button
@@ -220,11 +221,11 @@ public class TwilioSetupViewModel : IWizardViewModel
             Width = 100,
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        // Text that does not parse as an int leaves the previous port in place, so clearing the
-        // box keeps the last valid value. No range check is made, so e.g. 0 or 70000 is accepted.
+        // Text that is not a port number (1 to 65535) leaves the previous port in place, so
+        // clearing the box keeps the last valid value.
         portBox.TextChanged += (s, _) =>
         {
-            if (int.TryParse(((TextBox)s).Text, out int p)) _webhookPort = p;
+            if (int.TryParse(((TextBox)s).Text, out int p) && p is > 0 and <= 65535) _webhookPort = p;
         };
         panel.Children.Add(portBox);
 
@@ -372,8 +373,7 @@ public class TwilioSetupViewModel : IWizardViewModel
         switch (_currentStep)
         {
             // A successful Verify click sets _accountName, so Next skips a second network check.
-            // Editing the SID or token afterwards does not clear _accountName, so stale
-            // verification still lets Next pass.
+            // Editing the SID or token afterwards clears _accountName, so Next checks them again.
             case 1:
                 if (string.IsNullOrEmpty(_accountName))
                 {

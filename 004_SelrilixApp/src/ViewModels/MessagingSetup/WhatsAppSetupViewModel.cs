@@ -118,12 +118,13 @@ public class WhatsAppSetupViewModel : IWizardViewModel
         // returns to this step.
         if (!string.IsNullOrEmpty(_accessToken))
             tokenBox.Password = _accessToken;
-        tokenBox.PasswordChanged += (s, _) => _accessToken = ((PasswordBox)s).Password;
+        // Edited credentials are no longer the verified ones.
+        tokenBox.PasswordChanged += (s, _) => { _accessToken = ((PasswordBox)s).Password; _phoneDisplay = string.Empty; };
         sp.Children.Add(tokenBox);
 
         sp.Children.Add(new TextBlock { Text = Loc.Get("S.Wizard.WhatsApp.PhoneNumberId"), Style = (Style)Application.Current.FindResource("WizardFieldLabel") });
         var phoneBox = new TextBox { Style = (Style)Application.Current.FindResource("FluentTextBox"), Text = _phoneNumberId, Width = 250, HorizontalAlignment = HorizontalAlignment.Left };
-        phoneBox.TextChanged += (s, _) => _phoneNumberId = ((TextBox)s).Text;
+        phoneBox.TextChanged += (s, _) => { _phoneNumberId = ((TextBox)s).Text; _phoneDisplay = string.Empty; };
         sp.Children.Add(phoneBox);
 
         var verifyBtnRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
@@ -197,7 +198,7 @@ public class WhatsAppSetupViewModel : IWizardViewModel
         var portBox = new TextBox { Style = (Style)Application.Current.FindResource("FluentTextBox"), Text = _webhookPort.ToString(), Width = 100, HorizontalAlignment = HorizontalAlignment.Left };
         // Non-numeric or partial input leaves the previous port in place; e.g. clearing the box
         // keeps 5050.
-        portBox.TextChanged += (s, _) => { if (int.TryParse(((TextBox)s).Text, out int p)) _webhookPort = p; };
+        portBox.TextChanged += (s, _) => { if (int.TryParse(((TextBox)s).Text, out int p) && p is > 0 and <= 65535) _webhookPort = p; };
         sp.Children.Add(portBox);
 
         sp.Children.Add(new TextBlock { Text = Loc.Get("S.Wizard.WhatsApp.WebhookUrl"), Style = (Style)Application.Current.FindResource("WizardFieldLabel") });
