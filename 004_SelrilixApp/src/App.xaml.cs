@@ -1462,8 +1462,6 @@ public partial class App : Application
         // The mutex was acquired on the UI thread, and ReleaseMutex must run on the owning thread,
         // which this method stays on. If this instance never owned the mutex, the call throws and
         // the catch absorbs it.
-        // The dispatcher is shutting down and no await would resume, so the asynchronous stops
-        // below are waited for on the thread pool, where they need no dispatcher.
         try { _singleInstanceMutex?.ReleaseMutex(); _singleInstanceMutex?.Dispose(); } catch { }
 
         // Stop periodic license checks
@@ -1486,7 +1484,8 @@ public partial class App : Application
         hotkeyService?.Stop();
         (hotkeyService as IDisposable)?.Dispose();
 
-        // Stop background services
+        // Stop background services. The dispatcher is shutting down and no await would resume, so
+        // the asynchronous stops here and below are waited for on the thread pool.
         var schedulerService = _host?.Services.GetService(typeof(ISchedulerService)) as ISchedulerService;
         if (schedulerService != null)
         {

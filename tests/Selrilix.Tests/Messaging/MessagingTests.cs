@@ -126,8 +126,12 @@ public class MessagingTests
         settings.WhatsAppAccessToken = messaging.Tools.Services.GetRequiredService<DpapiProtector>().Protect("expired");
         var provider = messaging.Tools.Services.GetServices<IMessagingProvider>().Single(p => p.Name == "whatsapp");
 
+        var file = messaging.Tools.PathOf("notes.txt");
+        await File.WriteAllTextAsync(file, "notes");
+
         Assert.Equal(["Nice photo"], answers);
         await Assert.ThrowsAsync<HttpRequestException>(() => provider.SendTextAsync(chat.Owner, "Hello"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => provider.SendFileAsync(chat.Owner, file));
     }
 
     [Fact]
@@ -161,7 +165,7 @@ public class MessagingTests
         var stream = new Uri($"ws://127.0.0.1:{settings.TwilioWebhookPort}/voice/media-stream");
         string allowed, rejected, unlisted;
         ToolResult call, history;
-        HttpResponseMessage unsigned;
+        HttpResponseMessage unsigned, unsignedStatus;
         Exception? unsignedStream;
         using var signedStream = new ClientWebSocket();
         try
@@ -177,6 +181,8 @@ public class MessagingTests
             using var http = new HttpClient();
             unsigned = await http.PostAsync($"http://127.0.0.1:{settings.TwilioWebhookPort}/voice/incoming",
                 new FormUrlEncodedContent(new Dictionary<string, string> { ["CallSid"] = "CA1", ["From"] = chat.Owner }));
+            unsignedStatus = await http.PostAsync($"http://127.0.0.1:{settings.TwilioWebhookPort}/voice/status",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["CallSid"] = "CA1", ["CallStatus"] = "completed" }));
             using var notSigned = new ClientWebSocket();
             unsignedStream = await Record.ExceptionAsync(() => notSigned.ConnectAsync(stream, default));
             signedStream.Options.SetRequestHeader("X-Twilio-Signature",
@@ -198,6 +204,7 @@ public class MessagingTests
         Assert.Contains("<Parameter name=\"caller\" value=\"+420111222333\" />", allowed);
         Assert.Contains("<Reject reason=\"rejected\" />", rejected);
         Assert.Equal(HttpStatusCode.Forbidden, unsigned.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, unsignedStatus.StatusCode);
         Assert.IsType<WebSocketException>(unsignedStream);
         Assert.Equal(WebSocketState.Closed, signedStream.State);
         Assert.Contains("<Reject reason=\"rejected\" />", unlisted);
