@@ -547,26 +547,9 @@ public class MessagingService
             "discord" => msg.SenderId == settings.DiscordOwnerUserId,
             "signal" => msg.SenderId == settings.SignalOwnerNumber,
             "whatsapp" => msg.SenderId == settings.WhatsAppOwnerNumber,
-            "twilio" => IsTwilioCallerAuthorized(msg.SenderId, settings),
+            "twilio" => TwilioVoiceProvider.IsCallerAllowed(msg.SenderId, settings),
             _ => false,
         };
-    }
-
-    private static bool IsTwilioCallerAuthorized(string senderId, AppSettings settings)
-    {
-        if (string.IsNullOrWhiteSpace(settings.TwilioAllowedCallers))
-            return false;
-
-        var allowed = settings.TwilioAllowedCallers
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-
-        var normalized = NormalizeTwilioPhone(senderId);
-        return allowed.Any(a => NormalizeTwilioPhone(a) == normalized);
-    }
-
-    private static string NormalizeTwilioPhone(string phone)
-    {
-        return phone.Replace(" ", "").Replace("-", "").Replace("(", "").Replace(")", "");
     }
 
     /// <summary>

@@ -682,7 +682,10 @@ public class TwilioVoiceProvider : IMessagingProvider
             Encoding.ASCII.GetBytes(ctx.Request.Headers["X-Twilio-Signature"].ToString()));
     }
 
-    private bool IsCallerAllowed(string callerNumber, AppSettings settings)
+    /// <summary>
+    /// The allowed-callers rule, also used by MessagingService for what a call brings into the chat.
+    /// </summary>
+    internal static bool IsCallerAllowed(string callerNumber, AppSettings settings)
     {
         if (string.IsNullOrWhiteSpace(settings.TwilioAllowedCallers))
             return false; // Nobody is allowed until callers are listed
