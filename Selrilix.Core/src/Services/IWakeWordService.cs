@@ -2,9 +2,9 @@ namespace Selrilix.Core.Services;
 
 /// <summary>
 /// Detects wake words ("Selrilix") in the microphone stream.
-/// Enabled only when AppSettings.WakeWordEnabled == true.
+/// Enabled only when AppSettings.EnableWakeWord == true.
 /// On detection, raises WakeWordDetected — the host (App.xaml.cs) then
-/// starts voice recording via MainWindowViewModel.ToggleRecordingCommand
+/// starts voice recording via OverlayViewModel.ToggleRecordingCommand
 /// (reuses IAudioCaptureService + IVoiceInputService, no duplication).
 /// </summary>
 public interface IWakeWordService : IDisposable

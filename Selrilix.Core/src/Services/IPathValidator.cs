@@ -1,7 +1,7 @@
 namespace Selrilix.Core.Services;
 
 /// <summary>Validates file/dir paths against the allowed folders whitelist.
-/// All path security checks must go through this interface (v2.3.8 refactor).</summary>
+/// All path security checks must go through this interface.</summary>
 public interface IPathValidator
 {
     /// <summary>Normalize path then verify it's within allowed folders. Throws UnauthorizedAccessException on violation.</summary>

@@ -48,7 +48,7 @@ public interface IToolExecutor
     /// confirmPluginExecute restituisce (risultato dialog, keepAskingForRuntime):
     /// il secondo valore (checkbox "non chiederlo più" spuntata) persiste in
     /// allowedPlugins/deniedPlugins prima di terminare l'hold — gestito a monte
-    /// in ToolExecutorService, non nel ChatViewModel che chiama questo metodo.
+    /// in ToolExecutor, non nel MessagingService che chiama questo metodo.
     /// Default null per retrocompatibilità.
     /// </summary>
     IDisposable ScopeConfirmCallbacks(
@@ -59,7 +59,7 @@ public interface IToolExecutor
 
     /// <summary>
     /// Dialog modale file picker: path virgolato se scelta, null se annullata
-    /// (callback UI agganciata dal ChatViewModel, stesso schema di ConfirmWriteCallback).
+    /// (callback UI agganciata da App, stesso schema di ConfirmWriteCallback).
     /// </summary>
     Func<string, string, Task<string?>>? PickFileCallback { get; set; }
 
@@ -72,7 +72,7 @@ public interface IToolExecutor
     /// <summary>
     /// Aggiorna la barra di caricamento delle azioni del plugin nel bottone attività:
     /// (testo dello stato corrente, percentuale opzionale 0-100 o null se a progresso
-    /// indeterminato). ChatViewModel agancia la proprietà osservabile; nessuna chiamata
+    /// indeterminato). App la aggancia a OverlayViewModel.ToolStatusText; nessuna chiamata
     /// verso la chat: lo stato fa parte dell'interfaccia utente, non della conversazione.
     /// </summary>
     Action<string, int?>? PluginProgressCallback { get; set; }
@@ -80,7 +80,7 @@ public interface IToolExecutor
     /// <summary>
     /// Aggiorna la descrizione live dell'attività bloccante sopra la chat (mentre il tool
     /// gira davanti al CLI, es. "Modifica PowerPoint...", "Cerca..."): progresso indeterminato,
-    /// niente percentuale, niente bottone annulla. ChatViewModel agancia la proprietà osservabile.
+    /// niente percentuale, niente bottone annulla. App la aggancia a OverlayViewModel.ToolStatusText.
     /// </summary>
     Action<string>? ToolProgressCallback { get; set; }
 }
