@@ -34,7 +34,7 @@ public partial class PowerPointService : IPowerPointService, IOfficeToolService
         try
         {
             // Checked first because ActivePresentation throws when nothing is open.
-            if ((bool)(app.Presentations.Count == 0))
+            if (app.Presentations.Count == 0)
                 return new ToolResult(id, "No presentation is open in PowerPoint.", IsError: true);
 
             pres = app.ActivePresentation!;

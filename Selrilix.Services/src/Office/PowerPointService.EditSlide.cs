@@ -26,15 +26,15 @@ namespace Selrilix.Services.Office
             dynamic? slide = null;
             try
             {
-                if ((app.Presentations as dynamic).Count == 0) return new ToolResult(id, "No presentation is open in PowerPoint.", IsError: true);
+                if (app.Presentations.Count == 0) return new ToolResult(id, "No presentation is open in PowerPoint.", IsError: true);
 
                 presentation = app.ActivePresentation;
                 // Slide numbers are 1-based, so 0 and anything above Count are rejected before
                 // indexing.
-                if (slideNumber < 1 || slideNumber > (presentation!.Slides as dynamic).Count)
+                if (slideNumber < 1 || slideNumber > presentation!.Slides.Count)
                     return new ToolResult(id, $"Slide {slideNumber} does not exist.", IsError: true);
 
-                slide = (presentation!.Slides as dynamic)[slideNumber];
+                slide = presentation!.Slides[slideNumber];
                 var changes = new List<string>();
 
                 if (newTitle != null)
@@ -45,7 +45,7 @@ namespace Selrilix.Services.Office
                         // the change list.
                         if (slide.Shapes.HasTitle)
                         {
-                            (slide.Shapes as dynamic).Title.TextFrame.TextRange.Text = newTitle;
+                            slide.Shapes.Title.TextFrame.TextRange.Text = newTitle;
                             changes.Add($"title=\"{newTitle}\"");
                         }
                     }
