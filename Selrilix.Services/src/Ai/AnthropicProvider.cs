@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
 
@@ -62,9 +63,9 @@ public class AnthropicProvider : IAiProvider
         // The linked source cancels on either the caller's token or the 60 s limit, and both the
         // send and the read use it.
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        cts.CancelAfter(TimeSpan.FromSeconds(60));
+        cts.CancelAfter(TimeSpan.FromSeconds(Constants.AiRequestTimeoutSeconds));
 
-        using var response = await _httpClient.PostAsJsonAsync("https://api.anthropic.com/v1/messages", body, cts.Token);
+        using var response = await _httpClient.PostAsJsonAsync(Constants.AnthropicMessagesUrl, body, cts.Token);
         if (!response.IsSuccessStatusCode)
         {
             var error = await response.Content.ReadAsStringAsync(cts.Token);
@@ -98,9 +99,9 @@ public class AnthropicProvider : IAiProvider
             body["system"] = systemPrompt;
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        cts.CancelAfter(TimeSpan.FromSeconds(60));
+        cts.CancelAfter(TimeSpan.FromSeconds(Constants.AiRequestTimeoutSeconds));
 
-        var request = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages")
+        var request = new HttpRequestMessage(HttpMethod.Post, Constants.AnthropicMessagesUrl)
         {
             Content = JsonContent.Create(body)
         };
@@ -161,14 +162,14 @@ public class AnthropicProvider : IAiProvider
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // The timeout spans all request rounds of one call, and each round that ends in tool calls
         // resets it (see below).
-        cts.CancelAfter(TimeSpan.FromSeconds(3600));
+        cts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
 
         var (systemPrompt, chatMessages) = ExtractSystemMessages(messages);
         var conversation = BuildConversation(chatMessages);
 
         // Caps the number of model round-trips per call. Reaching the cap throws instead of
         // returning partial text.
-        const int maxIterations = 20;
+        const int maxIterations = Constants.MaxToolCallLoopIterations;
 
         for (var iteration = 0; iteration < maxIterations; iteration++)
         {
@@ -187,7 +188,7 @@ public class AnthropicProvider : IAiProvider
             if (systemPrompt is not null)
                 body["system"] = systemPrompt;
 
-            using var response = await _httpClient.PostAsJsonAsync("https://api.anthropic.com/v1/messages", body, cts.Token);
+            using var response = await _httpClient.PostAsJsonAsync(Constants.AnthropicMessagesUrl, body, cts.Token);
             if (!response.IsSuccessStatusCode)
             {
                 var error = await response.Content.ReadAsStringAsync(cts.Token);
@@ -233,7 +234,7 @@ public class AnthropicProvider : IAiProvider
             await ExecuteToolCalls(conversation, toolUseCalls, toolExecutor, cancellationToken);
 
             // Reset the inactivity window — tool ran, model will respond soon
-            cts.CancelAfter(TimeSpan.FromSeconds(3600));
+            cts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
         }
 
         throw new InvalidOperationException("Tool call loop exceeded maximum iterations.");
@@ -250,12 +251,12 @@ public class AnthropicProvider : IAiProvider
     {
         // Inactivity timeout of 3600s; each tool-call loop iteration resets it.
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        cts.CancelAfter(TimeSpan.FromSeconds(3600));
+        cts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
 
         var (systemPrompt, chatMessages) = ExtractSystemMessages(messages);
         var conversation = BuildConversation(chatMessages);
 
-        const int maxIterations = 20;
+        const int maxIterations = Constants.MaxToolCallLoopIterations;
 
         for (var iteration = 0; iteration < maxIterations; iteration++)
         {
@@ -273,7 +274,7 @@ public class AnthropicProvider : IAiProvider
             if (systemPrompt is not null)
                 body["system"] = systemPrompt;
 
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages")
+            var request = new HttpRequestMessage(HttpMethod.Post, Constants.AnthropicMessagesUrl)
             {
                 Content = JsonContent.Create(body)
             };
@@ -427,7 +428,7 @@ public class AnthropicProvider : IAiProvider
             });
 
             // Reset the inactivity window — tool results are going to the model.
-            cts.CancelAfter(TimeSpan.FromSeconds(3600));
+            cts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
         }
 
         throw new InvalidOperationException("Tool call loop exceeded maximum iterations.");
@@ -503,13 +504,13 @@ public class AnthropicProvider : IAiProvider
                 // The text block is rebuilt field by field, and the original JsonElement is not
                 // kept, because the element belongs to a JsonDocument that is disposed when the
                 // round ends.
-                serialized.Add(new { type = "text" as string, text = blockEl.GetProperty("text").GetString() });
+                serialized.Add(new { type = "text", text = blockEl.GetProperty("text").GetString() });
             }
             else if (blockType == "tool_use")
             {
                 serialized.Add(new
                 {
-                    type = "tool_use" as string,
+                    type = "tool_use",
                     id = blockEl.GetProperty("id").GetString(),
                     name = blockEl.GetProperty("name").GetString(),
                     input = JsonSerializer.Deserialize<Dictionary<string, object?>>(

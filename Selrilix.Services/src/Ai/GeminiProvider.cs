@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
 
@@ -57,7 +58,7 @@ public class GeminiProvider : IAiProvider
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // One 60-second limit covers sending, the status check and parsing; the caller's token can
         // still cancel sooner.
-        cts.CancelAfter(TimeSpan.FromSeconds(60));
+        cts.CancelAfter(TimeSpan.FromSeconds(Constants.AiRequestTimeoutSeconds));
 
         var url = GetUrl("generateContent");
         using var response = await _httpClient.PostAsJsonAsync(url, requestBody, cts.Token);
@@ -91,7 +92,7 @@ public class GeminiProvider : IAiProvider
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // The 60-second limit covers the whole call, including reading the stream, so a long reply
         // is cut off once that time runs out.
-        cts.CancelAfter(TimeSpan.FromSeconds(60));
+        cts.CancelAfter(TimeSpan.FromSeconds(Constants.AiRequestTimeoutSeconds));
 
         // alt=sse asks for a server-sent event stream instead of one JSON array; the key already
         // opens the query string, so this is appended with '&'.
@@ -159,7 +160,7 @@ public class GeminiProvider : IAiProvider
         CancellationToken cancellationToken = default)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        cts.CancelAfter(TimeSpan.FromSeconds(3600));
+        cts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
 
         var (systemPrompt, chatMessages) = ExtractSystemMessages(messages);
         var conversation = BuildConversation(chatMessages);
@@ -167,7 +168,7 @@ public class GeminiProvider : IAiProvider
 
         // At most twenty request rounds; if every one ends in function calls, the loop throws
         // instead of returning.
-        const int maxIterations = 20;
+        const int maxIterations = Constants.MaxToolCallLoopIterations;
         for (int iteration = 0; iteration < maxIterations; iteration++)
         {
             // The tools array is rebuilt on each round even though the tool list does not change.
@@ -203,7 +204,7 @@ public class GeminiProvider : IAiProvider
             // The tool-call round may have spent part of the hour, so the deadline is pushed back
             // to a full hour from now; the total across twenty rounds can reach about twenty
             // hours.
-            cts.CancelAfter(TimeSpan.FromSeconds(3600));
+            cts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
         }
 
         throw new InvalidOperationException(
@@ -220,12 +221,12 @@ public class GeminiProvider : IAiProvider
         CancellationToken cancellationToken = default)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        cts.CancelAfter(TimeSpan.FromSeconds(3600));
+        cts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
 
         var (systemPrompt, chatMessages) = ExtractSystemMessages(messages);
         var conversation = BuildConversation(chatMessages);
 
-        const int maxIterations = 20;
+        const int maxIterations = Constants.MaxToolCallLoopIterations;
         for (int iteration = 0; iteration < maxIterations; iteration++)
         {
             var toolsArray = BuildToolsArray(tools);
@@ -318,7 +319,7 @@ public class GeminiProvider : IAiProvider
             await ExecuteToolCalls(conversation, functionCalls, toolExecutor, cancellationToken);
             // The deadline is pushed back to a full hour after each round, as in the non-streaming
             // loop.
-            cts.CancelAfter(TimeSpan.FromSeconds(3600));
+            cts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
         }
 
         throw new InvalidOperationException(

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
 
@@ -166,10 +167,10 @@ public class OllamaProvider : IAiProvider
             return await PromptBasedToolCallAsync(messages, tools, toolExecutor, cancellationToken);
 
         using var loopCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        loopCts.CancelAfter(TimeSpan.FromSeconds(3600));
+        loopCts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
 
         var conversation = BuildConversation(messages);
-        const int maxIterations = 20;
+        const int maxIterations = Constants.MaxToolCallLoopIterations;
         var iteration = 0;
 
         // The post-increment lets exactly maxIterations requests run: iteration goes 0 to 19
@@ -221,7 +222,7 @@ public class OllamaProvider : IAiProvider
             // Each completed round restarts the one-hour window, so the deadline bounds a single
             // round, not the whole loop. Twenty rounds could therefore run for up to about twenty
             // hours.
-            loopCts.CancelAfter(TimeSpan.FromSeconds(3600));
+            loopCts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
         }
 
         throw new InvalidOperationException("Tool call loop exceeded maximum iterations.");
@@ -238,10 +239,10 @@ public class OllamaProvider : IAiProvider
             return await PromptBasedToolCallStreamingAsync(messages, tools, toolExecutor, onToken, cancellationToken);
 
         using var loopCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        loopCts.CancelAfter(TimeSpan.FromSeconds(3600));
+        loopCts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
 
         var conversation = BuildConversation(messages);
-        const int maxIterations = 20;
+        const int maxIterations = Constants.MaxToolCallLoopIterations;
         var iteration = 0;
 
         while (iteration++ < maxIterations)
@@ -398,7 +399,7 @@ public class OllamaProvider : IAiProvider
                 });
             }
 
-            loopCts.CancelAfter(TimeSpan.FromSeconds(3600));
+            loopCts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
         }
 
         throw new InvalidOperationException("Tool call loop exceeded maximum iterations.");
@@ -411,10 +412,10 @@ public class OllamaProvider : IAiProvider
         CancellationToken cancellationToken)
     {
         using var loopCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        loopCts.CancelAfter(TimeSpan.FromSeconds(3600));
+        loopCts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
 
         var conversation = BuildConversationWithToolPrompt(messages, tools);
-        const int maxIterations = 20;
+        const int maxIterations = Constants.MaxToolCallLoopIterations;
         var iteration = 0;
 
         while (iteration++ < maxIterations)
@@ -463,7 +464,7 @@ public class OllamaProvider : IAiProvider
                 });
             }
 
-            loopCts.CancelAfter(TimeSpan.FromSeconds(3600));
+            loopCts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
         }
 
         throw new InvalidOperationException("Tool call loop exceeded maximum iterations.");
@@ -477,10 +478,10 @@ public class OllamaProvider : IAiProvider
         CancellationToken cancellationToken)
     {
         using var loopCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        loopCts.CancelAfter(TimeSpan.FromSeconds(3600));
+        loopCts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
 
         var conversation = BuildConversationWithToolPrompt(messages, tools);
-        const int maxIterations = 20;
+        const int maxIterations = Constants.MaxToolCallLoopIterations;
         var iteration = 0;
 
         while (iteration++ < maxIterations)
@@ -567,7 +568,7 @@ public class OllamaProvider : IAiProvider
                 });
             }
 
-            loopCts.CancelAfter(TimeSpan.FromSeconds(3600));
+            loopCts.CancelAfter(TimeSpan.FromSeconds(Constants.ToolCallTimeoutSeconds));
         }
 
         throw new InvalidOperationException("Tool call loop exceeded maximum iterations.");

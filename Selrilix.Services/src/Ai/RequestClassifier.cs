@@ -1,3 +1,4 @@
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
 using Selrilix.Core.Services;
@@ -42,7 +43,7 @@ public class RequestClassifier : IRequestClassifier
         {
             var age = DateTime.UtcNow - cached.CreatedAt;
             // Entries live 10 minutes; a stale hit is removed here and the model is asked again.
-            if (age.TotalMinutes < 10)
+            if (age.TotalMinutes < Constants.ClassificationCacheTtlMinutes)
                 return cached.Result;
             _cache.TryRemove(cacheKey, out _);
         }
@@ -81,7 +82,7 @@ public class RequestClassifier : IRequestClassifier
     {
         // Eviction starts only above 100 entries. It then drops the oldest half by creation time,
         // so 101 entries shrink to 51.
-        if (_cache.Count <= 100) return;
+        if (_cache.Count <= Constants.ClassificationCacheMaxSize) return;
         var toRemove = _cache.OrderBy(kvp => kvp.Value.CreatedAt).Take(_cache.Count / 2).Select(kvp => kvp.Key).ToList();
         foreach (var key in toRemove)
             _cache.TryRemove(key, out _);

@@ -1,3 +1,4 @@
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
 
@@ -12,8 +13,8 @@ public class RetryingAiProvider : IAiProvider
     /// <summary>
     /// MaxAttempts counts total calls, not retries, so 3 means at most 2 retries.
     /// </summary>
-    private const int MaxAttempts = 3;
-    private const double BaseDelayMs = 2000;
+    private const int MaxAttempts = Constants.AiRetryMaxAttempts;
+    private const double BaseDelayMs = Constants.AiRetryBaseDelayMs;
 
     private readonly IAiProvider _inner;
 

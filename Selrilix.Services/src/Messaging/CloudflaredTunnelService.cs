@@ -49,7 +49,7 @@ public class CloudflaredTunnelService
             try { File.Delete(Constants.CloudflaredPath); } catch { }
         }
 
-        var downloadUrl = "https://github.com/cloudflare/cloudflared/releases/latest/download/cloudflared-windows-amd64.exe";
+        var downloadUrl = Constants.CloudflaredDownloadUrl;
         var path = Constants.CloudflaredPath;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 
@@ -214,7 +214,7 @@ public class CloudflaredTunnelService
         var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         try
         {
-            timeoutCts.CancelAfter(TimeSpan.FromSeconds(30));
+            timeoutCts.CancelAfter(Constants.CloudflaredStartTimeoutMs);
             try
             {
                 var url = await urlTcs.Task.WaitAsync(timeoutCts.Token);

@@ -882,8 +882,8 @@ public class MessagingService
                         .ToList();
 
                     // Trim to the last 100 messages to avoid loading too much
-                    if (messages.Count > 100)
-                        messages = messages.Skip(messages.Count - 100).ToList();
+                    if (messages.Count > Constants.MaxMessagingHistoryMessages)
+                        messages = messages.Skip(messages.Count - Constants.MaxMessagingHistoryMessages).ToList();
 
                     _conversations[key] = messages;
                     _logger.LogDebug("Loaded messaging conversation {Provider}/{ChatId} ({Count} messages)", data.Provider, data.ChatId, messages.Count);
@@ -907,7 +907,7 @@ public class MessagingService
     {
         var timer = _saveTimers.GetOrAdd(key, _ => new Timer(_ => OnSaveTimerElapsed(key), null, Timeout.Infinite, Timeout.Infinite));
         // Cancel any pending save and schedule a new one 5s later
-        timer.Change(5000, Timeout.Infinite);
+        timer.Change(Constants.MessagingConversationSaveDebounceMs, Timeout.Infinite);
     }
 
     private void OnSaveTimerElapsed((string Provider, string ChatId) key)
@@ -926,7 +926,7 @@ public class MessagingService
             List<ChatMessage> snapshot;
             lock (history)
             {
-                var take = Math.Max(0, history.Count - 100);
+                var take = Math.Max(0, history.Count - Constants.MaxMessagingHistoryMessages);
                 snapshot = history.GetRange(take, history.Count - take);
             }
 

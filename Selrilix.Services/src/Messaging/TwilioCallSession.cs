@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using Selrilix.Core;
 using Microsoft.Extensions.Logging;
 
 namespace Selrilix.Services.Messaging;
@@ -45,8 +46,7 @@ public class TwilioCallSession : IAsyncDisposable
 
     // Debug logging
     private static readonly string _debugLogPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "Selrilix", "twilio-debug.log");
+        Constants.AppDataFolder, "twilio-debug.log");
 
     /// <summary>
     /// Failures while writing the debug file are swallowed, so logging can never break the call.

@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
 using Selrilix.Core.Services;
@@ -31,7 +32,7 @@ public class TwilioVoiceProvider : IMessagingProvider
     private CancellationTokenSource? _cts;
 
     private static readonly string _debugLogPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selrilix", "twilio-debug.log");
+        Constants.AppDataFolder, "twilio-debug.log");
 
     private static void DebugLog(string message)
     {

@@ -1,3 +1,4 @@
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Providers;
 using Selrilix.Core.Services;
@@ -22,8 +23,8 @@ public class PluginAiHandler
     {
         try
         {
-            if (aiCallCount > 5)
-                return PluginResponse.Fail(requestId, $"AI call limit exceeded ({5} per execution).");
+            if (aiCallCount > Constants.PluginAiMaxCallsPerExecution)
+                return PluginResponse.Fail(requestId, $"AI call limit exceeded ({Constants.PluginAiMaxCallsPerExecution} per execution).");
 
             var prompt = request.Prompt;
             if (string.IsNullOrEmpty(prompt))

@@ -177,8 +177,8 @@ public class PluginRepositoryService : IPluginRepositoryService
 
             // Check size
             var fileInfo = new FileInfo(tempZip);
-            if (fileInfo.Length > 52428800)
-                throw new InvalidOperationException($"Plugin ZIP exceeds maximum size of {52428800 / (1024 * 1024)} MB.");
+            if (fileInfo.Length > Constants.PluginUploadMaxSizeMb * 1024 * 1024)
+                throw new InvalidOperationException($"Plugin ZIP exceeds maximum size of {Constants.PluginUploadMaxSizeMb} MB.");
 
             var client = CreateClient();
             using var form = new MultipartFormDataContent();

@@ -78,7 +78,7 @@ public class SchedulerService : ISchedulerService
         await LoadAsync(cancellationToken);
         _running = true;
         // Tick every 15 seconds
-        _timer = new System.Threading.Timer(_ => _ = TickAsync(), null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(15000));
+        _timer = new System.Threading.Timer(_ => _ = TickAsync(), null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(Constants.SchedulerTickIntervalMs));
     }
 
     public Task StopAsync(CancellationToken cancellationToken = default)
@@ -123,7 +123,7 @@ public class SchedulerService : ISchedulerService
                 if (!firedSuccessfully)
                 {
                     // Reschedule for next tick (15s) without incrementing LastRun
-                    task.NextRun = now.AddMilliseconds(15_000);
+                    task.NextRun = now.AddMilliseconds(Constants.SchedulerTickIntervalMs);
                     continue;
                 }
 

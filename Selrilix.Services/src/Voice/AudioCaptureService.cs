@@ -1,3 +1,4 @@
+using Selrilix.Core;
 using Selrilix.Core.Services;
 using NAudio.Wave;
 
@@ -12,7 +13,7 @@ public class AudioCaptureService : IAudioCaptureService, IDisposable
     /// The same format is used for the device and the writer, so captured bytes are written without
     /// conversion.
     /// </summary>
-    private static readonly WaveFormat CaptureFormat = new(16000, 16, 1);
+    private static readonly WaveFormat CaptureFormat = new(Constants.AudioSampleRate, 16, 1);
     private readonly object _streamLock = new();
     private WaveInEvent? _waveIn;
     private MemoryStream? _waveStream;

@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.IO;
 using System.Net.Http;
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Services;
 using Whisper.net;
@@ -92,7 +93,7 @@ public class WhisperModelDownloader
 
     public async Task DownloadAsync(string targetPath, IProgress<double> progress, CancellationToken ct)
     {
-        await DownloadAsync("https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-base.bin", targetPath, progress, ct);
+        await DownloadAsync(Constants.WhisperModelUrl, targetPath, progress, ct);
     }
 
     /// <summary>
