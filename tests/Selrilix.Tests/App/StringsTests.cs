@@ -35,7 +35,7 @@ public partial class StringsTests
             Assert.Equal(english, Placeholders(language));
 
         var root = Path.GetFullPath(Path.Combine(AppFolder, ".."));
-        var asked = new[] { "Selrilix.Core", "Selrilix.Services", "004_SelrilixApp" }
+        var asked = new[] { "Selrilix.Core", "Selrilix.Services", "Selrilix.App" }
             .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part), "*.*", SearchOption.AllDirectories))
             .Where(f => (f.EndsWith(".cs") || f.EndsWith(".xaml")) && !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"(?:Get\(|DynamicResource )""?(S\.[A-Za-z0-9.]+)").Select(m => m.Groups[1].Value))
