@@ -1570,7 +1570,7 @@ public partial class OverlayViewModel : ObservableObject
         _recordingStartTime = DateTime.UtcNow;
 
         // Max recording duration timer (15 seconds)
-        _recordingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        _recordingTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Constants.VoiceTimeoutMs) };
         // Recording stops automatically after 15 seconds. The check on IsRecording avoids a second
         // stop if the user already stopped.
         _recordingTimer.Tick += async (_, _) =>
@@ -1604,7 +1604,7 @@ public partial class OverlayViewModel : ObservableObject
         // Check minimum recording duration (300ms)
         var duration = DateTime.UtcNow - _recordingStartTime;
         // Clips shorter than 300 ms or with no audio are dropped without transcription.
-        if (duration.TotalMilliseconds < 300 || audioData.Length == 0)
+        if (duration.TotalMilliseconds < Constants.VoiceMinDurationMs || audioData.Length == 0)
             return;
 
         var voiceService = _voiceProviderFactory.GetVoiceInputService();

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Selrilix.Core;
 using Selrilix.Core.Models;
 using Selrilix.Core.Services;
 using Selrilix.Services.Ai;
@@ -360,8 +361,8 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string _preferredUiMode = "panel";
     [ObservableProperty] private string _overlayAccentColor = string.Empty;
     [ObservableProperty] private int _overlayFontSize = 18;
-    [ObservableProperty] private int _overlayHideDelayMs = 300;
-    [ObservableProperty] private int _overlayWidth = 600;
+    [ObservableProperty] private int _overlayHideDelayMs = Constants.DefaultOverlayHideDelayMs;
+    [ObservableProperty] private int _overlayWidth = (int)Constants.OverlayWidth;
     /// <summary>
     /// Overlay opacity is a fraction between zero and one, so 0.90 means ninety percent opaque.
     /// </summary>
@@ -463,7 +464,7 @@ public partial class SettingsViewModel : ObservableObject
     /// <summary>
     /// The default is Ollama's standard local address on port 11434.
     /// </summary>
-    [ObservableProperty] private string _ollamaEndpoint = "http://localhost:11434";
+    [ObservableProperty] private string _ollamaEndpoint = Constants.OllamaDefaultEndpoint;
     [ObservableProperty] private bool _ollamaAutoStart = true;
     public ObservableCollection<LocalAiModelViewModel> LocalAiModels { get; } =
         new ObservableCollection<LocalAiModelViewModel>();

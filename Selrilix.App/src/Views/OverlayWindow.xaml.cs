@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Selrilix.App.ViewModels;
+using Selrilix.Core;
 using Selrilix.Core.Services;
 
 namespace Selrilix.App.Views
@@ -232,7 +233,7 @@ namespace Selrilix.App.Views
         {
             Rect screen = SystemParameters.WorkArea;
             Left = (screen.Width - Width) / 2;
-            Top = 0; // 固定在屏幕最上方
+            Top = Constants.OverlayTopMargin; // 固定在屏幕最上方
         }
 
         /// <summary>
@@ -324,14 +325,14 @@ namespace Selrilix.App.Views
                 if (ActualHeight > 0)
                     _cachedHeight = ActualHeight;
 
-                double targetY = 0;
+                double targetY = Constants.OverlayTopMargin;
                 double fromY = -(_cachedHeight > 0 ? _cachedHeight : Height) - 20;
 
                 DoubleAnimation slideAnimation = new DoubleAnimation
                 {
                     From = fromY,
                     To = targetY,
-                    Duration = TimeSpan.FromMilliseconds(200),
+                    Duration = TimeSpan.FromMilliseconds(Constants.SlideDownDurationMs),
                     EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
                 };
 
@@ -382,7 +383,7 @@ namespace Selrilix.App.Views
                 {
                     From = 0,
                     To = -(hideHeight + 20),
-                    Duration = TimeSpan.FromMilliseconds(150),
+                    Duration = TimeSpan.FromMilliseconds(Constants.SlideUpDurationMs),
                     EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
                 };
 
@@ -647,7 +648,7 @@ namespace Selrilix.App.Views
             int delayMs = _settingsService.Current.OverlayHideDelayMs;
             _hideDelayTimer = new System.Windows.Threading.DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(delayMs > 0 ? delayMs : 300)
+                Interval = TimeSpan.FromMilliseconds(delayMs > 0 ? delayMs : Constants.DefaultOverlayHideDelayMs)
             };
             _hideDelayTimer.Tick += (_, _) =>
             {
