@@ -956,7 +956,7 @@ public partial class App : Application
             notifService.UpdateDisplayName(settings.AgentName);
             try
             {
-                var appDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selrilix");
+                var appDataDir = Constants.AppDataFolder;
                 Directory.CreateDirectory(appDataDir);
                 var logoDest = Path.Combine(appDataDir, "logo.png");
                 // The logo is copied only when it does not exist yet, so it is never overwritten.

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
+using Selrilix.Core;
 
 namespace Selrilix.App.Helpers;
 
@@ -17,7 +18,7 @@ namespace Selrilix.App.Helpers;
 internal static class EmojiImageProvider
 {
     private const string CdnBase = "https://cdn.jsdelivr.net/gh/microsoft/fluentui-emoji@latest/assets/";
-    private static readonly string CacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selrilix", "emoji-cache");
+    private static readonly string CacheDir = Path.Combine(Constants.AppDataFolder, "emoji-cache");
     private static readonly ConcurrentDictionary<string, BitmapImage> MemoryCache = new();
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
     private static readonly ConcurrentDictionary<string, byte> Downloading = new();
